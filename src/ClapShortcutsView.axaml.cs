@@ -146,7 +146,7 @@ namespace eldaTor
 
         private void OnBackButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateBackAsync(animate: true);
+            NavigationManager.NavigateBackAsync(useTransition: true);
         }
     }
 }

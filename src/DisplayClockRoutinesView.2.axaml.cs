@@ -12,7 +12,6 @@ using Velopack;
 using eldaTor.Models;
 using static RoutinesManager;
 using System.Collections.Generic;
-using static eldaTor.BroadcastManager;
 using static eldaTor.Models.UserLocalData;
 using Avalonia.Platform;
 using Avalonia.Animation;

@@ -12,9 +12,9 @@ using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using eldaTor.Models;
-using eldaTor.Models.UserLocalData;
+using static eldaTor.Models.UserLocalData;
 using eldaTor.Services;
-using static eldaTor.DisplayClockRoutinesView.RoutinesManager;
+using static RoutinesManager;
 
 namespace eldaTor;
 

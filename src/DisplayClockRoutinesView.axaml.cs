@@ -1,9 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using eldaTor.Components.Views;
 using eldaTor.Models;
-using eldaTor.Models.DailyReports;
 using eldaTor.Models.Tool_Settings;
 using Avalonia.Threading;
 using Avalonia.Input;
@@ -12,7 +11,6 @@ using Avalonia.Media.Immutable;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using eldaTor.Models.Google;
 using System.Linq;
 
 namespace eldaTor

@@ -20,37 +20,19 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Velopack;
-using GamepadManager = eldaTor.Models.GamepadManager;
 using eldaTor.Models.Tool_Settings;
-using static Germ.SvgIcons;
-using eldaTor.Models.Generators.Inst1;
-using eldaTor.Models.Settings;
-using eldaTor.ModelLists;
-using eldaTor.ModelLists.Tool_Settings;
-using eldaTor.Tests;
-using static eldaTor.ModelLists.IconManager;
-using Avalonia.Media.Effects;
 using Avalonia.Controls.Primitives;
 using System.ComponentModel.Design;
 using Avalonia.Data;
 using Avalonia.Animation.Easings;
 using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
-using DynamicData;
 using Avalonia;
-using RoutinesManager = eldaTor.Models.RoutineManager;
-using AvaloniaApplication1;
-using eldaTor.Models.Generators.Inst2;
-using eldaTor.Models.Generators;
 using Avalonia.VisualTree;
-using eldaTor.Core;
-using eldaTor.Models.Generators.Geometry;
 using Germ;
-using Google.Apis.Classroom.v1;
 using static Germ.Extensions;
 using NavigationManager = eldaTor.Models.NavigationManager;
 using ClassesManager = eldaTor.Models.ClassesManager;
-using eldaTor.ModelLists.Inst1;
 using System.Net.Http;
 
 namespace eldaTor;
@@ -231,7 +213,7 @@ public partial class DisplayClockRoutinesView : UserControl
 
     private void OnSettingsClick(object? sender, RoutedEventArgs e)
     {
-        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.screenDisplaySettings, isSmallView: true, true);
+        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.screenDisplaySettings, useTransition: true, true);
     }
 
     private void StartClock()

@@ -17,7 +17,6 @@ using Avalonia.Controls.Shapes;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Ellipse = Avalonia.Controls.Shapes.Ellipse;
-using eldaTor.Models.Converters;
 using Avalonia.Styling;
 using Avalonia.Media.Imaging;
 namespace eldaTor
@@ -34,7 +33,7 @@ namespace eldaTor
         {
             // Back goes straight to a new main menu, not to whatever view came before, so it gives
             // the same result however this screen was reached.
-            NavigationManager.NavigateViews(new MainMenuView(), NavigationManager.CurrentRoomBank.MainMenu, animate: true);
+            NavigationManager.NavigateViews(new MainMenuView(), NavigationManager.CurrentRoomBank.MainMenu, useTransition: true);
         }
         protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
         {
@@ -133,77 +132,77 @@ namespace eldaTor
             // set with a fresh GuidesView and the Guides entry as where to go back to, then pass
             // the same slide set as the navigation target. The first and last arguments must name
             // the same entry, or the view and the navigation state will disagree.
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.BellSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.BellSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.BellSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.BellSlide, useTransition: true);
         }
         private void OnNotesButtonClick(object? sender, RoutedEventArgs e)
         {
 
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.NotesSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.NotesSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.NotesSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.NotesSlide, useTransition: true);
         }
 
         private void OnTimerButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.TimerSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.TimerSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.TimerSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.TimerSlide, useTransition: true);
         }
 
         private void OnCoinDiceButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.CoinSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.CoinSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.CoinSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.CoinSlide, useTransition: true);
         }
 
         private void OnSticksButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.SticksSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.SticksSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.SticksSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.SticksSlide, useTransition: true);
         }
 
         private void OnAiButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.AiSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.AiSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.AiSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.AiSlide, useTransition: true);
         }
 
         private void OnGroupsButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.GroupsSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.GroupsSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.GroupsSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.GroupsSlide, useTransition: true);
         }
 
         private void OnTalliesButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.TalliesSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.TalliesSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.TalliesSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.TalliesSlide, useTransition: true);
         }
 
         private void OnTimeLostButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.TimeLostSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.TimeLostSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.TimeLostSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.TimeLostSlide, useTransition: true);
         }
 
         private void OnHeartsButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.HeartsSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.HeartsSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.HeartsSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.HeartsSlide, useTransition: true);
         }
 
         private void OnNoiseMeterButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.NoiseMeterSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.NoiseMeterSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.NoiseMeterSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.NoiseMeterSlide, useTransition: true);
         }
 
         private void OnMusicBoxButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.MusicBoxSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.MusicBoxSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.MusicBoxSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.MusicBoxSlide, useTransition: true);
         }
 
         private void OnDisplaysButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.DisplaysSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.DisplaysSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.DisplaysSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.DisplaysSlide, useTransition: true);
         }
 
         private void OnRoutinesClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.RoutinesSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.RoutinesSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.RoutinesSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.RoutinesSlide, useTransition: true);
         }
 
         private void OnClassesClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.ClassesSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.ClassesSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.ClassesSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.ClassesSlide, useTransition: true);
         }
 
         private void OnShortcutsClick(object? sender, RoutedEventArgs e)
@@ -211,37 +210,37 @@ namespace eldaTor
             // This one and the intro handler below use plural slide-set names rather than the
             // singular ones the other handlers use, so a rename in the room bank must cover these
             // as well.
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.CSlides, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.CSlides, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.CSlides, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.CSlides, useTransition: true);
         }
 
         private void OnIntroClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.IntroSlides, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.IntroSlides, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.IntroSlides, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.IntroSlides, useTransition: true);
         }
 
         private void OnSeatingClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.SeatingSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.SeatingSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.SeatingSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.SeatingSlide, useTransition: true);
         }
 
         private void OnWatchClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.WatchSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.WatchSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.WatchSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.WatchSlide, useTransition: true);
         }
 
         private void OnBrainBreaksButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.BrainBreaksSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.BrainBreaksSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.BrainBreaksSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.BrainBreaksSlide, useTransition: true);
         }
 
         private void OnTransitionsButtonClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.TransitionSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.TransitionSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.TransitionSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.TransitionSlide, useTransition: true);
         }
 
         private void OnIphoneClick(object? sender, RoutedEventArgs e)
         {
-            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.iPhoneSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.iPhoneSlide, animate: true);
+            NavigationManager.NavigateViews(new SlideView(NavigationManager.CurrentRoomBank.iPhoneSlide, new GuidesView(), NavigationManager.CurrentRoomBank.Guides), NavigationManager.CurrentRoomBank.iPhoneSlide, useTransition: true);
         }
     }
 }

@@ -127,7 +127,7 @@ public partial class HallPassLookupView : UserControl
 
     private void OnBackButtonClick(object? sender, RoutedEventArgs e)
     {
-        NavigationManager.NavigateBackAsync(playSound: true);
+        NavigationManager.NavigateBackAsync(useTransition: true);
     }
 
     private static string FormatLocalDate(DateTime utcTime)

@@ -177,7 +177,7 @@ namespace eldaTor
                 try
                 {
                     await Task.Delay(1500, token); // Wait for 1.5 seconds
-                    NavigationManager.NavigateBackAsync(root: false); // Navigate back to the previous view
+                    NavigationManager.NavigateBackAsync(useTransition: false); // Navigate back to the previous view
                     
                 }
                 catch (TaskCanceledException)
@@ -191,7 +191,7 @@ namespace eldaTor
         {
             // Attaching already started a countdown; cancelling it stops a second navigation back.
             _navigationCancellationTokenSource!.Cancel();
-            NavigationManager.NavigateBackAsync(root: false); // Navigate back to the previous view
+            NavigationManager.NavigateBackAsync(useTransition: false); // Navigate back to the previous view
         }
     }
 }

@@ -7,8 +7,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using eldaTor.Models;
 using eldaTor.Models.Tool_Settings;
-using EldaTor.Config;
-using EldaTor.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

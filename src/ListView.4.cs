@@ -13,7 +13,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Svg.Skia;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using eldaTor.behaviors_engine;
 using eldaTor.Models;
 using eldaTor.Models.Tool_Settings;
 

@@ -7,7 +7,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using eldaTor.Controls;
-using eldaTor.Controls.Attendance;
 using eldaTor.Models;
 using eldaTor.Services;
 using SDL2;

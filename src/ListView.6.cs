@@ -201,7 +201,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.hallPassConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.hallPassConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -563,8 +563,8 @@ public partial class ListView : UserControl
                         NavigationManager.NavigateViews(
                             new RoutinesView(),
                             NavigationManager.CurrentRoomBank.RoutinesCreate,
-                            switchBackground: true,
-                            showLoadingScreen: true
+                            useTransition: true,
+                            addToBackStack: true
                         );
                     });
                     Control addButtonContent = addButton;
@@ -659,7 +659,7 @@ public partial class ListView : UserControl
                     // Adding a note goes to the notesConfig list screen. SelectedSetting is not
                     // set here, so that screen shows whatever setting was last selected, or
                     // navigates straight back through its default branch.
-                    var addNoteButton = CreateNotesActionCell("+", "Add Note", () => NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.notesConfig, switchBackground: true, showLoadingScreen: true));
+                    var addNoteButton = CreateNotesActionCell("+", "Add Note", () => NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.notesConfig, useTransition: true, addToBackStack: true));
 
                     // Recording goes through the paywall check rather than opening NotesView
                     // directly.
@@ -694,7 +694,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.appConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.appConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -722,7 +722,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.screenDisplayConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.screenDisplayConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -797,7 +797,7 @@ public partial class ListView : UserControl
                                 default:
                                     throw new ArgumentException($"Unknown setting: {NavigationManager.SelectedSetting}");
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -853,8 +853,8 @@ public partial class ListView : UserControl
                         NavigationManager.NavigateViews(
                             new ListView(),
                             NavigationManager.CurrentRoomBank.Students,
-                            switchBackground: true,
-                            showLoadingScreen: true);
+                            useTransition: true,
+                            addToBackStack: true);
                     });
                     CustomCellContainer.Children.Add(addButton);
                     // The list is rebuilt only when the import reports success. Progress and error
@@ -872,8 +872,8 @@ public partial class ListView : UserControl
                             NavigationManager.NavigateViews(
                                 new ListView(),
                                 NavigationManager.CurrentRoomBank.Classes,
-                                switchBackground: false,
-                                showLoadingScreen: false);
+                                useTransition: false,
+                                addToBackStack: false);
                         }
                     });
                     CustomCellContainer.Children.Add(googleImportButton);
@@ -981,8 +981,8 @@ public partial class ListView : UserControl
                         NavigationManager.NavigateViews(
                             new ListView(),
                             NavigationManager.CurrentRoomBank.Classes,
-                            switchBackground: false,
-                            showLoadingScreen: false);
+                            useTransition: false,
+                            addToBackStack: false);
                     };
 
                     importButton.Click += async (_, _) =>
@@ -1120,8 +1120,8 @@ public partial class ListView : UserControl
                         NavigationManager.NavigateViews(
                             new LayoutEditorView(newLayout),
                             NavigationManager.CurrentRoomBank.Layouts,
-                            switchBackground: true,
-                            showLoadingScreen: true);
+                            useTransition: true,
+                            addToBackStack: true);
                     });
                     CustomCellContainer.Children.Add(addButton);
                     break;
@@ -1158,8 +1158,8 @@ public partial class ListView : UserControl
                         NavigationManager.NavigateViews(
                             new SeatingChartEditorView(newChart),
                             NavigationManager.CurrentRoomBank.SeatingChartsEditor,
-                            switchBackground: true,
-                            showLoadingScreen: true);
+                            useTransition: true,
+                            addToBackStack: true);
                     });
                     CustomCellContainer.Children.Add(addButton);
                     break;
@@ -1175,7 +1175,7 @@ public partial class ListView : UserControl
                     cell.Click += (_, _) =>
                     {
                         NavigationManager.SelectedSetting = setting.Setting;
-                        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.brainBreakConfig, switchBackground: true, showLoadingScreen: true);
+                        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.brainBreakConfig, useTransition: true, addToBackStack: true);
                     };
                     CustomCellContainer.Children.Add(cell);
                 }
@@ -1190,7 +1190,7 @@ public partial class ListView : UserControl
                     cell.Click += (_, _) =>
                     {
                         NavigationManager.SelectedSetting = setting.Setting;
-                        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.transitionsConfig, switchBackground: true, showLoadingScreen: true);
+                        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.transitionsConfig, useTransition: true, addToBackStack: true);
                     };
                     CustomCellContainer.Children.Add(cell);
                 }
@@ -1205,7 +1205,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.timerConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.timerConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1222,7 +1222,7 @@ public partial class ListView : UserControl
                     cell.Click += (_, _) =>
                     {
                         NavigationManager.SelectedSetting = setting.Setting;
-                        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.aiConfig, switchBackground: true, showLoadingScreen: true);
+                        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.aiConfig, useTransition: true, addToBackStack: true);
                     };
                     CustomCellContainer.Children.Add(cell);
                 }
@@ -1237,7 +1237,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.bellConifg, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.bellConifg, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1252,7 +1252,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.sticksConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.sticksConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1267,7 +1267,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.coinConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.coinConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1283,7 +1283,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.notesConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.notesConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1306,12 +1306,12 @@ public partial class ListView : UserControl
                                 NavigationManager.NavigateViews(
                                     new ListView(),
                                     NavigationManager.CurrentRoomBank.UnwantedClasses,
-                                    switchBackground: true,
-                                    showLoadingScreen: true);
+                                    useTransition: true,
+                                    addToBackStack: true);
                             }
                             else if (setting.Setting.Replace(" ", "") == "Voice")
                             {
-                                NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.groupsConfig, switchBackground: true, showLoadingScreen: true);
+                                NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.groupsConfig, useTransition: true, addToBackStack: true);
                             }
                         };
                         CustomCellContainer.Children.Add(cell);
@@ -1327,7 +1327,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.talliesConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.talliesConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1342,7 +1342,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.heartsConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.heartsConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1357,7 +1357,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.noiseMeterConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.noiseMeterConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1372,7 +1372,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.musicBoxConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.musicBoxConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1387,7 +1387,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.timeLostConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.timeLostConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1411,7 +1411,7 @@ public partial class ListView : UserControl
                         cell.Click += (_, _) =>
                         {
                             NavigationManager.SelectedSetting = setting.Setting;
-                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.screenDisplayConfig, switchBackground: true, showLoadingScreen: true);
+                            NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.screenDisplayConfig, useTransition: true, addToBackStack: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1452,7 +1452,7 @@ public partial class ListView : UserControl
                                     ScreenDisplaySettings.RoutineTimes = option;
                                     break;
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1474,7 +1474,7 @@ public partial class ListView : UserControl
                         // navigates back.
                         if (NavigationManager.SelectedSetting.Replace(" ", "") == "MindfulnessVoice")
                             BrainBreakSettings.MindfulnessVoice = option;
-                        NavigationManager.NavigateBackAsync(switchBackground: true);
+                        NavigationManager.NavigateBackAsync(useTransition: true);
                     };
                     CustomCellContainer.Children.Add(cell);
                 }
@@ -1512,7 +1512,7 @@ public partial class ListView : UserControl
                                     TimerSettings.VocalCountdown = Enum.Parse<TimerSettings.VocalCountdownOptions>(option.Replace(" ", ""));
                                     break;
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1541,7 +1541,7 @@ public partial class ListView : UserControl
                                     SticksSettings.Voice = Enum.Parse<SticksSettings.VoiceOptions>(option.Replace(" ", ""));
                                     break;
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1565,7 +1565,7 @@ public partial class ListView : UserControl
                                     CoinSettings.Anticipation = Enum.Parse<CoinSettings.AnticipationOptions>(option.Replace(" ", ""));
                                     break;
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1600,7 +1600,7 @@ public partial class ListView : UserControl
                                 default:
                                     throw new ArgumentException($"Unknown AI setting: {NavigationManager.SelectedSetting}");
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1631,7 +1631,7 @@ public partial class ListView : UserControl
                                 SoundManager.Instance.PlaySound(BellSettings.Sound2.ToString());
                                 break;
                         }
-                        NavigationManager.NavigateBackAsync(switchBackground: true);
+                        NavigationManager.NavigateBackAsync(useTransition: true);
                     };
                     CustomCellContainer.Children.Add(cell);
                 }
@@ -1657,7 +1657,7 @@ public partial class ListView : UserControl
                                     cell.Click += (_, _) =>
                                     {
                                         NotesSettings.DaileyAlerts = option;
-                                        NavigationManager.NavigateBackAsync(switchBackground: true);
+                                        NavigationManager.NavigateBackAsync(useTransition: true);
                                     };
                                     CustomCellContainer.Children.Add(cell);
                                 }
@@ -1760,7 +1760,7 @@ public partial class ListView : UserControl
                             }
                             break;
                         default:
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                             break;
                     }
                     break;
@@ -1782,7 +1782,7 @@ public partial class ListView : UserControl
                             {
                                 throw new ArgumentException($"Invalid Groups setting: {NavigationManager.SelectedSetting}");
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1823,7 +1823,7 @@ public partial class ListView : UserControl
                                 default:
                                     throw new ArgumentException($"Invalid Tallies setting: {NavigationManager.SelectedSetting}");
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1858,7 +1858,7 @@ public partial class ListView : UserControl
                                     HeartsSettings.ReplenishSound = Enum.Parse<HeartsSettings.ReplenishSoundOptions>(option.Replace(" ", ""));
                                     break;
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1884,7 +1884,7 @@ public partial class ListView : UserControl
                                     NoiseMeterSettings.Buffer = Enum.Parse<NoiseMeterSettings.BufferOptions>("_" + option.Replace(" ", ""));
                                     break;
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1903,7 +1903,7 @@ public partial class ListView : UserControl
                             {
                                 MusicBoxSettings.Volume = Enum.Parse<MusicBoxSettings.VolumeOptions>("_" + option.Replace(" ", ""));
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1937,7 +1937,7 @@ public partial class ListView : UserControl
                                     TimeLostSettings.TickingSound = option;
                                     break;
                             }
-                            NavigationManager.NavigateBackAsync(switchBackground: true);
+                            NavigationManager.NavigateBackAsync(useTransition: true);
                         };
                         CustomCellContainer.Children.Add(cell);
                     }
@@ -1970,7 +1970,7 @@ public partial class ListView : UserControl
                                 TransitionsSettings.VocalCountdown = Enum.Parse<TransitionsSettings.VocalCountdownOptions>(option.Replace(" ", "") ?? "");
                                 break;
                         }
-                        NavigationManager.NavigateBackAsync(switchBackground: true);
+                        NavigationManager.NavigateBackAsync(useTransition: true);
                     };
                     CustomCellContainer.Children.Add(cell);
                 }

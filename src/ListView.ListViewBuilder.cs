@@ -2,7 +2,6 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using eldaTor.Controls.Attendance;
 using eldaTor.Models;
 using System;
 using System.Linq;

@@ -1,7 +1,6 @@
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using eldaTor.Controls.Attendance;
 using eldaTor.Models;
 using eldaTor.Services;
 using System;

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using eldaTor.Controls;
-using eldaTor.Controls.Attendance;
 using eldaTor.Models;
 using System;
 using System.Linq;

@@ -10,10 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using static eldaTor.Models.ControlCloser;
-using static eldaTor.Models.ResetWarningTextController;
-using static eldaTor.Models.RoutineCustomDescriptionController;
-using static eldaTor.Models.TimeSelectorController;
 
 
 namespace eldaTor

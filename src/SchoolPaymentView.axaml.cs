@@ -16,7 +16,7 @@ public partial class SchoolPaymentView : UserControl
 
     private async void OnBackButtonClick(object sender, RoutedEventArgs e)
     {
-        await NavigationManager.NavigateBackAsync(blockLesson: true);
+        await NavigationManager.NavigateBackAsync(useTransition: true);
     }
     private async void OnSchoolClick(object sender, RoutedEventArgs e)
     {
@@ -24,12 +24,12 @@ public partial class SchoolPaymentView : UserControl
         // Signed-out staff are sent to login instead of the admin portal.
         if (!FirebaseAuthService.IsUserLoggedIn)
         {
-            NavigationManager.NavigateViews(new UserLoginView(), NavigationManager.CurrentRoomBank.Login, blockLesson: true, panels: true);
+            NavigationManager.NavigateViews(new UserLoginView(), NavigationManager.CurrentRoomBank.Login, useTransition: true, addToBackStack: true);
             return;
         }
         else
         {
-            NavigationManager.NavigateViews(new AdminPortalView(), NavigationManager.CurrentRoomBank.adminPortal, blockLesson: true, panels: true);
+            NavigationManager.NavigateViews(new AdminPortalView(), NavigationManager.CurrentRoomBank.adminPortal, useTransition: true, addToBackStack: true);
         }
     }
     private async void OnManageClick(object sender, RoutedEventArgs e)

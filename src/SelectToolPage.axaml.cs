@@ -130,7 +130,7 @@ private void MarkToolResetHintUsed()
         Tool_Settings.MusicBoxSettings.CurrentPlaying = "";
         MusicPlayer.StopAllMusic();
 
-        NavigationManager.NavigateBackAsync(isWhite: true);
+        NavigationManager.NavigateBackAsync(useTransition: true);
 
     }
 
@@ -143,7 +143,7 @@ private void MarkToolResetHintUsed()
         NavigationManager.NavigateViews(
             new FetchingUpdate(),
             NavigationManager.CurrentRoomBank.FetchUpdate,
-            side: true);
+            useTransition: true);
 
         // Kick off the update check + download in the background
         UpdateService.CheckAndUpdateAsync();
@@ -162,7 +162,7 @@ private void MarkToolResetHintUsed()
 
         NavigationManager.NavigateViews(new ListView(),
             NavigationManager.CurrentRoomBank.attendanceList,
-            side: true);
+            useTransition: true);
 
     }
 
@@ -237,9 +237,9 @@ private void MarkToolResetHintUsed()
             await NavigationManager.FadeToViewAsync(
                 new DisplayClockRoutinesView(),
                 NavigationManager.CurrentRoomBank.displayScreenTool,
-                duration: 600,
-                holdAtBlack: 60,
-                isWhite: true);
+                durationMs: 600,
+                preWaitMs: 60,
+                addToBackStack: true);
         };
         _autoAppearTimer.Start();
     }
@@ -804,7 +804,7 @@ private void MarkToolResetHintUsed()
 
         await NavigationManager.NavigateViews(new DisplayClockView(),
             NavigationManager.CurrentRoomBank.displayScreenTool,
-            side: false);
+            useTransition: false);
     }
 
     private void OnTransitionsButtonClick(object? sender, RoutedEventArgs e)

@@ -9,7 +9,6 @@ using System;
 using System.Threading.Tasks;
 using Velopack;
 using Avalonia.Threading;
-using static eldaTor.Models.Tool_Settings.NoiseSettings;
 using static eldaTor.Models.Tool_Settings.TimeLostSettings;
 using static eldaTor.Models.Tool_Settings.HeartsSettings;
 using static eldaTor.Models.Tool_Settings.SticksSettings;

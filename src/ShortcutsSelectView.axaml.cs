@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using System;
-using eldaTor.Classes;
 using Avalonia.Interactivity;
 using Avalonia;
 using Avalonia.Animation;

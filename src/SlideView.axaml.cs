@@ -318,7 +318,7 @@ public partial class SlideView : UserControl
                 NavigationManager.CurrentRoomBank.IntroSlides,
                 new MainMenuView(),
                 NavigationManager.CurrentRoomBank.MainMenu,
-                run: true
+                useTransition: true
             );
             return;
         }
@@ -334,8 +334,8 @@ public partial class SlideView : UserControl
                     NavigationManager.CurrentRoomBank.MainMenu,
                     afterSlides: null),
                 NavigationManager.CurrentRoomBank.ComingFromSlide,
-                animated: true,
-                lockTransitions: true);
+                useTransition: true,
+                addToBackStack: true);
 
             return;
         }
@@ -364,7 +364,7 @@ public partial class SlideView : UserControl
                 NavigationManager.CurrentRoomBank.HowToSyncSlide,
                 new MainMenuView(),
                 NavigationManager.CurrentRoomBank.MainMenu,
-                run: true
+                useTransition: true
             );
             return;
         }
@@ -422,7 +422,7 @@ public partial class SlideView : UserControl
         }
         else
         {
-            NavigationManager.NavigateViews(_nextView, _nextRoomState, animated: false, lockTransitions: true);
+            NavigationManager.NavigateViews(_nextView, _nextRoomState, useTransition: false, addToBackStack: true);
         }
     }
 

@@ -1,10 +1,5 @@
 using Avalonia.Controls;
-using eldaTor.Audio;
 using eldaTor.Models;
-using eldaTor.Utilities.Audio;
-using eldaTor.Utilities.Navigation;
-using eldaTor.Utilities.UserData;
-using eldaTor.Utilities.UserData.Local;
 using eldaTor.ViewModels;
 using eldaTor.Views;
 using System;

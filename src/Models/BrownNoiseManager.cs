@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
-using eldaTor.Utilities.Audio;
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

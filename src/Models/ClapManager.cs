@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
-using eldaTor.Utilities.Input;
-using eldaTor.Utilities.Navigation;
 using eldaTor.Views;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using Avalonia.Media;
 using eldaTor.Models.Tool_Settings;
-using RoutinesManager;
+using static RoutinesManager;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -8,12 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
-using static AppSettingsManager.AppSettings;
-using static EditClassViewModel;
-using static eldaTor.Models.Tool_Settings.LayoutRandomizer;
-using static eldaTor.Models.Tool_Settings.TransitionTimerModel;
-using static eldaTor.Models.Tool_Settings.VoiceCommands;
-using static eldaTor.Tool_Settings.TimerModel;
+using static eldaTor.Models.AppSettingsManager.AppSettings;
 
 namespace eldaTor.Models
 {

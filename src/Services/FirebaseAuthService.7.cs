@@ -31,7 +31,8 @@ namespace eldaTor.Services
             Unclaimed,
             OwnedByYou,
             OwnedByOther,
-            Error
+            Error,
+            LookupFailed
         }
 
         public static async Task RefreshStripeSubscriptionStatus()

@@ -3,7 +3,6 @@ using Firebase.Auth.Repository;
 using Firebase.Auth.Providers;
 using Firebase.Auth;
 using eldaTor.Models;
-using eldaTor.Services.Logging;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Diagnostics;  // For Process and ProcessStartInfo
@@ -198,7 +197,6 @@ namespace eldaTor.Services
             }
         }
 
-        private enum ClaimDocState { Unclaimed, OwnedByYou, OwnedByOther, Error }
 
         // Does claimedSubscriptions/{provider_externalId} exist, and is it ours?
         private static async Task<ClaimDocState> GetClaimDocStateAsync(string provider, string externalId, string idToken)

@@ -12,7 +12,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using static eldaTor.Models.ShortcutsManager;
-using eldaTor.Pages.LocalRoomsPages;
 using Avalonia.Platform;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;

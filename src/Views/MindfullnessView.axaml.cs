@@ -73,8 +73,8 @@ namespace eldaTor.Views
             try
             {
                 _navigationCancellationTokenSource?.Cancel();
-                _ = NavigationManager.NavigateBackAsync(alwaysGoToLast: false);
-                _ = NavigationManager.NavigateBackAsync(alwaysGoToLast: false);
+                _ = NavigationManager.NavigateBackAsync(useTransition: false);
+                _ = NavigationManager.NavigateBackAsync(useTransition: false);
             }
             catch
             {

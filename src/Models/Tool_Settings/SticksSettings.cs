@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using eldaTor.Models;
 
 namespace eldaTor.Models.Tool_Settings;

@@ -1,0 +1,47 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using eldaTor.Models;
+
+namespace eldaTor.Views
+{
+    /// <summary>
+    /// The one host of every screen: NavigationManager swaps ViewContentControl's content, and
+    /// MainWindow scales MainViewbox to the window.
+    /// </summary>
+    public partial class HostView : UserControl
+    {
+        public HostView()
+        {
+            // The saved data is loaded before anything else, since any setter that runs earlier
+            // saves the defaults over the user's file.
+            UserLocalData.LoadData();
+            InitializeComponent();
+            NavigationManager.MainViewInstance = this;
+
+            _ = ClassesManager.LoadClassesAsync();
+            _ = RoutinesManager.LoadRoutinesAsync();
+            _ = LayoutsManager.LoadLayoutsAsync();
+            _ = SeatingChartManager.LoadChartsAsync();
+
+            NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
+            ViewContentControl.Content = new MainMenuView();
+        }
+
+        /// <summary>
+        /// Lets the host and its viewbox fill the whole window, as the full-screen tools need.
+        /// </summary>
+        public void EnableFullscreenMode()
+        {
+            foreach (Layoutable part in new Layoutable[] { this, MainViewbox })
+            {
+                part.Width = double.NaN;
+                part.Height = double.NaN;
+                part.MaxWidth = double.PositiveInfinity;
+                part.MaxHeight = double.PositiveInfinity;
+                part.HorizontalAlignment = HorizontalAlignment.Stretch;
+                part.VerticalAlignment = VerticalAlignment.Stretch;
+            }
+        }
+    }
+}
