@@ -34,14 +34,14 @@ namespace eldaTor
 
         private void Button_Click_BehaviorData(object? sender, RoutedEventArgs e)
         {
-            // The view and the navigation call both take the current room bank's behavior records.
-            NavigationManager.NavigateViews(new BehaviorHallPassDataView(NavigationManager.CurrentRoomBank.BehaviorData), NavigationManager.CurrentRoomBank?.BehaviorData, true, true);
+            // The view and the navigation call both take the BehaviorData room.
+            NavigationManager.NavigateViews(new BehaviorHallPassDataView(NavigationManager.CurrentRoomBank.BehaviorData), NavigationManager.CurrentRoomBank.BehaviorData, true, true);
         }
 
         private void Button_Click_HallPassData(object? sender, RoutedEventArgs e)
         {
-            // Same as the behavior button, but with the hall-pass records.
-            NavigationManager.NavigateViews(new BehaviorHallPassDataView(NavigationManager.CurrentRoomBank.HallPassData), NavigationManager.CurrentRoomBank?.HallPassData, true, true);
+            // Same as the behavior button, but with the HallPassData room.
+            NavigationManager.NavigateViews(new BehaviorHallPassDataView(NavigationManager.CurrentRoomBank.HallPassData), NavigationManager.CurrentRoomBank.HallPassData, true, true);
         }
 
         private void Button_Click_HallPassLookup(object? sender, RoutedEventArgs e)

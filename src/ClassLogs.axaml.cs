@@ -535,12 +535,12 @@ public partial class BehaviorHallPassDataView : UserControl
         };
         logsGrid.Children.Add(logsScrollViewer);
 
-        // The item template ignores the item and builds a fresh row control from the service
-        // provider for every entry.
+        // The item template builds a fresh row control for every entry; its cells bind to the
+        // HallPassLogRow that becomes the row's DataContext.
         var hallPassRows = Named(new ItemsControl
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemTemplate = new FuncDataTemplate<object>((item, scope) => XamlClosure_2.Build_1(serviceProvider) as Control)
+            ItemTemplate = new FuncDataTemplate<HallPassLogRow>((item, scope) => view.BuildHallPassLogRow())
         }, "HallPassRows");
         logsScrollViewer.Content = hallPassRows;
 

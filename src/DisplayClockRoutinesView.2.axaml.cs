@@ -291,8 +291,8 @@ namespace eldaTor
             };
 
             // On a waiting student with bypass enabled, the first tap arms the bypass and a second
-            // tap on the same student disarms it. Any other tap goes to the hall pass handler,
-            // which is allowed to remove the returning student.
+            // tap on the same student disarms it. Any other tap goes to the queue handler, which
+            // starts the pass of a ready student.
             AttachScrollSafeTap(cell, async () =>
             {
                 if (!entry.IsReady && IsHallPassBypassEnabled())
@@ -314,11 +314,7 @@ namespace eldaTor
                     return;
                 }
 
-                await HandleHallPassObserverAsync(
-                    entry.StudentId,
-                    "HallPass",
-                    allowReturnStudentRemovalOverride: true,
-                    forceReturnStudentRemoval: true);
+                await ProcessHallPassQueueAsync(entry, cell, status);
             }, 12);
 
             return cell;
@@ -508,16 +504,20 @@ namespace eldaTor
 
                 // A class-starting routine first completes any pending return, so a pass from the
                 // old class does not carry into the new one.
-                if (routine.StartNewClass && IsHallPassEnabled() && IsHallPassActive())
+                if (routine.ChangeClassTo != null && ActiveHallPasses.Count > 0)
                 {
                     // Finish the Leave Timer before starting the next class
-                    await RunPendingHallPassReturnAsync();
+                    foreach (var pass in ActiveHallPasses.ToList())
+                        RemoveActiveHallPass(pass.Id);
                 }
 
 
-                // Don't show routines if it's less than a minute since the last routine ended
-                var timeSinceLastEnd = DateTime.Now.TimeOfDay - routine.TimeEnd;
-                // Only a positive gap under one minute skips the refresh; if TimeEnd is later than
+                // Don't show routines if it's less than a minute since the last routine ended. A
+                // routine ends when the next one of today starts (the end of the day for the last).
+                var timeSinceLastEnd = DateTime.Now.TimeOfDay - RoutinesManager.RoutineList
+                    .Where(IsRoutineForToday).Select(r => r.Time).Where(t => t > routine.Time)
+                    .DefaultIfEmpty(TimeSpan.FromDays(1)).Min();
+                // Only a positive gap under one minute skips the refresh; if the end is later than
                 // now, the difference is negative and the refresh still runs.
                 if (timeSinceLastEnd < TimeSpan.FromMinutes(1) && timeSinceLastEnd.TotalSeconds > 0)
                 {

@@ -289,15 +289,13 @@ public partial class DisplayClockRoutinesView
             isCurrent,
             isLastRoutine,
             initialProgress,
-            showTransition: false,
-            forListOnly: true,
+            opensFullList: false,
             cellHeight: listCellHeight,
-            cellPadding: 12,
-            messagePadding: 6,
-            messageBaseFontSize: 15,
-            messageMinimumFontSize: 0,
-            cellWidthOverride: _responsiveRoutineCellWidth,
-            cellHorizontalAlignment: HorizontalAlignment.Left
+            verticalPadding: 12,
+            verticalSpacing: 6,
+            routineTextSize: 15,
+            cellWidth: _responsiveRoutineCellWidth,
+            horizontalAlignment: HorizontalAlignment.Left
         );
 
         cell.Opacity = 0.95;

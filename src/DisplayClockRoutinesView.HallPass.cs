@@ -59,7 +59,7 @@ namespace eldaTor
                     6),
                 Opacity = bypassArmed ? 0.98 : 0.72,
                 BoxShadow = BoxShadows.Parse("0 3 8 0 #11000000"),
-                Background = GetRoutineBackground(PassTypeColors[entry.PassType]),
+                Background = GetHallPassQueueCellBackground(entry),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Tag = "HallPassQueueOverlayCell",
                 ClipToBounds = false
@@ -179,8 +179,8 @@ namespace eldaTor
             {
                 e.Handled = true;
 
-                // The task is started and not awaited because the event handler is synchronous.
-                _ = BypassHallPassQueueEntryAsync(entry);
+                // The "×" takes the student out of the queue and redraws the open overlay.
+                RemoveHallPassQueueEntryAndRefresh(entry, e);
             };
 
             Grid.SetColumn(leftContentGrid, 0);
@@ -195,7 +195,7 @@ namespace eldaTor
             // from a scroll gesture.
             AttachScrollSafeTap(
                 cell,
-                () => OpenHallPassQueueCardConfirmationFromOverlayAsync(entry),
+                () => TryHandleHallPassStudentTapAsync(entry, cell, statusText),
                 12);
 
             return cell;
@@ -657,13 +657,13 @@ namespace eldaTor
 
         private (
             double CellHeight,
-            double NameFontSize,
-            double BlockedLabelFontSize,
-            double ImageSize,
-            double PlaceholderFontSize,
-            double ImageMarginBottom,
-            double TextMarginTop,
-            double Radius
+            double FontSize,
+            double SmallFontSize,
+            double LineHeight,
+            double SmallLineHeight,
+            double CellMargin,
+            double CellTopMargin,
+            double CellPadding
         ) GetStudentPickerSizing(int studentCount)
         {
             // Up to 18 students the full-size values are used unchanged; they match the Lerp start
@@ -672,19 +672,19 @@ namespace eldaTor
             {
                 return (
                 CellHeight: 68,
-                NameFontSize: 24,
-                BlockedLabelFontSize: 20,
-                ImageSize: 30,
-                PlaceholderFontSize: 25,
-                ImageMarginBottom: 5,
-                TextMarginTop: 7,
-                Radius: 10
+                FontSize: 24,
+                SmallFontSize: 20,
+                LineHeight: 30,
+                SmallLineHeight: 25,
+                CellMargin: 5,
+                CellTopMargin: 7,
+                CellPadding: 10
                     );
             }
 
             // Past 18 students the picker shrinks linearly over the next 12, reaching its smallest
             // sizes at 30 and staying there. Example: 24 students gives progress 0.5, so
-            // CellHeight is 59 and NameFontSize is 21.
+            // CellHeight is 59 and FontSize is 21.
             var progress = Math.Clamp(
                 (studentCount - 18) / 12.0,
                 0,
@@ -697,13 +697,13 @@ namespace eldaTor
 
             return (
                 CellHeight: Lerp(68, 50),
-                NameFontSize: Lerp(24, 18),
-                BlockedLabelFontSize: Lerp(20, 15),
-                ImageSize: Lerp(30, 22),
-                PlaceholderFontSize: Lerp(25, 19),
-                ImageMarginBottom: Lerp(5, 2),
-                TextMarginTop: Lerp(7, 3),
-                Radius: Lerp(10, 4));
+                FontSize: Lerp(24, 18),
+                SmallFontSize: Lerp(20, 15),
+                LineHeight: Lerp(30, 22),
+                SmallLineHeight: Lerp(25, 19),
+                CellMargin: Lerp(5, 2),
+                CellTopMargin: Lerp(7, 3),
+                CellPadding: Lerp(10, 4));
         }
     }
 }

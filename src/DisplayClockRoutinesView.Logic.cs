@@ -137,7 +137,7 @@ namespace eldaTor
                                 ? null
                                 : student.Id;
 
-                        LoadAccessList(classId);
+                        RenderHallPassStudentButtons();
 
                         if (eldaTor.Models.Tool_Settings.HallPassSettings.SoundEffectsSelection.Equals(
                                 "On",
@@ -156,7 +156,7 @@ namespace eldaTor
                     if (HasReachedHallPassDailyLimit(classId, student.Id))
                         return;
 
-                    await StartHallPassForStudentAsync(student, classId, _hallPassCurrentMode);
+                    await HandleHallPassChoiceAsync(classId, student);
                 });
             }
 
@@ -710,7 +710,7 @@ namespace eldaTor
                 _hallPassSessionUsesBypass = bypassThisOpen,
                 _hallPassSessionIsQueueJoin = joinQueueThisOpen
             };
-            nextView.Loaded += (_, _) => nextView.ShowHallPassOverlay();
+            nextView.Loaded += async (_, _) => await nextView.OpenHallPassOverlayAsync();
 
             NavigationManager.ShowOrRunWithPaywall(
                 NavigationManager.CurrentRoomBank.HallpassSlide,

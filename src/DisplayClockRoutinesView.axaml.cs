@@ -89,6 +89,7 @@ namespace eldaTor
         private Orientation? _hallPassButtonTextParentOriginalOrientation;
         private Grid? _hallPassButtonShellContentGrid;
         private TextBlock? _hallPassQueueCountText;
+        private Button? _hallPassQueueCountButton;
         private Panel? _hallPassButtonOriginalParent;
         private Panel? _hallPassButtonAndQueueCountWrapper;
         private bool _isHallPassQueueOverlayOpen;
@@ -348,8 +349,8 @@ namespace eldaTor
             // Any setting other than "Last 7 days" uses the 30-day range.
             ClassesManager.HistoryRange range =
                 setting == "Last 7 days"
-                    ? ClassesManager.HistoryRange.Days7
-                    : ClassesManager.HistoryRange.Days30;
+                    ? ClassesManager.HistoryRange.Last7Days
+                    : ClassesManager.HistoryRange.Last30Days;
 
             var summary =
                 ClassesManager.GetHallPassHistorySummary(

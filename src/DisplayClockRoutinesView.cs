@@ -225,7 +225,7 @@ public partial class DisplayClockRoutinesView : UserControl
         _timer.Tick += (_, _) =>
         {
             UpdateTimeAndDate();
-            UpdateProgressBar();
+            UpdateProgressBar(false);
             UpdateActiveHallPassTimers();
             UpdateHallPassQueueReadyState();
             UpdateHallPassButtonEnabledState();
@@ -247,7 +247,7 @@ public partial class DisplayClockRoutinesView : UserControl
     private void RefreshView()
     {
         LoadRoutines();
-        UpdateProgressBar(forceRefresh: true);
+        UpdateProgressBar(force: true);
         UpdateActiveHallPassTimers();
         UpdateHallPassButtonEnabledState();
     }

@@ -355,6 +355,30 @@ public partial class DisplayClockRoutinesView : UserControl
         nameScope.Complete();
     }
 
+    private Grid Root = null!, MainLayout = null!, TimeDateWrapper = null!, HallPassOverlay = null!;
+    private TextBlock TimeText = null!, DateText = null!, HallPassButtonText = null!;
+    private StackPanel CurrentRoutinePanel = null!, FutureRoutinesPanel = null!, HallPassTypeButtonsPanel = null!, HallPassStudentsPanel = null!;
+    private Border ProgressBarContainer = null!, HallPassButtonShell = null!;
+    private ScrollViewer FutureRoutinesScroll = null!;
+    private Button BackButton = null!, HallPassButton = null!;
+
+    /// <summary>
+    /// Stands in for the generated loader: builds the layout, then reads the named controls the
+    /// other partial files use back out of the scope BuildLayout attached.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        BuildLayout();
+        T Get<T>(string name) where T : Control => this.FindControl<T>(name)!;
+        (Root, MainLayout, TimeDateWrapper, HallPassOverlay) = (Get<Grid>("Root"), Get<Grid>("MainLayout"), Get<Grid>("TimeDateWrapper"), Get<Grid>("HallPassOverlay"));
+        (TimeText, DateText, HallPassButtonText) = (Get<TextBlock>("TimeText"), Get<TextBlock>("DateText"), Get<TextBlock>("HallPassButtonText"));
+        (CurrentRoutinePanel, FutureRoutinesPanel) = (Get<StackPanel>("CurrentRoutinePanel"), Get<StackPanel>("FutureRoutinesPanel"));
+        (HallPassTypeButtonsPanel, HallPassStudentsPanel) = (Get<StackPanel>("HallPassTypeButtonsPanel"), Get<StackPanel>("HallPassStudentsPanel"));
+        (ProgressBarContainer, HallPassButtonShell) = (Get<Border>("ProgressBarContainer"), Get<Border>("HallPassButtonShell"));
+        FutureRoutinesScroll = Get<ScrollViewer>("FutureRoutinesScroll");
+        (BackButton, HallPassButton) = (Get<Button>("BackButton"), Get<Button>("HallPassButton"));
+    }
+
     private static IBrush Brush(uint argb) => new ImmutableSolidColorBrush(argb);
 
     /// <summary>

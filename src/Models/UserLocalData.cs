@@ -85,6 +85,11 @@ namespace eldaTor.Models
             public string HallPassWater { get; set; } = "On";
             public string HallPassOther { get; set; } = "On";
             public int HallPassMaxStudents { get; set; } = 2;
+            /// <summary>
+            /// Fade of routine cells on the display: the current cell shows at 1 - this, the
+            /// upcoming ones at 1 - (this + 0.35).
+            /// </summary>
+            public double RoutineOpacity { get; set; }
         }
 
         /// <summary>

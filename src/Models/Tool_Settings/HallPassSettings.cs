@@ -166,6 +166,12 @@ namespace eldaTor.Models.Tool_Settings
             }
         }
 
+        /// <summary>
+        /// Fixed "On", like ScreenDisplaySettings.HallPassMaximumDuration; it is not stored or
+        /// listed among the editable settings. Gates the tap sound of the student picker.
+        /// </summary>
+        public static string SoundEffectsSelection { get; } = "On";
+
         public static string ReturnSound
         {
             get => UserLocalData.ScreenDisplaySettings.HallPassReturnSound;
