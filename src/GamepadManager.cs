@@ -588,9 +588,9 @@ public static class GamepadManager
                     // always stops without acting.
                     if (shortcut == ShortcutsManager.ShortcutOptions.None) return;
                     // This only applies when switching to a different tool. When
-                    // ControllerDoublePress is Off, the first press only records a time. A second
+                    // ControllerDoublePress is On, the first press only records a time. A second
                     // press within 500 ms performs the switch.
-                    if (viewToNavigate != null && currentView.GetType() != viewToNavigate.GetType() && AppSettingsManager.AppSettings.ControllerDoublePress == AppSetting_Toggle.Off)
+                    if (viewToNavigate != null && currentView.GetType() != viewToNavigate.GetType() && AppSettingsManager.AppSettings.ControllerDoublePress == AppSettingsManager.AppSettings.ControllerPressOptions.On)
                     {
                         if (!_lastPressTimes.ContainsKey(shortcut))
                         {

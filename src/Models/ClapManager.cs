@@ -27,13 +27,84 @@ public static class ClapManager
 
     public static event Action? ClapTriggered;
 
+    // Clap detection on the microphone's raw samples (mono float at 16 kHz from
+    // AudioInputManagerWindows), cut into 10 ms frames. A clap is a frame far louder than the room
+    // that has died away 80 ms later; claps less than _doublePressThreshold apart are counted
+    // together, and two or three of them fire once that window has passed with no further clap.
+    private const int SampleRate = 16000;
+    private const int FrameSamples = SampleRate / 100;
+    private const int DecaySamples = SampleRate * 80 / 1000;
+    private const float ClapPeak = 0.25f;
+    private const float ClapOverRoom = 8f;
+    private const float DecayRatio = 0.3f;
+    private static bool _listening;
+    private static long _samplePos;
+    private static long _candidatePos = -1;
+    private static float _candidateLevel;
+    private static long _lastClapPos;
+    private static int _clapCount;
+    private static float _roomLevel = 0.005f;
+
     public static void Start()
     {
+        if (_listening) return;
+        _listening = true;
+        AudioInputManagerWindows.AudioRawReceived += OnAudioRawReceived;
+        AudioInputManagerWindows.Start();
     }
 
     public static void Stop()
     {
         StopTimerHoldRamp();
+        AudioInputManagerWindows.AudioRawReceived -= OnAudioRawReceived;
+        _listening = false;
+    }
+
+    private static void OnAudioRawReceived(float[] samples)
+    {
+        long window = (long)(_doublePressThreshold.TotalSeconds * SampleRate);
+        for (int i = 0; i < samples.Length; i += FrameSamples)
+        {
+            int n = Math.Min(FrameSamples, samples.Length - i);
+            float peak = 0f, sum = 0f;
+            for (int j = i; j < i + n; j++)
+            {
+                float a = Math.Abs(samples[j]);
+                sum += a;
+                if (a > peak) peak = a;
+            }
+            float level = sum / n;
+            _samplePos += n;
+
+            if (_candidatePos >= 0)
+            {
+                // A sharp sound has died away by now; a voice or music is still loud.
+                if (_samplePos - _candidatePos < DecaySamples) continue;
+                if (level < _candidateLevel * DecayRatio)
+                {
+                    _clapCount = _clapCount > 0 && _candidatePos - _lastClapPos <= window ? _clapCount + 1 : 1;
+                    _lastClapPos = _candidatePos;
+                }
+                _candidatePos = -1;
+            }
+
+            if (peak >= ClapPeak && level >= _roomLevel * ClapOverRoom)
+            {
+                _candidatePos = _samplePos;
+                _candidateLevel = level;
+                continue;
+            }
+
+            // The room level follows the quiet frames slowly, so steady noise raises the bar.
+            _roomLevel += (level - _roomLevel) * 0.02f;
+
+            if (_clapCount > 0 && _samplePos - _lastClapPos > window)
+            {
+                if (_clapCount == 2) TriggerDoubleClap();
+                else if (_clapCount == 3) TriggerTripleClap();
+                _clapCount = 0;
+            }
+        }
     }
 
     public static void TriggerDoubleClap()
@@ -51,7 +122,7 @@ public static class ClapManager
     /// Work is posted to the UI thread because claps can be detected off it and views are built
     /// here.
     /// </summary>
-    private static void NavigateBasedOnShortcut(ShortcutsManager.ShortcutOptions shortcut)
+    public static void NavigateBasedOnShortcut(ShortcutsManager.ShortcutOptions shortcut)
     {
         Dispatcher.UIThread.Post(() =>
         {
@@ -70,9 +141,6 @@ public static class ClapManager
                     break;
 
                 case ShortcutsManager.ShortcutOptions.Timer:
-                    // A Timer shortcut starts the hold ramp every time, even when the timer is
-                    // already open.
-                    StartTimerHoldRamp();
                     if (currentView is not TimerView)
                     {
                         nextView = new TimerView();

@@ -36,7 +36,7 @@ namespace eldaTor.Services
         /// </summary>
         private static bool _wsConnecting = false;
 
-        private const string WorkerBaseWss = "wss://watch.classroom-relay.example";
+        private static readonly string WorkerBaseWss = Environment.GetEnvironmentVariable("ELDATOR_WATCH_RELAY_URL") ?? "wss://watch.classroom-relay.example";
         /// <summary>
         /// Null until EnsurePinNoLoginAsync or RefreshPinAsync runs. Every socket URI is built from
         /// this value.

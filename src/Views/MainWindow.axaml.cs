@@ -1,6 +1,7 @@
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using eldaTor.Models;
+using eldaTor.Services;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -329,11 +330,59 @@ namespace eldaTor.Views
         }
 
 
+        /// <summary>
+        /// Pops the window up when a shortcut fires while it is minimised or behind other windows:
+        /// restored at its compact size in the corner of the monitor chosen in App settings (pop-up
+        /// corner and monitor), kept on top and focused. Leaving the tool minimises it again
+        /// (NavigateBackAsync, Deactivated). A window already in front is only brought forward.
+        /// </summary>
+        private async Task ToggleWindowStateAsync()
+        {
+            if (WindowState != WindowState.Minimized && IsWindowActive)
+            {
+                Activate();
+                return;
+            }
+
+            wasMaximizedByGamepad = true;
+            GamepadManager.IsWindowMaximizedByGamepad = true;
+            WindowState = WindowState.Normal;
+            Topmost = true;
+
+            var screen = AppSettingsManager.AppSettings.PopUpScreenMonitor == AppSettingsManager.AppSettings.PopUpScreenMonitorOptions.SecondaryDisplay
+                ? Screens.All.FirstOrDefault(sc => !sc.IsPrimary) ?? Screens.Primary
+                : Screens.Primary;
+            if (screen != null)
+            {
+                Width = setWidth / screen.Scaling;
+                Height = setHeight / screen.Scaling;
+                // Let the restore and resize land before measuring the frame.
+                await Task.Delay(50);
+
+                var area = screen.WorkingArea;
+                var frame = FrameSize ?? new Size(Width, Height);
+                int w = (int)(frame.Width * screen.Scaling);
+                int h = (int)(frame.Height * screen.Scaling);
+                Position = AppSettingsManager.AppSettings.PopUpScreenCorner switch
+                {
+                    AppSettingsManager.AppSettings.PopUpScreenCornerOptions.TopLeft => new PixelPoint(area.X, area.Y),
+                    AppSettingsManager.AppSettings.PopUpScreenCornerOptions.TopRight => new PixelPoint(area.Right - w, area.Y),
+                    AppSettingsManager.AppSettings.PopUpScreenCornerOptions.BottomLeft => new PixelPoint(area.X, area.Bottom - h),
+                    _ => new PixelPoint(area.Right - w, area.Bottom - h),
+                };
+            }
+
+            if (OperatingSystem.IsMacOS())
+                SetWindowProperties();
+            Activate();
+        }
+
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
             // Unsubscribe the event handler to avoid memory leaks
             GamepadManager.GamepadTriggered -= OnGamepadTriggered;
+            WatchPairingService.GamepadTriggered -= OnGamepadTriggered;
         }
         /// <summary>
         /// Sets window properties based on operating system. Useful for macOS permissions.
@@ -380,7 +429,8 @@ namespace eldaTor.Views
             if (platformHandle != null)
             {
                 Console.WriteLine($"[MainWindow] Platform handle obtained: {platformHandle.Handle}");
-                return platformHandle.Handle;
+                // On macOS the handle itself is the NSView; the window calls need its NSWindow.
+                return platformHandle is IMacOSTopLevelPlatformHandle mac ? mac.NSWindow : platformHandle.Handle;
             }
             else
             {
@@ -402,6 +452,16 @@ namespace eldaTor.Views
             Instance = this;
             InitializeComponent();
 
+            KeyDown += MainWindow_KeyDown;
+            PropertyChanged += OnWindowSizeChanged;
+            Opened += (s, e) =>
+            {
+                SetWindowProperties();
+                WatchPairingService.MarkShortcutsReady();
+            };
+            GamepadManager.GamepadTriggered += OnGamepadTriggered;
+            WatchPairingService.GamepadTriggered += OnGamepadTriggered;
+
             // Subscribe to the PositionChanged event to track last valid position
             PositionChanged += (sender, e) =>
             {
@@ -421,7 +481,7 @@ namespace eldaTor.Views
                 if (!wasMaximizedByGamepad)
                 {
                     if (newRoomState == NavigationManager.CurrentRoomBank.Tools_Use ||
-                        newRoomState == NavigationManager.CurrentRoomBank.Temp_Bank ||
+                        newRoomState == NavigationManager.CurrentRoomBank.ControllerShortcuts ||
                         newRoomState == NavigationManager.CurrentRoomBank.ControllerShortcutsSelect)
                     {
                         Console.WriteLine($"Minimizing due to navigation to {newRoomState}");
@@ -434,7 +494,7 @@ namespace eldaTor.Views
             }
 
             // Subscribe using the named method or delegate
-            NavigationManager.RoomChanged += RoomChangedHandler;
+            NavigationManager.RoomStateChanged += RoomChangedHandler;
 
             Activated += (s, e) =>
             {
@@ -463,7 +523,7 @@ namespace eldaTor.Views
                 if (!wasMaximizedByGamepad)
                 {
                     if (NavigationManager.CurrentRoomState == NavigationManager.CurrentRoomBank.Tools_Use ||
-                        NavigationManager.CurrentRoomState == NavigationManager.CurrentRoomBank.Temp_Bank ||
+                        NavigationManager.CurrentRoomState == NavigationManager.CurrentRoomBank.ControllerShortcuts ||
                         NavigationManager.CurrentRoomState == NavigationManager.CurrentRoomBank.ControllerShortcutsSelect)
                     {
                         WindowState = WindowState.Minimized;
