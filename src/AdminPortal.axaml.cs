@@ -244,7 +244,7 @@ namespace eldaTor
             const string CancelUrl  = "https://checkout.stripe.com/pay";
 
             var (sessionDocId, _) = await FirebaseAuthService.CreateCheckoutSessionDocAsync(
-                FirebaseProjectId, idToken, uid, PriceId, SuccessUrl, CancelUrl, quantity);
+                FirebaseProjectId, idToken, uid, PriceId, SuccessUrl, CancelUrl, quantity, trialPeriodDays: 0);
 
             if (string.IsNullOrEmpty(sessionDocId))
             {

@@ -50,7 +50,7 @@ public static class ServerTimeProvider
 
         try
         {
-            using HttpClient client = new HttpClient();
+            using HttpClient client = new FirebaseAuthService.HttpClient();
             client.Timeout = TimeSpan.FromSeconds(10);
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", idToken);
 

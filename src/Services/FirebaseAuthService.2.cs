@@ -46,7 +46,7 @@ namespace eldaTor.Services
                 await ClassesManager.LoadClassesAsync();
                 // Classes are pushed through ClassesManager with a forced sync instead of a direct
                 // PATCH, unlike routines, layouts and charts below.
-                ClassesManager.SaveClasses(forceCloudSync: true);
+                ClassesManager.SaveClasses(pushToCloud: true);
             }
 
             // ── Routines ─────────────────────────────────────────────
@@ -168,6 +168,20 @@ namespace eldaTor.Services
                 await SeatingChartManager.LoadChartsAsync();
             }
         }
+
+        /// <summary>
+        /// Reads one JSON text field of the user's document (classesJson, routinesJson,
+        /// layoutsJson, seatingChartsJson) and parses it; a missing document or field gives an
+        /// empty list.
+        /// </summary>
+        private static async Task<List<T>> FetchJsonFieldAsync<T>(
+            string uid, string idToken, string fieldName, Func<string, List<T>> parse)
+        {
+            var doc = await GetUserDocument(uid, idToken);
+            if (doc == null || !doc.TryGetValue(fieldName, out var raw))
+                return new List<T>();
+            return parse(ExtractNormalizedJson(raw));
+        }
         /// <summary>
         /// Fetches the user's document through the Firestore REST API together with its updateTime.
         /// </summary>
@@ -182,8 +196,7 @@ namespace eldaTor.Services
                 HttpMethod.Get,
                 url,
                 idToken,
-                body: null,
-                includeMask: true).ConfigureAwait(false);
+                jsonBody: null).ConfigureAwait(false);
 
             // An empty body would make JsonDocument.Parse throw a less descriptive error, so it is
             // rejected here first.

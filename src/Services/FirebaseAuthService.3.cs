@@ -385,7 +385,7 @@ namespace eldaTor.Services
                 // A blocking check: any exception, including a non-success response thrown by
                 // WebClient, counts as offline. It is plain HTTP and has no timeout of its own.
                 using var client = new WebClient();
-                using var stream = client.OpenRead("http://clients3.google.com/generate_204");
+                using var stream = client.OpenRead(CloudUrl("http://clients3.google.com/generate_204"));
                 return true;
             }
             catch

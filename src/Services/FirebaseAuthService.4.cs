@@ -505,7 +505,7 @@ namespace eldaTor.Services
             // commit success --> write succeeded
             if (resp.IsSuccessStatusCode)
             {
-                return new ClaimResult(ClaimStatus.Claimed, docId: docId);
+                return new ClaimResult(ClaimStatus.Claimed, DocId: docId);
             }
 
             // Try to inspect the error for more detail.
@@ -537,17 +537,17 @@ namespace eldaTor.Services
                 string.Equals(status, "PERMISSION_DENIED", StringComparison.OrdinalIgnoreCase))
             {
                 var after = await GetClaimDocStateAsync(provider, externalId, idToken).ConfigureAwait(false);
-                if (after == ClaimDocState.OwnedByYou) return new ClaimResult(ClaimStatus.AlreadyOwnedByYou, docId: docId);
-                if (after == ClaimDocState.OwnedByOther) return new ClaimResult(ClaimStatus.LinkedToAnotherUser, docId: docId);
+                if (after == ClaimDocState.OwnedByYou) return new ClaimResult(ClaimStatus.AlreadyOwnedByYou, DocId: docId);
+                if (after == ClaimDocState.OwnedByOther) return new ClaimResult(ClaimStatus.LinkedToAnotherUser, DocId: docId);
                 // Claim state could not be determined
-                return new ClaimResult(ClaimStatus.Failed, message: $"Claim create failed and state unknown. HTTP {(int)resp.StatusCode} {resp.StatusCode}, status={status}, msg={message}", docId: docId);
+                return new ClaimResult(ClaimStatus.Error, Message: $"Claim create failed and state unknown. HTTP {(int)resp.StatusCode} {resp.StatusCode}, status={status}, msg={message}", DocId: docId);
             }
 
             // Generic failure
             return new ClaimResult(
-                status: ClaimStatus.Failed,
-                message: $"HTTP {(int)resp.StatusCode} {resp.StatusCode}: {message}",
-                docId: docId);
+                Status: ClaimStatus.Error,
+                Message: $"HTTP {(int)resp.StatusCode} {resp.StatusCode}: {message}",
+                DocId: docId);
         }
 
         private static async Task ClaimIfUnclaimedOrThrowAsync(string uid, string idToken, string provider, string externalId)
@@ -617,7 +617,7 @@ namespace eldaTor.Services
             
             var body = new
             {
-                fields = fields.ToDictionary(kvp => kvp.Key, kvp => ConvertToFirestoreValue(kvp.Value))
+                fields = fields.ToDictionary(kvp => kvp.Key, kvp => ToFirestoreValue(kvp.Value))
             };
             
             var json = JsonSerializer.Serialize(body);

@@ -23,7 +23,7 @@ namespace eldaTor.Services
         public static async Task<Dictionary<string, object>?> GetUserDocument(string uid, string idToken)
         {
             string url = $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/customers/{uid}";
-            string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null, suppressLogout: false);
+            string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null);
 
             if (string.IsNullOrEmpty(responseContent))
                 return null;
@@ -56,7 +56,7 @@ namespace eldaTor.Services
         public static async Task<Dictionary<string, object>?> GetUserSubscription(string uid, string idToken)
         {
             string url = $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/customers/{uid}/subscriptions";
-            string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null, suppressLogout: false);
+            string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null);
 
             if (string.IsNullOrEmpty(responseContent))
                 return null;
@@ -79,7 +79,7 @@ namespace eldaTor.Services
         {
             var successfulPayments = new List<Dictionary<string, object>>();
             string url = $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/customers/{uid}/payments";
-            string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null, suppressLogout: false);
+            string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null);
             if (string.IsNullOrEmpty(responseContent))
             {
                 return successfulPayments;

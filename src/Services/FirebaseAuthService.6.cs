@@ -288,14 +288,52 @@ namespace eldaTor.Services
         /// <summary>
         /// This shared client has a 2 second timeout, so slow reads give up quickly.
         /// </summary>
-        static readonly System.Net.Http.HttpClient _netClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+        static readonly System.Net.Http.HttpClient _netClient = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+
+        /// <summary>
+        /// With the setting ELDATOR_CLOUD_URL (e.g. http://127.0.0.1:5057) a Google address goes to
+        /// the local stand-in instead: https://firestore.googleapis.com/v1/... becomes
+        /// {ELDATOR_CLOUD_URL}/firestore/v1/..., and likewise identitytoolkit, securetoken,
+        /// clients3 (the connection check) and firebasestorage (as /storage). Unset, the address
+        /// is kept.
+        /// </summary>
+        public static string CloudUrl(string url)
+        {
+            var local = Environment.GetEnvironmentVariable("ELDATOR_CLOUD_URL");
+            if (string.IsNullOrWhiteSpace(local) || !Uri.TryCreate(url, UriKind.Absolute, out var uri) ||
+                !(uri.Host.EndsWith(".googleapis.com") || uri.Host.EndsWith(".google.com")))
+                return url;
+            var service = uri.Host.Split('.')[0];
+            return local.TrimEnd('/') + "/" + (service == "firebasestorage" ? "storage" : service) + uri.PathAndQuery;
+        }
+
+        /// <summary>
+        /// Inside FirebaseAuthService the name HttpClient means this client, whose requests pass
+        /// through CloudUrl, so every address the class sends to follows ELDATOR_CLOUD_URL.
+        /// </summary>
+        public class HttpClient : System.Net.Http.HttpClient
+        {
+            public HttpClient() : base(new CloudUrlHandler()) { }
+
+            private sealed class CloudUrlHandler : DelegatingHandler
+            {
+                public CloudUrlHandler() : base(new HttpClientHandler()) { }
+
+                protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+                {
+                    var url = CloudUrl(request.RequestUri!.AbsoluteUri);
+                    if (url != request.RequestUri.AbsoluteUri) request.RequestUri = new Uri(url);
+                    return base.SendAsync(request, cancellationToken);
+                }
+            }
+        }
 
         public static async Task<FirebaseAuthService.MainMenuUpdateDoc?> GetMainMenuUpdateDocAsync()
         {
             string url = "https://firestore.googleapis.com/v1/projects/your-firebase-project-id/databases/(default)/documents/appConfig/mainMenuUpdate";
 
             // unauthenticated public read
-            string responseArray = await SendFirestoreRequestAsync(HttpMethod.Get, url, "", null, requireAuth: false);
+            string responseArray = await SendFirestoreRequestAsync(HttpMethod.Get, url, "", null);
             // An empty or blank response means no announcement, not an error.
             if (string.IsNullOrWhiteSpace(responseArray)) return null;
 

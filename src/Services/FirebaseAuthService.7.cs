@@ -35,7 +35,12 @@ namespace eldaTor.Services
             LookupFailed
         }
 
-        public static async Task RefreshStripeSubscriptionStatus()
+        /// <summary>
+        /// The account's "Sync Subscription": links the Stripe lifetime payment or active
+        /// subscription to the account's role. Failures are always shown; verbose also shows the
+        /// success message with the expiration.
+        /// </summary>
+        public static async Task SyncSubscriptionToAccountAsync(bool verbose = false)
         {
             if (OperatingSystem.IsAndroid() || OperatingSystem.IsIOS())
             {
@@ -99,6 +104,7 @@ namespace eldaTor.Services
                             UserLocalData.StripeSubscriptionEstimatedExpiration = DateTime.MaxValue;
 
                             HandleLifetimeRecurringWarning(DateTime.MaxValue);
+                            if (verbose) ShowLinkSuccessMessage(DateTime.MaxValue);
 
                             return; // Stop — user is now recognized as Lifetime
                         }
@@ -153,6 +159,7 @@ namespace eldaTor.Services
                         UserLocalData.StripeSubscriptionEstimatedExpiration = periodEndTimestamp;
 
                         HandleLifetimeRecurringWarning(periodEndTimestamp);
+                        if (verbose) ShowLinkSuccessMessage(periodEndTimestamp);
                     }
                     catch (Exception ex)
                     {
@@ -173,6 +180,43 @@ namespace eldaTor.Services
                 }
             }
             catch { }
+
+            // periodEndTimestamp is the renewal of a recurring subscription; only a Lifetime
+            // account that still has one is warned (DateTime.MaxValue means none).
+            if (UserLocalData.CurrentUserRole != "Lifetime" || periodEndTimestamp == DateTime.MaxValue)
+                return;
+
+            bool dontShowAgain = await DesktopOnlyMessage.ShowOkayDontShowAgainPromptAsync(
+                "Recurring Subscription Still Active",
+                "You have lifetime access, but a recurring subscription is still active and renews on " +
+                FormatExpiration(periodEndTimestamp) + ". Cancel it under Account > Manage Plan so you are not charged again.");
+            if (dontShowAgain)
+            {
+                var flags = UserLocalData.SlideViewedFlags;
+                flags["LifetimeRecurringWarningDismissed"] = true;
+                UserLocalData.SlideViewedFlags = flags;
+            }
+        }
+
+        /// <summary>
+        /// Run by the main menu after the role check: a Lifetime account whose latest Stripe
+        /// subscription is still active or trialing gets the recurring-subscription warning.
+        /// </summary>
+        public static async Task CheckAndWarnLifetimeWithRecurringAsync()
+        {
+            if (UserLocalData.CurrentUserRole != "Lifetime") return;
+
+            var uid = GetCurrentUserId();
+            var idToken = await GetValidIdTokenAsync();
+            if (string.IsNullOrEmpty(uid) || string.IsNullOrEmpty(idToken)) return;
+
+            var sub = await GetUserSubscription(uid, idToken);
+            var status = ExtractStringValue(sub?.GetValueOrDefault("status")).ToLowerInvariant();
+            if (status == "active" || status == "trialing")
+            {
+                var periodEnd = ExtractTimestampValueFromField(sub!.GetValueOrDefault("current_period_end"));
+                await HandleLifetimeRecurringWarning(periodEnd ?? DateTime.UtcNow);
+            }
         }
 
     }
@@ -205,7 +249,7 @@ namespace eldaTor.Services
             // URL for creating a document with the generated document ID
             var url = $"https://firestore.googleapis.com/v1/projects/{ProjectId}/databases/(default)/documents/{CollectionName}?documentId={docId}";
 
-            using (var client = new HttpClient())
+            using (var client = new FirebaseAuthService.HttpClient())
             {
                 if (!string.IsNullOrEmpty(idToken))
                 {

@@ -305,7 +305,7 @@ namespace eldaTor.Services
             var userDoc = await GetUserDocument(uid, idToken).ConfigureAwait(false);
 
             // Classes
-            var cloudClasses = ExtractCreatedClasses(userDoc);
+            var cloudClasses = ParseClasses(userDoc);
             var localClasses = UserLocalData.CreatedClasses ?? new List<CreatedClassesData>();
             var localOnlyClasses = localClasses.Where(c => c.IsLocal).ToList();
             var incomingClasses = localClasses.Where(c => !c.IsLocal).ToList();
@@ -338,7 +338,7 @@ namespace eldaTor.Services
                 try
                 {
                     // Routines
-                    var cloudRt = ExtractCreatedWeeklyRoutines(userDoc);
+                    var cloudRt = ParseRoutines(userDoc);
                     // Routines are converted to their data form to compare Id and IsLocal, then
                     // converted back to models before saving.
                     var localRt = (UserLocalData.CreatedRoutines ?? new List<RoutinesManager.CreatedWeeklyRoutine>())
@@ -360,7 +360,7 @@ namespace eldaTor.Services
                     UserLocalData.SaveRoutines();
 
                     // Layouts
-                    var cloudLayouts = ExtractCreatedLayouts(userDoc);
+                    var cloudLayouts = ParseLayouts(userDoc);
                     var localLayouts = UserLocalData.CreatedLayouts ?? new List<CreatedLayoutData>();
                     var localOnlyLayouts = localLayouts.Where(l => l.IsLocal).ToList();
                     var incomingLayouts = localLayouts.Where(l => !l.IsLocal).ToList();
@@ -378,7 +378,7 @@ namespace eldaTor.Services
                     UserLocalData.SaveFile("Merged layouts on sign in (bg)");
 
                     // Seating Charts
-                    var cloudCharts = ExtractCreatedSeatingCharts(userDoc);
+                    var cloudCharts = ParseSeatingCharts(userDoc);
                     var localCharts = UserLocalData.CreatedSeatingCharts ?? new List<CreatedSeatingChartData>();
                     var localOnlyCharts = localCharts.Where(sc => sc.IsLocal).ToList();
                     var incomingCharts = localCharts.Where(sc => !sc.IsLocal).ToList();
