@@ -16,6 +16,22 @@ namespace eldaTor
 
     public partial class RoutinesView : global::Avalonia.Controls.UserControl
     {
+        private void InitializeComponent() => PopulateLayout(null!, this);
+
+        // The named controls the code-behind uses, looked up in the name scope PopulateLayout registers.
+        private T Find<T>(string name) where T : Control => this.FindControl<T>(name)!;
+        internal ComboBox AmPmSelector => Find<ComboBox>(nameof(AmPmSelector));
+        internal ComboBox HourSelector => Find<ComboBox>(nameof(HourSelector));
+        internal ComboBox MinuteSelector => Find<ComboBox>(nameof(MinuteSelector));
+        internal ComboBox DaysTypeSelector => Find<ComboBox>(nameof(DaysTypeSelector));
+        internal Border CustomBorder => Find<Border>(nameof(CustomBorder));
+        internal TextBox CustomRoutineNameTextBox => Find<TextBox>(nameof(CustomRoutineNameTextBox));
+        internal StackPanel DaysOfTheWeekStackPanel1 => Find<StackPanel>(nameof(DaysOfTheWeekStackPanel1));
+        internal StackPanel DaysOfTheWeekStackPanel2 => Find<StackPanel>(nameof(DaysOfTheWeekStackPanel2));
+        internal StackPanel DayRotationsStackPanel1 => Find<StackPanel>(nameof(DayRotationsStackPanel1));
+        internal StackPanel DayRotationsStackPanel2 => Find<StackPanel>(nameof(DayRotationsStackPanel2));
+        internal Button TtsPreviewButton => Find<Button>(nameof(TtsPreviewButton));
+
         private static void PopulateLayout(IServiceProvider serviceProvider, RoutinesView view)
         {
             var nameScope = new NameScope();

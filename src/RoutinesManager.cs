@@ -398,6 +398,21 @@ public static class RoutinesManager
 
         public int? ChangeClassToId { get; set; }
 
+        /// <summary>
+        /// A routine that switches class starts a new class period.
+        /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public bool StartNewClass => ChangeClassToId.HasValue || ChangeClassTo != null;
+
+        /// <summary>
+        /// A routine lasts until the next of today's routines starts; the day's last one runs to
+        /// midnight.
+        /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public TimeSpan TimeEnd => RoutineList
+            .Where(r => r.Time > Time && (r.Days?.Contains(DateTime.Now.DayOfWeek) == true || r.CustomDays?.Contains(CurrentRotationDay) == true))
+            .Select(r => r.Time).DefaultIfEmpty(TimeSpan.FromDays(1)).Min();
+
         public CreatedWeeklyRoutine(
             string name,
             TimeSpan time,

@@ -95,7 +95,11 @@ namespace eldaTor.Models
             RaiseNotesChanged(); // <-- Shouts out the update!
         }
 
-        public static List<CreatedNotes> NotesList { get; set; } = new List<CreatedNotes>();
+        /// <summary>
+        /// The notes saved in the user file (UserLocalData.CreatedNotes), so SaveNotes writes them
+        /// and they load with it at start.
+        /// </summary>
+        public static List<CreatedNotes> NotesList { get => UserLocalData.CreatedNotes; set => UserLocalData.CreatedNotes = value; }
     }
 
     public class CreatedNotes

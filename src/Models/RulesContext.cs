@@ -7,5 +7,10 @@ namespace eldaTor.Models
     {
         public static CreatedSeatingChart? CurrentChart { get; set; }
         public static UnwantedPair? CurrentGroup { get; set; }
+        /// <summary>
+        /// The rules screens edit the rules of the chart's own class.
+        /// </summary>
+        public static CreatedClasses? CurrentClass => CurrentChart?.SelectedClass;
+        public static int CurrentClassId => CurrentClass?.Id ?? -1;
     }
 }

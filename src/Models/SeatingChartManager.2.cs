@@ -36,6 +36,17 @@ namespace eldaTor.Models
             SaveCharts();
         }
 
+        /// <summary>
+        /// Saves a chart after its seats or rules changed.
+        /// </summary>
+        public static void UpdateChart(CreatedSeatingChart chart) => chart.MarkModified();
+
+        /// <summary>
+        /// The chart made for a class, or null when it has none.
+        /// </summary>
+        public static CreatedSeatingChart? TryGetAssignedChart(CreatedClasses cls) =>
+            ChartsList.FirstOrDefault(c => c.SelectedClass?.Id == cls?.Id);
+
         public static void RemoveChart(CreatedSeatingChart chart)
         {
             if (chart == null) return;

@@ -13,6 +13,23 @@ public static class UpdateService
     public static bool UpdatesAvailable { get; private set; }
 
     /// <summary>
+    /// ELDATOR_UPDATE_URL, when set, replaces the feed address: a local folder of releases or a URL.
+    /// </summary>
+    private static string? FeedOverride => Environment.GetEnvironmentVariable("ELDATOR_UPDATE_URL") is { Length: > 0 } feed ? feed : null;
+
+    /// <summary>
+    /// Leaves the update screen once its own slide-in has ended: a back request made while a
+    /// transition holds the navigation block would be dropped. Nothing happens if the user has
+    /// already left it.
+    /// </summary>
+    private static async System.Threading.Tasks.Task GoBackAsync()
+    {
+        while (Models.NavigationManager.IsNavigationBlocked) await System.Threading.Tasks.Task.Delay(50);
+        if (Models.NavigationManager.CurrentRoomState == Models.NavigationManager.CurrentRoomBank.FetchUpdate)
+            await Models.NavigationManager.NavigateBackAsync(true);
+    }
+
+    /// <summary>
     /// Never throws. Any error, including being offline or running without an installed package,
     /// sets UpdatesAvailable to false.
     /// </summary>
@@ -20,9 +37,9 @@ public static class UpdateService
     {
         try
         {
-            var url = OperatingSystem.IsMacOS()
+            var url = FeedOverride ?? (OperatingSystem.IsMacOS()
                     ? "https://mac-updates.example/updates"
-                    : "https://app-updates.example/updates";
+                    : "https://app-updates.example/updates");
             
             var mgr = new UpdateManager(url);
 
@@ -40,7 +57,7 @@ public static class UpdateService
     {
         try
         {
-            var updateUrl = OperatingSystem.IsMacOS() ? "https://mac-updates.example/updates" : "https://app-updates.example/updates";
+            var updateUrl = FeedOverride ?? (OperatingSystem.IsMacOS() ? "https://mac-updates.example/updates" : "https://app-updates.example/updates");
             var mgr = new UpdateManager(updateUrl);
 
             // Check if an update is available
@@ -55,9 +72,7 @@ public static class UpdateService
             else
             {
                 Console.WriteLine("No updates available.");
-                // The returned task is not awaited, so navigation can run after this method has
-                // already returned.
-                Models.NavigationManager.NavigateBackAsync(true);
+                await GoBackAsync();
             }
         }
         catch (Exception ex)
@@ -65,7 +80,7 @@ public static class UpdateService
             // Any failure, including in download or apply, is logged and the app navigates back
             // instead of restarting.
             Console.WriteLine("Update error: " + ex);
-            Models.NavigationManager.NavigateBackAsync(true);
+            await GoBackAsync();
         }
     }
 
