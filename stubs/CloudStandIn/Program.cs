@@ -14,7 +14,7 @@
 //   /classroom/v1/courses[/{id}/students]  Google Classroom, from a JSON file.
 //   /ws?pin=..&role=view|watch     the watch relay: WebSocket messages go between the view and
 //       the other roles that share a PIN; "ping" is answered with "pong".
-//   /generate_204                  the connectivity check.
+//   /clients3/generate_204         the connectivity check (clients3.google.com).
 // Listens on http://127.0.0.1:5057 unless --urls says otherwise.
 // Environment: CLOUDSTANDIN_DATA (JSON file keeping accounts, tokens and documents between runs;
 // memory only when unset), CLOUDSTANDIN_STORAGE (default storage/ beside this file),
@@ -207,7 +207,7 @@ app.MapGet("/storage/v0/b/{bucket}/o/{**rest}", (HttpContext ctx, string bucket)
     return Results.Json(new
     {
         name = obj, bucket, contentType = type, size = info.Length.ToString(),
-        timeCreated = Ts.Format(info.CreationTimeUtc), updated = Ts.Format(info.LastWriteTimeUtc)
+        timeCreated = Ts.Format(Ts.Micros(info.CreationTimeUtc)), updated = Ts.Format(Ts.Micros(info.LastWriteTimeUtc))
     });
 });
 
@@ -280,7 +280,8 @@ app.MapPost("/answer", async (HttpRequest req) =>
     string question = ((string?)body["question"] ?? "").Trim();
     if (question.Length == 0) return Results.Json(new { error = new { code = 400, message = "question is required" } }, statusCode: 400);
     string grade = body["gradeLevel"]?.ToString() is { Length: > 0 } g ? g : "any";
-    var keys = Regex.Matches(question, @"[\p{L}\p{N}']{4,}").Select(m => m.Value.ToLowerInvariant()).Distinct().Take(5).ToList();
+    string[] common = { "what", "when", "where", "which", "does", "that", "this", "with", "from", "about", "have", "there", "their", "would", "could", "should" };
+    var keys = Regex.Matches(question, @"[\p{L}\p{N}']{4,}").Select(m => m.Value.ToLowerInvariant()).Except(common).Take(5).ToList();
     string answer = $"(Stand-in answer for grade {grade}; no AI service is available here.) You asked: \"{question}\"" +
                     (keys.Count > 0 ? $" Key words to look into: {string.Join(", ", keys)}." : "");
     return Results.Json(new { answer });
@@ -380,6 +381,6 @@ app.Map("/ws", async (HttpContext ctx) =>
 
 // ---- Connectivity check -----------------------------------------------------------------------
 
-app.MapMethods("/generate_204", new[] { "GET", "HEAD" }, () => Results.StatusCode(204));
+app.MapMethods("/clients3/generate_204", new[] { "GET", "HEAD" }, () => Results.StatusCode(204));
 
 app.Run();
