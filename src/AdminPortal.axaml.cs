@@ -235,7 +235,7 @@ namespace eldaTor
             infoText.Text       = "Loading Stripe...";
             infoText.Foreground = Brushes.Blue;
 
-            const string FirebaseProjectId = "your-firebase-project-id";
+            const string FirebaseProjectId = "YOUR_FIREBASE_PROJECT_ID";
             string uid       = FirebaseAuthService.GetCurrentUserId();
             string idToken   = await FirebaseAuthService.ExchangeRefreshTokenForIdToken(UserLocalData.LoggedInUser.RefreshToken);
 

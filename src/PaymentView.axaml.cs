@@ -16,7 +16,7 @@ namespace eldaTor
     /// </summary>
     public partial class PaymentView : UserControl
     {
-        private const string FirebaseProjectId = "your-firebase-project-id";
+        private const string FirebaseProjectId = "YOUR_FIREBASE_PROJECT_ID";
         private const string SubscriptionPriceId = "price_PLACEHOLDER_SUBSCRIPTION";
         private const string LifetimePriceId = "price_PLACEHOLDER_LIFETIME";
         private const string SuccessUrl = "https://www.learning-portal.example/copy-of-payment-successful";

@@ -19,7 +19,7 @@ public static class ServerTimeProvider
     {
         if (!FirebaseAuthService.IsInternetAvailable()) return false;
 
-        string projectId = "your-firebase-project-id";
+        string projectId = "YOUR_FIREBASE_PROJECT_ID";
         string targetUrl = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents:commit";
 
         var requestPayload = new

@@ -284,7 +284,7 @@ namespace eldaTor.Services
                 }
 
                 // Step 1: Delete the user's Firestore document using the REST API.
-                var projectId = "your-firebase-project-id";
+                var projectId = "YOUR_FIREBASE_PROJECT_ID";
                 string firestoreUrl = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/customers/{uid}";
                 using (var client = CreateAuthorizedClient(idToken))
                 {

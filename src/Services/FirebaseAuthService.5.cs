@@ -22,7 +22,7 @@ namespace eldaTor.Services
         // Retrieves a single document from the customers collection.
         public static async Task<Dictionary<string, object>?> GetUserDocument(string uid, string idToken)
         {
-            string url = $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/customers/{uid}";
+            string url = $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/customers/{uid}";
             string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null);
 
             if (string.IsNullOrEmpty(responseContent))
@@ -55,7 +55,7 @@ namespace eldaTor.Services
         
         public static async Task<Dictionary<string, object>?> GetUserSubscription(string uid, string idToken)
         {
-            string url = $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/customers/{uid}/subscriptions";
+            string url = $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/customers/{uid}/subscriptions";
             string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null);
 
             if (string.IsNullOrEmpty(responseContent))
@@ -78,7 +78,7 @@ namespace eldaTor.Services
         public static async Task<List<Dictionary<string, object>>> GetUserLifetimePayments(string uid, string idToken, string lifetimeProductId)
         {
             var successfulPayments = new List<Dictionary<string, object>>();
-            string url = $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/customers/{uid}/payments";
+            string url = $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/customers/{uid}/payments";
             string responseContent = await SendFirestoreRequestAsync(HttpMethod.Get, url, idToken, null);
             if (string.IsNullOrEmpty(responseContent))
             {
@@ -148,7 +148,7 @@ namespace eldaTor.Services
 
             // 2. Build the runQuery request to search accessCodes.
             string url =
-                $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents:runQuery";
+                $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents:runQuery";
             string queryJson = JsonSerializer.Serialize(new
             {
                 structuredQuery = new
@@ -192,7 +192,7 @@ namespace eldaTor.Services
 
                 // 4. Update the user's document.
                 string updateUrl =
-                    $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/customers/{uid}?updateMask.fieldPaths=accessCodeRole&updateMask.fieldPaths=accessCodeExpiration";
+                    $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/customers/{uid}?updateMask.fieldPaths=accessCodeRole&updateMask.fieldPaths=accessCodeExpiration";
                 string updateBody = JsonSerializer.Serialize(new
                 {
                     fields = new Dictionary<string, object>()
@@ -349,7 +349,7 @@ namespace eldaTor.Services
             };
 
             string json = JsonSerializer.Serialize(query);
-            string url = $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents:runQuery";
+            string url = $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents:runQuery";
             string responseContent =
                 await SendFirestoreRequestAsync(HttpMethod.Post, url, idToken, json, false);
             if (string.IsNullOrEmpty(responseContent))
@@ -405,7 +405,7 @@ namespace eldaTor.Services
                 };
                 
                 string createUrl =
-                    $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/licenses?documentId={licenseId}";
+                    $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/licenses?documentId={licenseId}";
                 string createJson = JsonSerializer.Serialize(docData);
 
                 using var client = new HttpClient();
@@ -422,7 +422,7 @@ namespace eldaTor.Services
         {
             try
             {
-                string url = $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents/customers/{uid}/subscriptions";
+                string url = $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/customers/{uid}/subscriptions";
                 using var client = new HttpClient();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
 
@@ -514,7 +514,7 @@ namespace eldaTor.Services
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
 
                 string url =
-                    $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents:runQuery";
+                    $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents:runQuery";
                 var response = await client.PostAsync(url,
                     new StringContent(jsonBody, Encoding.UTF8, "application/json"));
                 string content = await response.Content.ReadAsStringAsync();
@@ -573,7 +573,7 @@ namespace eldaTor.Services
 
                 // runQuery to find all docs in /licenses with adminId == adminId
                 string url =
-                    $"https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents:runQuery";
+                    $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents:runQuery";
 
                 var query = new
                 {
@@ -679,7 +679,7 @@ namespace eldaTor.Services
                 {
                     // 1. Build runQuery to find the doc with licenseId == lic.LicenseId
                     string queryUrl =
-                        "projects/your-project-id/databases/(default)/documents:runQuery";
+                        "projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents:runQuery";
                     string findJson = JsonSerializer.Serialize(new
                     {
                         structuredQuery = new

@@ -94,7 +94,7 @@ namespace eldaTor.Services
                 return;
 
             var docId = MakeDocId(provider, externalId);
-            var url   = $"https://firestore.googleapis.com/v1/projects/your-firebase-project-id/databases/(default)/documents/claimedSubscriptions/{docId}";
+            var url   = $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/claimedSubscriptions/{docId}";
 
             using var http = new HttpClient();
 
@@ -330,7 +330,7 @@ namespace eldaTor.Services
 
         public static async Task<FirebaseAuthService.MainMenuUpdateDoc?> GetMainMenuUpdateDocAsync()
         {
-            string url = "https://firestore.googleapis.com/v1/projects/your-firebase-project-id/databases/(default)/documents/appConfig/mainMenuUpdate";
+            string url = "https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/appConfig/mainMenuUpdate";
 
             // unauthenticated public read
             string responseArray = await SendFirestoreRequestAsync(HttpMethod.Get, url, "", null);
