@@ -35,7 +35,7 @@ public partial class ListView : UserControl
         {
             var createdClass = createdClasses[i];
 
-            var nameTitle = createdClass.Name;
+            var nameTitle = createdClass.ClassName;
             var createdClassButton = new Button
             {
                 FontSize = 22,
@@ -69,13 +69,10 @@ public partial class ListView : UserControl
                         FontSize = 18,
                         FontWeight = Avalonia.Media.FontWeight.Normal,
                         Text =
-                        $"Schoology Section ID: {(string.IsNullOrWhiteSpace(createdClass.SchoologyId) ? "Not set" : createdClass.SchoologyId)}\n" +
-                        $"PowerSchool Section ID: {(string.IsNullOrWhiteSpace(createdClass.PowerSchoolId) ? "Not set" : createdClass.PowerSchoolId)}\n" +
-                        $"Google Classroom ID: {(string.IsNullOrWhiteSpace(createdClass.GoogleClassroomId) ? "Not set" : createdClass.GoogleClassroomId)}\n" +
-                        $"Clever Section ID: {(string.IsNullOrWhiteSpace(createdClass.CleverId) ? "Not set" : createdClass.CleverId)}\n" +
-                        $"Last Synced: {createdClass.LastSyncedAt}\n" +
-                        $"Sync Locked: {createdClass.SyncLocked}\n" +
-                        $"Sync In Progress: {createdClass.SyncInProgress}"
+                        $"Class ID: {createdClass.Id}\n" +
+                        $"Students: {createdClass.Students.Count}\n" +
+                        $"Last Modified: {createdClass.LastModified.ToLocalTime()}\n" +
+                        $"Stored on this device only: {createdClass.IsLocal}"
                     }
                 }
             };
@@ -111,15 +108,14 @@ public partial class ListView : UserControl
         var stackPanel = viewer.Content as StackPanel;
         if (stackPanel == null) throw new NullReferenceException("StackPanel is null");
 
-        var section = CreatedClasses.GetCreatedClassById(NavigationManager.CurrentClassId);
-        if (section == null) throw new NullReferenceException("Section is null");
+        // The chart and class come from the seating chart editor (RulesContext); a chart with no
+        // class yet has no groups to show.
+        var section = RulesContext.CurrentClass;
+        if (section == null) return;
 
-        var currentChart = SeatingChartManager.TryGetAssignedChart(section);
-        var activeClasses = CreatedClasses.GetActiveClasses();
-        // CurrentClassId is treated as 1-based here, so 1 selects the first active class; a value
-        // of 0 or above the active count throws.
-        var currentClassId = activeClasses[NavigationManager.CurrentClassId - 1].Id;
-        var groupsForThisClass = currentChart.EnsureClassEntry(currentClassId);
+        var currentChart = RulesContext.CurrentChart!;
+        var currentClassId = section.Id;
+        var groupsForThisClass = currentChart.UnwantedPairsByClass.GetOrAdd(currentClassId);
 
         var count = groupsForThisClass.Count;
         for (int i = 0; i < count; i++)
@@ -146,7 +142,7 @@ public partial class ListView : UserControl
 
             groupButton.PointerPressed += (s, e) =>
             {
-                var pointer = e.GetCurrentPoint(button);
+                var pointer = e.GetCurrentPoint(groupButton);
                 if (pointer.Properties.IsRightButtonPressed)
                 {
                     // Right-click deletes the group; when the class has no groups left its entry
@@ -158,7 +154,7 @@ public partial class ListView : UserControl
                         currentChart.UnwantedPairsByClass.Remove(currentClassId);
                     }
                     SeatingChartManager.SaveCharts();
-                    PopulateUnwantedSeatingGroups();
+                    PopulateTestCells();
                     e.Handled = true;
                 }
             };
@@ -205,18 +201,11 @@ public partial class ListView : UserControl
         var stackPanel = viewer.Content as StackPanel;
         if (stackPanel == null) throw new InvalidOperationException("StackPanel is null");
 
-        var section = CreatedClasses.GetCreatedClassById(NavigationManager.CurrentClassId);
+        // The class and the group come from the seating chart editor (RulesContext).
+        var section = RulesContext.CurrentClass;
         if (section == null) throw new NullReferenceException("Section is null");
 
-        var currentChart = SeatingChartManager.TryGetAssignedChart(section);
-        var activeClasses = CreatedClasses.GetActiveClasses();
-        // Same 1-based lookup as for groups: the Id used for the chart entry comes from the active
-        // class list, not from the section fetched above.
-        var currentClassId = activeClasses[NavigationManager.CurrentClassId - 1].Id;
-        var groupsForThisClass = currentChart.EnsureClassEntry(currentClassId);
-        // The group is found by position from its Id, so an Id of 1 maps to the first group; this
-        // relies on group Ids matching their 1-based order in the list.
-        var selectedGroup = groupsForThisClass[RulesContext.CurrentGroup!.Id - 1];
+        var selectedGroup = RulesContext.CurrentGroup!;
 
         var count = section.Students.Count;
         for (int i = 0; i < count; i++)
@@ -226,18 +215,18 @@ public partial class ListView : UserControl
             {
                 Width = 225,
                 Height = 75,
-                Background = selectedGroup.UnwantedPairs.Any(s => s.Id == currentStudent.Id) ? (SetAccentToGray ? Brushes.DarkGray : TryFindResource("myAccent", out var c) && c is IBrush b ? b : Brushes.DarkOliveGreen) : (IBrush)Brushes.White,
+                Background = selectedGroup.Students.Any(s => s.Id == currentStudent.Id) ? (SetAccentToGray ? Brushes.DarkGray : TryFindResource("myAccent", out var c) && c is IBrush b ? b : Brushes.DarkOliveGreen) : (IBrush)Brushes.White,
                 BorderBrush = Brushes.Black,
-                BorderThickness = DisplaySettings2.BorderThickness,
-                Margin = DisplaySettings2.Margin,
+                BorderThickness = new Thickness(1),
+                Margin = new Thickness(5),
                 Child = new TextBlock
                 {
-                    Text = currentStudent.GetFullDisplayName(),
-                    FontSize = DisplaySettings2.FontSize,
+                    Text = currentStudent.Name,
+                    FontSize = 22,
                     FontWeight = FontWeight.Normal,
                     HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
                     VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                    Foreground = selectedGroup.UnwantedPairs.Any(s => s.Id == currentStudent.Id) ? (SetAccentToGray ? Brushes.Black : Brushes.White) : (IBrush)Brushes.Black,
+                    Foreground = selectedGroup.Students.Any(s => s.Id == currentStudent.Id) ? (SetAccentToGray ? Brushes.Black : Brushes.White) : (IBrush)Brushes.Black,
                     TextWrapping = Avalonia.Media.TextWrapping.Wrap
                 }
             };
@@ -248,15 +237,15 @@ public partial class ListView : UserControl
                 {
                     // Left-click toggles membership by student Id; removal drops every entry with
                     // that Id, so duplicates added elsewhere are cleared together.
-                    if (selectedGroup.UnwantedPairs.Any(s => s.Id == currentStudent.Id))
+                    if (selectedGroup.Students.Any(s => s.Id == currentStudent.Id))
                     {
-                        selectedGroup.UnwantedPairs.RemoveAll(s => s.Id == currentStudent.Id);
+                        selectedGroup.Students.RemoveAll(s => s.Id == currentStudent.Id);
                         studentCell.Background = Brushes.White;
                         ((TextBlock)studentCell.Child).Foreground = Brushes.Black;
                     }
                     else
                     {
-                        selectedGroup.UnwantedPairs.Add(currentStudent);
+                        selectedGroup.Students.Add(currentStudent);
                         studentCell.Background = SetAccentToGray ? Brushes.DarkGray : TryFindResource("myAccent", out var c) && c is IBrush b ? b : Brushes.DarkOliveGreen;
                         ((TextBlock)studentCell.Child).Foreground = SetAccentToGray ? Brushes.Black : Brushes.White;
                     }
@@ -771,6 +760,10 @@ public partial class ListView : UserControl
                 AddCell(fileName);
             }
         }
+
+        // Built-in displays that have no icon file are listed by name.
+        foreach (var preset in DisplaySettings.PresetDisplays.Where(p => !wrapPanel.Children.OfType<Border>().Any(c => (c.Child as TextBlock)?.Text == p)).ToList())
+            AddCell(preset);
 
         // Now add custom ones, always available even if directories don't exist
         if (Directory.GetFiles(LauncherPaths.UploadsPath, "*.customRockPaper") is string[] customFiles)

@@ -28,6 +28,7 @@ public partial class ListView : UserControl
         foreach (var currentStudent in RulesContext.CurrentClass.Students)
         {
             var studentCell = StudentListRenderer.CreateStudentCell(currentStudent, "avares://eldaTor/Assets/Images/Icons/volume.png").Cell;
+            if (selectedGroup.Students.Any(s => s.Id == currentStudent.Id)) studentCell.Background = new SolidColorBrush(Color.Parse("#ffcccb"), 1);
             studentCell.Tapped += (_, _) =>
             {
                 // Tapping toggles membership by Id. A group holds at most two students, and taps
@@ -74,13 +75,9 @@ public partial class ListView : UserControl
     {
         var currentChart = RulesContext.CurrentChart;
         var currentClassId = RulesContext.CurrentClassId;
-        // GetOrAdd yields this class's wanted list, creating an empty one if none exists. The
-        // mutual pairs are then appended into that same list, so they show and save with it.
+        // GetOrAdd yields this class's wanted list, creating an empty one if none exists.
         var groupsForThisClass = currentChart.WantedPairsByClass
             .GetOrAdd(currentClassId);
-
-        groupsForThisClass.AddRange(
-            currentChart.MutualPairsByClass.GetOrAdd(currentClassId));
 
         var addPairCell = UiUtils.CreateSameSizeCellForWantedSeating("Add Pair", new SolidColorBrush(Color.Parse("LightGreen")));
         addPairCell.Click += (_, _) =>
@@ -120,7 +117,7 @@ public partial class ListView : UserControl
                 if (groupsForThisClass.Count == 0)
                     currentChart.WantedPairsByClass.Remove(currentClassId);
                 SeatingChartManager.SaveCharts();
-                PopulateWantedSeatingGroups();
+                PopulateTestCells();
             }
         }
 
@@ -140,6 +137,7 @@ public partial class ListView : UserControl
         foreach (var currentStudent in RulesContext.CurrentClass.Students)
         {
             var studentCell = StudentListRenderer.CreateStudentCell(currentStudent, "avares://eldaTor/Assets/Images/Icons/volume.png").Cell;
+            if (selectedGroup.Students.Any(s => s.Id == currentStudent.Id)) studentCell.Background = new SolidColorBrush(Colors.LightGreen, 1);
             studentCell.Tapped += (_, _) =>
             {
                 // Same two-member toggle as the unwanted list, but a member is marked green here.
@@ -180,7 +178,10 @@ public partial class ListView : UserControl
     void PopulateLocationRules()
     {
         var classId = RulesContext.CurrentClassId;
-        var allRules = RulesContext.CurrentChart.LocationRulesByClass.GetOrAdd(classId);
+        var allRules = RulesContext.CurrentChart.StudentRules;
+        // Every student of the class gets a rule (all zones allowed) the first time it is listed.
+        foreach (var student in RulesContext.CurrentClass!.Students.Where(s => !allRules.Any(r => r.ClassId == classId && r.Student?.Id == s.Id)).ToList())
+            allRules.Add(new StudentSeatingRule { ClassId = classId, Student = student });
         var allowedColor = new SolidColorBrush(Color.Parse(Themes.CurrentTheme.Success.Background), 1);
         var disallowedColor = new SolidColorBrush(Color.Parse(Themes.CurrentTheme.Surface), 1);
         var zones = new List<RelativePosition>
@@ -195,14 +196,14 @@ public partial class ListView : UserControl
             RelativePosition.BackRight
         };
 
-        // The rule list is already keyed by class, and the ClassId filter also drops rules that
-        // belong to another class. Rules whose student is no longer in the class are skipped.
-        foreach (var rule in allRules.Where(r => r.ClassId == classId))
+        // The chart keeps the rules of all its classes; the ClassId filter keeps this class's.
+        // Rules whose student is no longer in the class are skipped.
+        foreach (var rule in allRules.Where(r => r.ClassId == classId).ToList())
         {
-            var currentStudent = RulesContext.CurrentClass?.Students.FirstOrDefault(s => s.Id == rule.StudentId);
+            var currentStudent = RulesContext.CurrentClass?.Students.FirstOrDefault(s => s.Id == rule.Student?.Id);
             if (currentStudent == null)
                 continue;
-            CreateLocationRuleCell(rule, RulesContext.CurrentClass?.FirstThreeUnwanteds(currentStudent));
+            CreateLocationRuleCell(rule, rule.UnwantedPairs.Take(3));
             // A zero-width bordered cell separates each student's rule cell from its eight zone
             // cells.
             CustomCellContainer.Children.Add(new Border { 
@@ -283,9 +284,10 @@ public partial class ListView : UserControl
 
             void RemoveGroup()
             {
-                // Removing a group rebuilds the list.
+                // Removing a group saves the classes and rebuilds the list.
                 selectedClass.UnwantedPairs.Remove(group);
-                PopulateUnwantedGroups();
+                ClassesManager.SaveClasses(pushToCloud: true);
+                PopulateTestCells();
             }
         }
     }
@@ -298,6 +300,7 @@ public partial class ListView : UserControl
         foreach (var currentStudent in UnwantedContextManager.CurrentClass.Students)
         {
             var studentCell = StudentListRenderer.CreateStudentCell(currentStudent, "avares://eldaTor/Assets/Images/Icons/volume.png").Cell;
+            if (selectedGroup.Students.Any(s => s.Id == currentStudent.Id)) studentCell.Background = new SolidColorBrush(Color.Parse("#CBC3E3"), 1);
             studentCell.Tapped += (_, _) =>
             {
                 // Membership changes here are saved through the class store with a cloud save, not
@@ -306,7 +309,7 @@ public partial class ListView : UserControl
                 if (removed != null)
                 {
                     selectedGroup.Students.Remove(removed);
-                    ClassesManager.SaveClasses(saveToCloud: true);
+                    ClassesManager.SaveClasses(pushToCloud: true);
                     studentCell.Background = new SolidColorBrush(Color.Parse("#FFFFFF"), 1);
                     studentCell.IsEnabled = true;
                     studentCell.Opacity = 1;
@@ -319,7 +322,7 @@ public partial class ListView : UserControl
                 else if (selectedGroup.Students.Count < 2)
                 {
                     selectedGroup.Students.Add(currentStudent);
-                    ClassesManager.SaveClasses(saveToCloud: true);
+                    ClassesManager.SaveClasses(pushToCloud: true);
                     studentCell.Background = new SolidColorBrush(Color.Parse("#CBC3E3"), 1);
                     if (selectedGroup.Students.Count >= 2)
                     {
@@ -338,11 +341,16 @@ public partial class ListView : UserControl
 
     private void PopulateTestCells(bool isInit = true)
     {
+        // Callers use this to refresh whatever room is shown, and LoadListAsync builds every room.
+        // The class list below is the older form of the Classes room and is no longer reached.
+        _ = LoadListAsync();
+        return;
+
         // When the class list is null, only the no-connection button is shown and no cells are
         // built.
-        if (ClassesManager.Classes is not { } received)
+        if (ClassesManager.ClassesList is not { } received)
         {
-            _ClassesCellManager.CreateNoConnectionButton();
+            CustomCellContainer.Children.Add(CreateSimpleCell("No connection"));
             return;
         }
 
@@ -355,7 +363,7 @@ public partial class ListView : UserControl
                 Content = new Image
                 {
                     Source = new SvgImage
-                        { Source = SvgSource.Load<SvgSource>("avares://eldaTor/Assets/Images/create.svg", null) },
+                        { Source = SvgSource.Load("avares://eldaTor/Assets/Images/create.svg", null) },
                     Width = 70, Height = 70
                 },
                 Width = double.NaN, Height = double.NaN, Margin = new Thickness(0), Padding = new Thickness(0)
@@ -374,7 +382,7 @@ public partial class ListView : UserControl
             var theme = Themes.CurrentTheme;
             var toggle = new Border
             {
-                Child = new TextBlock { Text = createdClass.Name, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(5) },
+                Child = new TextBlock { Text = createdClass.ClassName, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(5) },
                 Width = double.NaN, Height = double.NaN,
                 Background = new SolidColorBrush(Color.Parse(theme.Surface), 1),
                 Margin = new Thickness(6, 5), CornerRadius = styles.CornerRadius,
@@ -466,8 +474,8 @@ public partial class ListView : UserControl
         // reload is not treated as the first one.
         void Add()
         {
-            ClassesManager.AddClass();
-            ClassesManager.LoadClassesAndStatic(isInit);
+            ClassesManager.AddClass($"Class {ClassesManager.ClassesList.Count + 1}");
+            _ = ClassesManager.LoadClassesAsync();
             PopulateTestCells(false);
         }
     }
@@ -477,11 +485,12 @@ public partial class ListView : UserControl
         var createLayout = LayoutEditorGridUi.CreateGroup("Create Layout...", new SolidColorBrush(Color.Parse("LightGreen")));
         createLayout.PointerPressed += (@this, _) =>
         {
-            var layout = LayoutsManager.AddLayout("Empty Layout");
+            LayoutsManager.AddLayout("Empty Layout");
+            var layout = LayoutsManager.LayoutsList[^1];
             NavigationManager.NavigateViews(new LayoutEditorView(layout), NavigationManager.CurrentRoomBank.Layouts);
         };
         CustomCellContainer.Children.Add(createLayout);
-        foreach (var createdLayout in LayoutsManager.Layouts)
+        foreach (var createdLayout in LayoutsManager.LayoutsList)
         {
             var layout = new Button
             {
@@ -512,7 +521,7 @@ public partial class ListView : UserControl
 
     void PopulateSeatingCharts()
     {
-        foreach (var chart in SeatingChartManager.Charts)
+        foreach (var chart in SeatingChartManager.ChartsList)
         {
             var chartCell = new Button
             {
@@ -551,13 +560,11 @@ public partial class ListView : UserControl
         var hang = StudentListRenderer.CreateGroup("Add Student...", new SolidColorBrush(Color.Parse(Themes.CurrentTheme.Success.Background)));
         hang.PointerPressed += (_, _) =>
         {
-            // Nothing is added unless manual student entry is allowed. The classes are saved
-            // before the new student is added.
-            if(!SubscriptionManager.AllowManualStudentEntry) return;
+            // The classes are saved before the new student is added.
             ClassesManager.SaveClasses();
             
             if(RulesContext.CurrentClass == null) return;
-            RulesContext.CurrentClass.AddStudent();
+            RulesContext.CurrentClass.AddStudent("", "");
             var lastStudent = RulesContext.CurrentClass.Students[^1];
             // The new cell is added at Render priority, so scrolling to the end takes the new cell
             // into account.
@@ -586,7 +593,7 @@ public partial class ListView : UserControl
             return;
 
         _pendingCloudSave = false;
-        ClassesManager.SaveClasses(saveToCloud: true);
+        ClassesManager.SaveClasses(pushToCloud: true);
     }
 
     /// <summary>
@@ -693,11 +700,13 @@ public partial class ListView : UserControl
             }
         };
         CustomCellContainer.Children.Add(clearAbsencesCell);
-        // CurrentlyOpenClass must be non-null here; the null-forgiving operator means a null class
+        // The selected class must be non-null here; the null-forgiving operator means a null class
         // throws.
-        foreach (var student in ClassesManager.CurrentlyOpenClass!.Students)
+        foreach (var student in ClassesManager.GetSelectedClass()!.Students)
         {
             var studentCell = StudentListRenderer.CreateStudentCell(student, "avares://eldaTor/Assets/Images/Icons/volume.png").Cell;
+            if (ClassesManager.AbsentStudents.Any(a => a.Id == student.Id))
+                studentCell.Background = new SolidColorBrush(Color.Parse("#ff8a82"), 1);
             studentCell.Tapped += (_, _) =>
             {
                 // toggle presence

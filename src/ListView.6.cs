@@ -57,7 +57,8 @@ public partial class ListView : UserControl
                         emptyBtn.Click += (s, e) =>
                         {
                             chart.ManualAssignments.Remove(seatIndex);
-                            SeatingChartManager.UpdateChart(chart);
+                            chart.GeneratedAssignments?.Remove(seatIndex);
+                            chart.MarkModified();
                             NavigationManager.NavigateBackAsync(true);
                         };
                         CustomCellContainer.Children.Add(emptyBtn);
@@ -88,9 +89,9 @@ public partial class ListView : UserControl
                                     chart.ManualAssignments[seatIndex] = currentStudent.Id;
 
                                     // 2. Find unwanted partners for this student
-                                    var unwantedPartners = chart.UnwantedPairs
-                                        .Where(p => p.StudentId == currentStudent.Id || p.UnwantedStudentId == currentStudent.Id)
-                                        .Select(p => p.StudentId == currentStudent.Id ? p.UnwantedStudentId : p.StudentId)
+                                    var unwantedPartners = chart.UnwantedPairsByClass.GetOrAdd(chart.SelectedClass.Id)
+                                        .Where(p => p.Students.Any(s => s.Id == currentStudent.Id))
+                                        .SelectMany(p => p.Students.Select(s => s.Id).Where(id => id != currentStudent.Id))
                                         .ToHashSet();
 
                                     // 3. Find and remove all unwanted partners only from their unwanted positions
@@ -103,24 +104,17 @@ public partial class ListView : UserControl
                                             {
                                                 // Check if this seat is an unwanted position for the partner
                                                 bool isUnwantedPosition = false;
-                                                // Count() with null propagation gives 0 when
-                                                // ChartData is null. The loop bound below still
-                                                // reads chart.ChartData.Count directly.
-                                                int chartSeatCount = chart.ChartData?.Count() ?? 0;
-                                                int[] chartSeatNumbers = new int[chartSeatCount];
-                                                for (int i = 0; i < chart.ChartData.Count && i < chartSeatNumbers.Length; i++)
-                                                {
-                                                    chartSeatNumbers[i] = chart.ChartData[i].SeatNumber;
-                                                }
+                                                // The layout puts each seat (by seat index) on a
+                                                // grid cell: X is its column and Y its row. A seat
+                                                // index the layout does not have is left alone.
+                                                var seats = chart.Layout?.Seats ?? new List<Seat>();
+                                                if (seatIndex >= seats.Count || seat.Key >= seats.Count)
+                                                    continue;
 
-                                                // Seats are numbered row by row, so row = index /
-                                                // Columns and col = index % Columns. With Columns =
-                                                // 5, seat 12 is row 2, col 2. Columns of zero would
-                                                // throw a divide-by-zero exception here.
-                                                int unwantedRow = seatIndex / chart.Columns;
-                                                int unwantedCol = seatIndex % chart.Columns;
-                                                int seatRow = seat.Key / chart.Columns;
-                                                int seatCol = seat.Key % chart.Columns;
+                                                int unwantedRow = (int)seats[seatIndex].Y;
+                                                int unwantedCol = (int)seats[seatIndex].X;
+                                                int seatRow = (int)seats[seat.Key].Y;
+                                                int seatCol = (int)seats[seat.Key].X;
 
                                                 // These are the eight neighbours of the chosen seat:
                                                 // edges and diagonals. A partner sitting in any of
@@ -136,22 +130,8 @@ public partial class ListView : UserControl
                                                 {
                                                     int row = unwantedRow + offsets[i].row;
                                                     int col = unwantedCol + offsets[i].col;
-                                                    // Neighbours that fall outside the grid on any side
-                                                    // are skipped.
-                                                    if (row < 0 || row >= (int)chart.Rows)
-                                                        continue;
-                                                    if (col < 0 || col >= (int)chart.Columns)
-                                                        continue;
-
-                                                    // The same row-major numbering turns the neighbour
-                                                    // back into a seat number: row 1, col 3 with 5
-                                                    // columns gives seat 8.
-                                                    int seatNum = row * chart.Columns + col;
-                                                    // The position of seatNum in the SeatNumber list is
-                                                    // looked up, and the neighbour is skipped when that
-                                                    // entry's number is 0. IndexOf returns -1 when the
-                                                    // number is absent, and indexing with -1 throws.
-                                                    if (seatNum < chartSeatNumbers.Length && chartSeatNumbers[chartSeatNumbers.ToList().IndexOf(seatNum)] == 0)
+                                                    // Neighbours that fall outside the grid are skipped.
+                                                    if (row < 0 || col < 0)
                                                         continue;
 
                                                     // The partner's seat is compared against each real
@@ -178,7 +158,7 @@ public partial class ListView : UserControl
                                     // The chart is saved only after both the new assignment and
                                     // any partner removals are applied, so one update covers all
                                     // the changes.
-                                    SeatingChartManager.UpdateChart(chart);
+                                    chart.MarkModified();
                                     NavigationManager.NavigateBackAsync(true);
                                     return;
                                 }
@@ -656,10 +636,9 @@ public partial class ListView : UserControl
                         }
                     };
 
-                    // Adding a note goes to the notesConfig list screen. SelectedSetting is not
-                    // set here, so that screen shows whatever setting was last selected, or
-                    // navigates straight back through its default branch.
-                    var addNoteButton = CreateNotesActionCell("+", "Add Note", () => NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.notesConfig, useTransition: true, addToBackStack: true));
+                    // Adding a note adds an empty note stamped with the current routine and
+                    // rebuilds the list, where it is typed into.
+                    var addNoteButton = CreateNotesActionCell("+", "Add Note", AddCurrentNoteAndRefresh);
 
                     // Recording goes through the paywall check rather than opening NotesView
                     // directly.
@@ -836,8 +815,8 @@ public partial class ListView : UserControl
                         if (string.IsNullOrWhiteSpace(newName))
                             return;
 
-                        // Create the class with the chosen name
-                        ClassesManager.AddClass(newName.Trim());
+                        // Create the class with the chosen name (the free plan's class limit applies)
+                        SubscriptionManager.RequestClassCreation(() => ClassesManager.AddClass(newName.Trim()));
 
                         // If count didn't increase, something failed silently
                         if (ClassesManager.ClassesList.Count <= beforeCount)
@@ -864,7 +843,7 @@ public partial class ListView : UserControl
                     {
                         var success = await GoogleClassroomImportService.ImportFromGoogleAsync(message =>
                         {
-                            _ = DesktopOnlyMessage.ShowAsync(message);
+                            DesktopOnlyMessage.ShowPlatformMessage(message);
                         });
 
                         if (success)
@@ -995,7 +974,7 @@ public partial class ListView : UserControl
                             new List<(CheckBox CheckBox, GoogleClassroomCourseItem Course)>(_googleCourseSelections),
                             message =>
                             {
-                                _ = DesktopOnlyMessage.ShowAsync(message);
+                                DesktopOnlyMessage.ShowPlatformMessage(message);
                             });
                     };
 
@@ -1024,7 +1003,7 @@ public partial class ListView : UserControl
                             "avares://eldaTor/Assets/Images/Icons/volume.png");
                         CustomCellContainer.Children.Add(studentCell);
                     }
-                    Button addButton = CreateAddCell(AddStudentClick);
+                    Button addButton = CreateAddCell(OnAddStudentClick);
                     CustomCellContainer.Children.Add(addButton);
                     break;
                 }
@@ -1746,9 +1725,7 @@ public partial class ListView : UserControl
                                 ampmSelector.SelectedItem = isPm ? "PM" : "AM";
 
                                 // --- Event handling---
-                                hourSelector.SelectionChanged += UpdateAlertTime;
-                                minuteSelector.SelectionChanged += UpdateAlertTime;
-                                ampmSelector.SelectionChanged += UpdateAlertTime;
+                                AttachAlertTimeHandlers(hourSelector, minuteSelector, ampmSelector);
 
                                 timePanel.Children.Add(hourSelector);
                                 timePanel.Children.Add(new TextBlock { Text = ":", VerticalAlignment = VerticalAlignment.Center, FontSize = 20, FontFamily = _fontFamilyRegular });
@@ -1806,7 +1783,7 @@ public partial class ListView : UserControl
                                     TalliesSettings.GoodSound = Enum.Parse<TalliesSettings.GoodSoundOptions>(option.Replace(" ", ""));
                                     // The "off" choice is stored without a preview. Any other
                                     // choice is preloaded from the Good Sounds folder and played.
-                                    if (TalliesSettings.GoodSound != TalliesSettings.GoodSoundOptions.GoodSoundOff)
+                                    if (TalliesSettings.GoodSound != TalliesSettings.GoodSoundOptions.Off)
                                     {
                                         SoundManager.Instance.PreloadSound(AppDomain.CurrentDomain.BaseDirectory + $"Sounds\\Alerts\\Good Sounds\\{TalliesSettings.GoodSound}.mp3");
                                         SoundManager.Instance.PlaySound(TalliesSettings.GoodSound.ToString());
@@ -1814,7 +1791,7 @@ public partial class ListView : UserControl
                                     break;
                                 case "BadSound":
                                     TalliesSettings.BadSound = Enum.Parse<TalliesSettings.BadSoundOptions>(option.Replace(" ", ""));
-                                    if (TalliesSettings.BadSound != TalliesSettings.BadSoundOptions.BadSoundOff)
+                                    if (TalliesSettings.BadSound != TalliesSettings.BadSoundOptions.Off)
                                     {
                                         SoundManager.Instance.PreloadSound(AppDomain.CurrentDomain.BaseDirectory + $"Sounds\\Alerts\\Bad Sounds\\{TalliesSettings.BadSound}.mp3");
                                         SoundManager.Instance.PlaySound(TalliesSettings.BadSound.ToString());

@@ -103,7 +103,8 @@ public partial class ListView
             Foreground = Brushes.Black,
             Watermark = "Add notes...",
             AcceptsReturn = true,
-            TextWrapping = TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap,
+            Tag = note
         };
         
         // These styles target the template's Border, since the TextBox background stays
@@ -178,9 +179,9 @@ public partial class ListView
             // Attach the click handler 
             audioIcon.Click += (_, _) =>
             {
-                // The stored audio path is relative, so it is prefixed with LocalImages/ at play
-                // time. A second tap goes through PlayOrStopSound on the same path.
-                SoundManager.Instance.PlayOrStopSound($"LocalImages/{note.AudioFilePath}");
+                // The stored audio path is the full path of the recording. A second tap goes
+                // through PlayOrStopSound on the same path and stops it.
+                SoundManager.Instance.PlayOrStopSound(note.AudioFilePath);
             };
 
             cell.Children.Add(audioIcon);
@@ -194,14 +195,15 @@ public partial class ListView
         {
             Background = new SolidColorBrush(lightCream),
             CornerRadius = _cornerRadius,
-            Padding = new Thickness(10)
+            Padding = new Thickness(10),
+            Tag = note
         };
         notesBorder.AttachedToVisualTree += (s, e) =>
         {
             // Only a border whose child is the swipe wrapper gets the margin update. The child is
             // assigned before this border is returned, so the check holds once the card reaches
             // the visual tree.
-            if (s is Border border && border.Child is SwipeToDelete.Wrapper wrapper)
+            if (s is Border border && border.Child is Grid wrapper)
             {
                 // Skip the first sample (it's actually 0, not the true width)
                 var sub = notesBorder.GetPropertyChangedObservable(Border.BoundsProperty)
@@ -224,10 +226,11 @@ public partial class ListView
         // Wrap the cell in a swipe-to-delete.
         var swipeableOutput = SwipeToDelete.Wrap(cell, () =>
         {
-            // The delete callback removes this exact note instance from the selected class's
-            // notes. It then forces a rebuild so the removed card disappears even if the rebuild
-            // would otherwise be skipped.
-            NotesForSelectedClass?.Remove(note);
+            // The delete callback removes this exact note instance from the notes and saves them.
+            // It then forces a rebuild so the removed card disappears even if the rebuild would
+            // otherwise be skipped.
+            NotesManager.NotesList.Remove(note);
+            NotesManager.SaveNotes();
             RefreshNotesColumnIfNeeded(force: true);
         });
         notesBorder.Child = swipeableOutput;
@@ -471,7 +474,7 @@ public partial class ListView
             // section uses the bare name.
             var className = string.IsNullOrWhiteSpace(course.Section) ? course.Name : course.Name + " - " + course.Section;
             var countBefore = ClassesManager.ClassesList.Count;
-            ClassesManager.AddClass(className);
+            SubscriptionManager.RequestClassCreation(() => ClassesManager.AddClass(className));
 
             // AddClass may add nothing, for instance for a rejected name. Comparing counts detects
             // this, and those courses are skipped without fetching students.

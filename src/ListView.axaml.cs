@@ -74,37 +74,30 @@ public partial class ListView : UserControl
             // schedule a further save instead of being lost.
             pendingCloudSave = false;
 
-            // For newly-added students whose ID isn't set yet, do a full room save
+            // For a student that is in no class yet, do a full room save
             // instead of a per-student update
-            if (student.Info == null || student.Info.Count == 0)
+            if (student.ParentClass == null)
             {
                 await CloudSyncService.FullSaveAsync();
                 return;
             }
 
-            // This assumes Info holds an "id" entry of type string. A missing key throws, and a
-            // non-string value makes the cast fail.
-            string studentId = (string)student.Info["id"];
-            await CloudSyncService.SaveStudentAsync(new
-            {
-                id = studentId,
-                name = student.Name,
-                pronunciation = student.Pronunciation,
-                info = student.Info
-            });
+            await CloudSyncService.SaveStudentAsync(student);
         };
 
         // Declare studentBorder before the lambdas that reference it.
         // C# definite-assignment rules require it to be known at the point of capture,
         // even though it's only assigned after the lambdas are created.
         Border? studentBorder = null;
+        // The last non-blank name, put back when the name box is left empty.
+        string savedName = student.Name;
 
         // Every keystroke restarts the 800 ms window. Typing "Anna" quickly gives one save about
         // 800 ms after the last key, not four.
         firstTextBox.TextChanged += (_, _) =>
         {
             student.Name = firstTextBox.Text ?? string.Empty;
-            NavigationManager.CurrentRoomPerson?.Update();
+            student.ParentClass?.MarkModified(false);
             pendingCloudSave = true;
             // Calling Stop before Start resets the countdown. Start alone on a running timer is
             // not relied on to restart it.
@@ -112,8 +105,7 @@ public partial class ListView : UserControl
             cloudSaveTimer.Start();
         };
 
-        // When focus leaves the name box, a blank name is replaced with CurrentRoomPerson's name.
-        // That replacement is not flagged for saving.
+        // When focus leaves the name box, a blank name is replaced with the last non-blank name.
         firstTextBox.LostFocus += (_, _) =>
         {
             student.Name = firstTextBox.Text ?? string.Empty;
@@ -124,17 +116,12 @@ public partial class ListView : UserControl
             if (string.IsNullOrWhiteSpace(firstTextBox.Text))
             {
                 // Setting Text here also fires the first TextChanged handler, which copies the
-                // restored name into student.Name and schedules a save anyway.
-                firstTextBox.Text = NavigationManager.CurrentRoomPerson?.Name;
-                // A new handler is attached each time this branch runs, so repeated blank exits
-                // stack up Update calls on later text changes.
-                firstTextBox.TextChanged += (_, _) =>
-                    NavigationManager.CurrentRoomPerson?.Update();
-                NavigationManager.CurrentRoomPerson?.Update();
+                // restored name into student.Name and schedules a save.
+                firstTextBox.Text = savedName;
             }
             else
             {
-                NavigationManager.CurrentRoomPerson?.Update();
+                savedName = student.Name;
                 pendingCloudSave = true;
                 cloudSaveTimer.Stop();
                 cloudSaveTimer.Start();
@@ -171,35 +158,9 @@ public partial class ListView : UserControl
             }
         };
 
-        // Delete runs the cloud call in the background without awaiting it, then navigates right
-        // away. A cloud failure is not surfaced here.
-        imageButton.Click += (_, _) =>
-        {
-            if (NavigationManager.CurrentRoomPerson == null) return;
-
-            Task.Run(async () =>
-            {
-                // The cloud delete only happens when the current person is a CreatedClasses. Other
-                // person types are only removed from a local copy.
-                if (NavigationManager.CurrentRoomPerson is CreatedClasses cls)
-                {
-                    await CloudSyncService.DeleteRoomAsync(cls.Id);
-                }
-                return Task.CompletedTask;
-            });
-
-            // ToList makes a copy, so RemoveAt changes only that copy and not
-            // PeopleProperties.People. IndexOf returning -1 would make RemoveAt throw.
-            List<object> people = PeopleProperties.People.ToList();
-            people.RemoveAt(people.IndexOf(NavigationManager.CurrentRoomPerson));
-
-            // The view to rebuild is chosen from the person's Favorite flag, so the user goes back
-            // to the list they came from.
-            if (NavigationManager.CurrentRoomPerson.Favorite == false)
-                NavigationManager.NavigateViews(new ListView());
-            else
-                NavigationManager.NavigateViews(new FavoritesView());
-        };
+        // Delete removes the student from its class through ClassesManager (which saves and
+        // pushes the change) and takes the row out of the list.
+        imageButton.Click += (_, _) => RemoveInMemoryStudent(student, studentBorder!);
 
         row.Children.Add(imageButton);
         Grid.SetRow(imageButton, 0);
@@ -225,7 +186,7 @@ public partial class ListView : UserControl
         secondTextBox.TextChanged += (_, _) =>
         {
             student.Pronunciation = secondTextBox.Text ?? string.Empty;
-            NavigationManager.CurrentRoomPerson?.Update();
+            student.ParentClass?.MarkModified(false);
             pendingCloudSave = true;
             cloudSaveTimer.Stop();
             cloudSaveTimer.Start();
@@ -235,7 +196,7 @@ public partial class ListView : UserControl
         secondTextBox.LostFocus += (_, _) =>
         {
             student.Pronunciation = secondTextBox.Text ?? string.Empty;
-            NavigationManager.CurrentRoomPerson?.Update();
+            student.ParentClass?.MarkModified(false);
             pendingCloudSave = true;
             cloudSaveTimer.Stop();
             cloudSaveTimer.Start();
@@ -374,6 +335,7 @@ public partial class ListView : UserControl
             Margin = new Thickness(10, 0, 10, 0),
             Background = Brushes.Transparent,
             HorizontalAlignment = HorizontalAlignment.Stretch,
+            Tag = routine,
         };
 
         // ----- LEFT COLUMN: Title + local badge -----
@@ -521,7 +483,9 @@ public partial class ListView : UserControl
 
         routineButton = button;
 
-        routineButton.PointerPressed += (sender, e) =>
+        // Tunnel routing: the button itself marks a left press handled before a plain handler
+        // would see it.
+        routineButton.AddHandler(PointerPressedEvent, (sender, e) =>
         {
             if (sender is Button btn)
                 _pressButton = btn;
@@ -530,7 +494,7 @@ public partial class ListView : UserControl
             // drag distance from it.
             _isPointerPressedOffset = true;
             _startPointerPoint = e.GetPosition(this);
-        };
+        }, RoutingStrategies.Tunnel);
 
         return routineButton;
     }

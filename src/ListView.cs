@@ -269,7 +269,36 @@ namespace eldaTor
 
             GestureDebugger.Attach(button, name: "WORKING_ClassesCell");
 
+            // A tap on the row (forwarded as Click by the swipe layer) opens the class's students.
+            button.Click += (_, _) =>
+            {
+                ClassesManager.OpenClassForEditing(createdClass.Id);
+                NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.Students);
+            };
+
             return button;
+
+            // Makes this class the selected one and moves the green "Set" highlight to its pill.
+            void HandleToggleSelection()
+            {
+                if (ReferenceEquals(toggleBorder, _currentlySelectedToggleBorder)) return;
+                if (_currentlySelectedToggleBorder != null)
+                {
+                    _currentlySelectedToggleBorder.Background = new SolidColorBrush(Color.Parse("#E8E8E8"));
+                    if (_currentlySelectedToggleBorder.Child is TextBlock oldText)
+                        oldText.Foreground = new SolidColorBrush(Color.Parse("#808080"));
+                }
+                toggleBorder.Background = new SolidColorBrush(Color.Parse("#a2caa9"));
+                if (toggleBorder.Child is TextBlock newText) newText.Foreground = Brushes.Black;
+                _currentlySelectedToggleBorder = toggleBorder;
+
+                ClassesManager.SelectClass(createdClass.Id);
+                // Picking a class by hand pauses the routines that switch classes for one hour.
+                if (!RoutinesManager.HasAutoSwitchRoutines) return;
+                RoutinesManager.AutoSwitchPausedUntil = DateTime.Now.AddHours(1);
+                DesktopOnlyMessage.ShowPlatformMessage(
+                    "You have one or more routines that automatically switch classes. Auto-switching will be disabled for 1 hour.");
+            }
         }
         #endregion
 
@@ -384,8 +413,8 @@ namespace eldaTor
         #endregion
 
         /// <summary>
-        /// Builds a seating chart row with the same pattern as the layout row: click assigns the
-        /// chart to seats, and right-click or Ctrl-click opens rename.
+        /// Builds a seating chart row with the same pattern as the layout row: click opens the chart
+        /// (its seats with their students) in the chart editor, and right-click or Ctrl-click opens rename.
         /// </summary>
         private Button CreateSeatingChartCell(string textboxText, string symbol, CreatedSeatingChart chart)
         {
@@ -462,7 +491,7 @@ namespace eldaTor
                 HorizontalAlignment = HorizontalAlignment.Stretch,
             };
 
-            button.Click += (_, _) => SeatingChartsManager.AssignChartToSeats(chart);
+            button.Click += (_, _) => NavigationManager.NavigateViews(new SeatingChartEditorView(chart), NavigationManager.CurrentRoomBank.SeatingChartsEditor);
             button.PointerPressed += (_, e) =>
             {
                 PointerPoint point = e.GetCurrentPoint(null);

@@ -18,7 +18,7 @@ namespace eldaTor
 		/// Builds the list of display-ready names we will feed into the carousel,
 		/// and appends the last initial (e.g., "John S.") when there are duplicates of the same first name.
 		/// </summary>
-		private List<string> BuildImportedStudentNames(List<GoogleClassroomStudentItem> students)
+		internal static List<string> BuildImportedStudentNames(List<GoogleClassroomStudentItem> students)
         {
             // Prepare entries: original name, firstName, lastInitial
             var prepared = students
@@ -237,7 +237,7 @@ namespace eldaTor
                 // Each trimmed line becomes one student in paste order; duplicates are added
                 // again, not merged.
                 foreach (var line in lines)
-                    selectedClass.AddStudent(line);
+                    selectedClass.AddStudent(line, "");
 
                 ImportButton.IsVisible = true;
                 PopulateTestCells();

@@ -103,7 +103,7 @@ namespace eldaTor.Models
             /// The speaker-sleep row reads BrownNoise, not PreventSpeakerSleep, so the list shows
             /// the brown-noise toggle under that label.
             /// </summary>
-            public static List<(string setting, string value)> GetAllSettingsWithCurrentValues()
+            public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
             {
                 var result = new List<(string setting, string value)>
                 {

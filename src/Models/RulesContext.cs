@@ -7,5 +7,8 @@ namespace eldaTor.Models
     {
         public static CreatedSeatingChart? CurrentChart { get; set; }
         public static UnwantedPair? CurrentGroup { get; set; }
+        // The class whose rules are edited: the class of the chart being edited.
+        public static CreatedClasses? CurrentClass => CurrentChart?.SelectedClass;
+        public static int CurrentClassId => CurrentClass?.Id ?? 0;
     }
 }

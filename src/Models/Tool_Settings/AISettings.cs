@@ -32,7 +32,7 @@ namespace eldaTor.Models.Tool_Settings
         }
 
         // New method to get list of all settings with their current values
-        public static List<(string Name, string CurrentValue)> GetAllSettingsWithCurrentValues()
+        public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
         {
             return new List<(string, string)>
             {

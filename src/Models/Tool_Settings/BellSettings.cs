@@ -38,7 +38,7 @@ namespace eldaTor.Models.Tool_Settings
             set { UserLocalData.BellSettings.Sound2 = value; UserLocalData.SaveFile("BellSettings"); }
         }
 
-        public static List<(string Name, string CurrentValue)> GetAllSettingsWithCurrentValues()
+        public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
         {
             return new List<(string, string)>
             {

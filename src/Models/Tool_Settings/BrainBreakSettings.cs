@@ -12,7 +12,7 @@ namespace eldaTor.Models.Tool_Settings
         }
 
 
-        public static List<(string Name, string CurrentValue)> GetAllSettingsWithCurrentValues()
+        public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
         {
             return new List<(string, string)>
             {

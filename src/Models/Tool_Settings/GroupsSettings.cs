@@ -44,7 +44,7 @@ namespace eldaTor.Models.Tool_Settings
             }
         }
 
-        public static List<(string, string)> GetAllSettingsWithCurrentValues()
+        public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
         {
             return new List<(string, string)>
             {

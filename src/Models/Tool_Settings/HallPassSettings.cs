@@ -250,7 +250,7 @@ namespace eldaTor.Models.Tool_Settings
         /// Some labels differ from the property names, for example "Choice 2" for Slot2. Each label
         /// needs a matching case in GetOptionsForSetting, otherwise looking up its options throws.
         /// </summary>
-        public static List<(string, string)> GetAllSettingsWithCurrentValues()
+        public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
         {
             return new List<(string, string)>
             {

@@ -218,7 +218,7 @@ public static class HeartsSettings
     }
 
 
-    public static List<(string, string)> GetAllSettingsWithCurrentValues()
+    public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
     {
         return new List<(string, string)>
         {

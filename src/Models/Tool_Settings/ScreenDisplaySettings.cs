@@ -49,7 +49,7 @@ namespace eldaTor.Models.Tool_Settings
         public static TimeSpan HallPassMaximumDuration { get; } = TimeSpan.FromMinutes(20);
 
         // New method to get list of all settings with their current values
-        public static List<(string Name, string CurrentValue)> GetAllSettingsWithCurrentValues()
+        public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
         {
             // The order here sets the order the settings are shown in, with Auto Appear first.
             return new List<(string, string)>

@@ -101,7 +101,7 @@ namespace eldaTor.Models.Tool_Settings
         /// Setting names and values come from the same spacing helper as the option lists, so a
         /// value shown here matches one entry of GetOptionsForSetting for that setting.
         /// </summary>
-        public static List<(string SettingName, string CurrentValue)> GetAllSettingsWithCurrentValues()
+        public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
         {
             return new List<(string, string)>
             {

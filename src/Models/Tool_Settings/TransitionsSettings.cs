@@ -57,7 +57,7 @@ namespace eldaTor.Models.Tool_Settings
         }
 
 
-        public static List<(string SettingName, string CurrentValue)> GetAllSettingsWithCurrentValues()
+        public static List<(string Setting, string Value)> GetAllSettingsWithCurrentValues()
         {
             return new List<(string, string)>
             {
