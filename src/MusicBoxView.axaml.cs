@@ -435,7 +435,7 @@ namespace eldaTor
         {
             try
             {
-                var essentials = Xamarin.Essentials.Connectivity.NetworkAccess == Xamarin.Essentials.NetworkAccess.Internet;
+                var essentials = eldaTor.Services.FirebaseAuthService.IsInternetAvailable();
                 bool nicOnline = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
                 return essentials || nicOnline;
             }

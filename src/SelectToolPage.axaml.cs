@@ -558,8 +558,8 @@ private void MarkToolResetHintUsed()
             (NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.SoundOptions
-                : NavigationManager.CurrentRoomBank.BellTool,
+                ? NavigationManager.CurrentRoomBank.bellSettings
+                : NavigationManager.CurrentRoomBank.bellTool,
             isCurrentTool);
     }
 
@@ -575,8 +575,8 @@ private void MarkToolResetHintUsed()
             NavigationManager.CurrentRoomBank.NotesSlide,
             isCurrentTool ? new ListView() : new ListView(),
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.Notes
-                : NavigationManager.CurrentRoomBank.NotesTool,
+                ? NavigationManager.CurrentRoomBank.notesSettings
+                : NavigationManager.CurrentRoomBank.Notes,
             isCurrentTool);
     }
 
@@ -594,8 +594,8 @@ private void MarkToolResetHintUsed()
             (NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.Soundtimer
-                : NavigationManager.CurrentRoomBank.TimerTool,
+                ? NavigationManager.CurrentRoomBank.timerSettings
+                : NavigationManager.CurrentRoomBank.timerTool,
             isCurrentTool);
     }
 
@@ -614,8 +614,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.CoinDice
-                : NavigationManager.CurrentRoomBank.CoinDiceTool,
+                ? NavigationManager.CurrentRoomBank.coinSettings
+                : NavigationManager.CurrentRoomBank.coinTool,
             isCurrentTool);
     }
 
@@ -633,8 +633,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.AIFeaturesPage
-                : NavigationManager.CurrentRoomBank.AITool,
+                ? NavigationManager.CurrentRoomBank.AISettings
+                : NavigationManager.CurrentRoomBank.aiTool,
             isCurrentTool);
     }
 
@@ -653,8 +653,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRun((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.Sticks
-                : NavigationManager.CurrentRoomBank.SticksTool,
+                ? NavigationManager.CurrentRoomBank.sticksSettings
+                : NavigationManager.CurrentRoomBank.sticksTool,
             isCurrentTool);
     }
 
@@ -672,8 +672,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.Groups
-                : NavigationManager.CurrentRoomBank.GroupsTool,
+                ? NavigationManager.CurrentRoomBank.groupsSettings
+                : NavigationManager.CurrentRoomBank.groupsTool,
             isCurrentTool);
     }
 
@@ -714,8 +714,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRun((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.Tallies
-                : NavigationManager.CurrentRoomBank.TalliesTool,
+                ? NavigationManager.CurrentRoomBank.talliesSettings
+                : NavigationManager.CurrentRoomBank.talliesTool,
             isCurrentTool);
 
     }
@@ -734,8 +734,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.Time
-                : NavigationManager.CurrentRoomBank.TimeLostTool,
+                ? NavigationManager.CurrentRoomBank.timeLostSettings
+                : NavigationManager.CurrentRoomBank.timeLostTool,
             isCurrentTool);
     }
 
@@ -753,8 +753,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.Hearts
-                : NavigationManager.CurrentRoomBank.HeartsTool,
+                ? NavigationManager.CurrentRoomBank.heartsSettings
+                : NavigationManager.CurrentRoomBank.heartsTool,
             isCurrentTool);
     }
 
@@ -772,8 +772,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.Noise
-                : NavigationManager.CurrentRoomBank.NoiseTool,
+                ? NavigationManager.CurrentRoomBank.noiseMeterSettings
+                : NavigationManager.CurrentRoomBank.noiseMeterTool,
             isCurrentTool);
     }
 
@@ -791,8 +791,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.music
-                : NavigationManager.CurrentRoomBank.MusicBoxTool,
+                ? NavigationManager.CurrentRoomBank.musicBoxSettings
+                : NavigationManager.CurrentRoomBank.musicBoxTool,
             isCurrentTool);
     }
 
@@ -802,7 +802,7 @@ private void MarkToolResetHintUsed()
     private async void OnDisplaysButtonClick(object? sender, RoutedEventArgs e)
     {
 
-        await NavigationManager.NavigateViews(new DisplayClockView(),
+        NavigationManager.NavigateViews(new DisplayClockRoutinesView(),
             NavigationManager.CurrentRoomBank.displayScreenTool,
             useTransition: false);
     }
@@ -821,8 +821,8 @@ private void MarkToolResetHintUsed()
         NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
             view,
             isCurrentTool
-                ? NavigationManager.CurrentRoomBank.TransitionsView
-                : NavigationManager.CurrentRoomBank.TransitionsTool,
+                ? NavigationManager.CurrentRoomBank.TransitionsSettings
+                : NavigationManager.CurrentRoomBank.TransitionTool,
             isCurrentTool);
     }
 }

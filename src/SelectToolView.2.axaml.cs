@@ -19,12 +19,12 @@ public partial class SelectToolView : UserControl
         // The display-clock handler does the same.
         NavigationManager.showAdsOption = true;
         GamepadManager.IsGamepadTriggered = false;
-        // The settings room counts as edit mode. There the tile opens the brain-break list editor
-        // in the build room instead of running brain breaks in the classroom.
+        // The settings room counts as edit mode. There the tile opens the brain-break settings
+        // list instead of running brain breaks.
         bool isEditing = NavigationManager.CurrentRoomState == NavigationManager.CurrentRoomBank.ToolSettings;
-        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.BrainBreaksTool,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.BrainBreaksSlide,
             isEditing ? new ListView() : new BrainBreakView(),
-            isEditing ? NavigationManager.CurrentRoomBank.build : NavigationManager.CurrentRoomBank.classroomMain,
+            isEditing ? NavigationManager.CurrentRoomBank.BrainBreakSettings : NavigationManager.CurrentRoomBank.BrainBreaksTool,
             isEditing);
     }
 

@@ -14,9 +14,10 @@ namespace eldaTor;
 public partial class SelectToolView : UserControl
 {
     /// <summary>
-    /// Async void: callers resume at the first await, before the window is resized.
+    /// The Posters tile's click handler. Async void: it returns at the first await, before the
+    /// window is resized.
     /// </summary>
-    private async void InitializeComponent()
+    private async void OnPostersButtonClick(object? sender, RoutedEventArgs e)
     {
         NavigationManager.showAdsOption = true;
         GamepadManager.IsGamepadTriggered = false;

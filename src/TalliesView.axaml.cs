@@ -267,15 +267,15 @@ public partial class TalliesView : UserControl
         if (isGoodTally)
         {
             TalliesSettings.CurrentGoodTallies++;
-            // The sound is looked up by the enum member's name; None plays nothing.
-            if (TalliesSettings.GoodSound != TalliesSettings.TallySoundOptions.None)
+            // The sound is looked up by the enum member's name; Off plays nothing.
+            if (TalliesSettings.GoodSound != TalliesSettings.GoodSoundOptions.Off)
                 SoundManager.Instance.PlaySound(TalliesSettings.GoodSound.ToString());
             UpdateTallyLabels(GoodTallyLabel);
         }
         else
         {
             TalliesSettings.CurrentBadTallies++;
-            if (TalliesSettings.BadSound != TalliesSettings.TallySoundOptions.None)
+            if (TalliesSettings.BadSound != TalliesSettings.BadSoundOptions.Off)
                 SoundManager.Instance.PlaySound(TalliesSettings.BadSound.ToString());
             UpdateTallyLabels(BadTallyLabel);
         }
