@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using eldaTor.Models;
+using eldaTor.Services;
 
 namespace eldaTor;
 
@@ -40,7 +41,7 @@ public class GoogleSignIn
 
 /// <summary>
 /// Client of the Google Classroom API: lists the teacher's courses and a course's students. The
-/// address comes from ELDATOR_CLASSROOM_URL (default https://classroom.googleapis.com).
+/// address is Google's, or the cloud stand-in's with ELDATOR_CLOUD_URL.
 /// </summary>
 public class GoogleClassroomImportService
 {
@@ -48,8 +49,7 @@ public class GoogleClassroomImportService
 
     public GoogleClassroomImportService(string? accessToken)
     {
-        var baseUrl = Environment.GetEnvironmentVariable("ELDATOR_CLASSROOM_URL");
-        if (string.IsNullOrWhiteSpace(baseUrl)) baseUrl = "https://classroom.googleapis.com";
+        var baseUrl = FirebaseAuthService.CloudUrl("https://classroom.googleapis.com");
         _http = new HttpClient { BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/"), Timeout = TimeSpan.FromSeconds(30) };
         if (!string.IsNullOrWhiteSpace(accessToken))
             _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);

@@ -15,7 +15,7 @@ namespace eldaTor.Models
     /// <summary>
     /// Client of the cloud speech service. Spoken clips are fetched once per text, voice and style
     /// and kept on disk, so a name that has been fetched plays offline afterwards. The service is
-    /// found at the address in the environment variable ELDATOR_SPEECH_URL:
+    /// found at the address in the environment variable ELDATOR_CLOUD_URL:
     ///   POST {base}/tts  JSON {"text","voice","style"}  -> the audio bytes of the clip
     ///   POST {base}/stt  the WAV bytes (audio/wav)        -> JSON {"text"} or plain text
     /// Without that variable there is no speech service: synthesis reports false and transcription
@@ -45,7 +45,7 @@ namespace eldaTor.Models
 
         private TextToSpeechManager()
         {
-            string? url = Environment.GetEnvironmentVariable("ELDATOR_SPEECH_URL");
+            string? url = Environment.GetEnvironmentVariable("ELDATOR_CLOUD_URL");
             _baseUrl = string.IsNullOrWhiteSpace(url) ? null : url.Trim().TrimEnd('/');
 
             // Next to the user's data file (see UserLocalData), in its own folder.

@@ -10,7 +10,7 @@ namespace eldaTor.Services
 {
     /// <summary>
     /// Client of the AI answering service (the OpenAI proxy the consent prompt speaks of), at the
-    /// address in the environment variable ELDATOR_AI_URL:
+    /// address in the environment variable ELDATOR_CLOUD_URL:
     ///   POST {base}/answer  JSON {"question","gradeLevel","instructions"} -> JSON {"answer"} or plain text
     /// Returns null when there is no service or the request fails.
     /// </summary>
@@ -24,7 +24,7 @@ namespace eldaTor.Services
         {
             get
             {
-                string? url = Environment.GetEnvironmentVariable("ELDATOR_AI_URL");
+                string? url = Environment.GetEnvironmentVariable("ELDATOR_CLOUD_URL");
                 return string.IsNullOrWhiteSpace(url) ? null : url.Trim().TrimEnd('/');
             }
         }

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using eldaTor.Models;
+using eldaTor.Services;
 
 namespace eldaTor.Views
 {
@@ -23,6 +24,12 @@ namespace eldaTor.Views
             _ = RoutinesManager.LoadRoutinesAsync();
             _ = LayoutsManager.LoadLayoutsAsync();
             _ = SeatingChartManager.LoadChartsAsync();
+
+            // Background parts started with the program.
+            FirebaseAuthService.Initialize();
+            RoutineScheduler.Start();
+            NotesAlertsService.ApplyFromSettings();
+            BrownNoiseManager.ApplySavedSetting();
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();

@@ -1,8 +1,12 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using eldaTor.Tests;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
+// The program keeps its state in static classes, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace eldaTor.Tests;
 
@@ -11,12 +15,15 @@ public static class TestApp
 {
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "eldaTor-tests-" + Guid.NewGuid().ToString("N"));
 
-    public static AppBuilder BuildAvaloniaApp()
+    [ModuleInitializer]
+    internal static void UseFreshDataFolder()
     {
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("HOME", DataHome);
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
+
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
