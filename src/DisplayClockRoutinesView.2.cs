@@ -290,7 +290,8 @@ public partial class DisplayClockRoutinesView
             isLastRoutine,
             initialProgress,
             opensFullList: false,
-            cellHeight: listCellHeight,
+            // The current routine's cell grows to hold its progress bar.
+            cellHeight: isCurrent ? null : listCellHeight,
             verticalPadding: 12,
             verticalSpacing: 6,
             routineTextSize: 15,
