@@ -127,11 +127,11 @@ namespace eldaTor
                     if (_isTransitioning)
                         return;
 
-                    if (canBypassDailyLimit)
+                    if (canBypassDailyLimit && !isDailyLimitBypass)
                     {
-                        // Tapping the chosen student again clears the bypass, and tapping another
-                        // moves it, so at most one student is selected. The list is rebuilt to
-                        // redraw every cell.
+                        // Tapping a student at the limit arms the bypass on them, moving it from
+                        // any other, so at most one student is selected. The list is rebuilt to
+                        // redraw every cell; a tap on the armed student confirms it below.
                         _hallPassDailyLimitBypassStudentId =
                             _hallPassDailyLimitBypassStudentId == student.Id
                                 ? null
@@ -152,8 +152,8 @@ namespace eldaTor
                     }
 
                     // The limit is checked again at tap time, because the count may have changed
-                    // since the cells were built.
-                    if (HasReachedHallPassDailyLimit(classId, student.Id))
+                    // since the cells were built. An armed bypass goes on past it.
+                    if (!isDailyLimitBypass && HasReachedHallPassDailyLimit(classId, student.Id))
                         return;
 
                     await HandleHallPassChoiceAsync(classId, student);
