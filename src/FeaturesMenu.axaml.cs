@@ -64,4 +64,12 @@ public partial class FeaturesMenu : UserControl
     {
         NavigationManager.ShowOrRun(NavigationManager.CurrentRoomBank.WatchSlide, new WatchView(), NavigationManager.CurrentRoomBank.WatchShortcuts);
     }
+
+    /// <summary>
+    /// The phone app pairs over the same relay and PIN as the watch.
+    /// </summary>
+    private void Button_Click_Phone(object? sender, RoutedEventArgs e)
+    {
+        NavigationManager.ShowOrRun(NavigationManager.CurrentRoomBank.iPhoneSlide, new WatchView(), NavigationManager.CurrentRoomBank.iPhoneShortcuts);
+    }
 }

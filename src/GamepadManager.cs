@@ -81,12 +81,28 @@ public static class GamepadManager
     
     public static void TriggerGamepadEvent(){ GamepadTriggered?.Invoke(); }
     
+    // The bindings import "SDL2", a name Linux knows the library by as libSDL2-2.0.so.0.
+    static GamepadManager()
+    {
+        NativeLibrary.SetDllImportResolver(typeof(SDL).Assembly, (name, assembly, path) =>
+            name == "SDL2" && NativeLibrary.TryLoad("libSDL2-2.0.so.0", out var handle) ? handle : IntPtr.Zero);
+    }
+
     public static void Start()
     {
-        // If init fails, no loop starts and no controller input is ever read.
-        if (SDL.SDL_Init(SDL.SDL_INIT_GAMECONTROLLER) != 0)
+        // If init fails, or SDL is not installed, no loop starts and no controller input is ever
+        // read.
+        try
         {
-            Console.WriteLine("SDL_Init Error: " + SDL.SDL_GetError());
+            if (SDL.SDL_Init(SDL.SDL_INIT_GAMECONTROLLER) != 0)
+            {
+                Console.WriteLine("SDL_Init Error: " + SDL.SDL_GetError());
+                return;
+            }
+        }
+        catch (DllNotFoundException ex)
+        {
+            Console.WriteLine("SDL not found: " + ex.Message);
             return;
         }
 

@@ -146,9 +146,11 @@ namespace eldaTor
                     break;
                 case ShortcutToEditOptions.DoubleClap:
                     DoubleClapShortcut = shortcutsOptions;
+                    ClapManager.Start();
                     break;
                 case ShortcutToEditOptions.TripleClap: 
                     TripleClapShortcut = shortcutsOptions;
+                    ClapManager.Start();
                     break;
             }
 

@@ -31,6 +31,36 @@ public partial class ShutterWaitView : UserControl
         DetachedFromVisualTree += (s, e) => _navigationTimer.Stop();
     }
 
+    private static int _shutterPresses;
+
+    /// <summary>
+    /// A Bluetooth shutter remote presses Volume Up. Once Spot1 holds a tool, the first press
+    /// shows the splash of that tool; each further press during the one-second wait moves on to the
+    /// next spot (Spot2 … Spot9, then Spot1 again) and restarts the wait.
+    /// </summary>
+    public static void OnShutterPress()
+    {
+        if (Spot1Shortcut == ShortcutsManager.ShortcutOptions.None) return;
+        var shown = NavigationManager.GetCurrentView() as ShutterWaitView;
+        _shutterPresses = shown != null ? _shutterPresses % 9 + 1 : 1;
+        ShortcutsManager.ActiveShutterShortcut = _shutterPresses switch
+        {
+            1 => Spot1Shortcut,
+            2 => Spot2Shortcut,
+            3 => Spot3Shortcut,
+            4 => Spot4Shortcut,
+            5 => Spot5Shortcut,
+            6 => Spot6Shortcut,
+            7 => Spot7Shortcut,
+            8 => Spot8Shortcut,
+            _ => Spot9Shortcut
+        };
+        if (shown != null)
+            shown.UpdateVisuals();
+        else
+            NavigationManager.NavigateViews(new ShutterWaitView(), NavigationManager.CurrentRoomBank.ShutterWait, false, true);
+    }
+
     private void OnLoaded(object? sender, RoutedEventArgs e)
     {
         UpdateVisuals();

@@ -45,9 +45,14 @@ public static class ClapManager
     private static int _clapCount;
     private static float _roomLevel = 0.005f;
 
+    /// <summary>
+    /// Listens only once a clap slot holds an action, so the microphone stays closed for users who
+    /// never set one. Called at start-up and whenever a clap slot is chosen.
+    /// </summary>
     public static void Start()
     {
-        if (_listening) return;
+        if (_listening || (ShortcutsManager.DoubleClapShortcut == ShortcutsManager.ShortcutOptions.None &&
+            ShortcutsManager.TripleClapShortcut == ShortcutsManager.ShortcutOptions.None)) return;
         _listening = true;
         AudioInputManagerWindows.AudioRawReceived += OnAudioRawReceived;
         AudioInputManagerWindows.Start();
@@ -60,7 +65,7 @@ public static class ClapManager
         _listening = false;
     }
 
-    private static void OnAudioRawReceived(float[] samples)
+    internal static void OnAudioRawReceived(float[] samples)
     {
         long window = (long)(_doublePressThreshold.TotalSeconds * SampleRate);
         for (int i = 0; i < samples.Length; i += FrameSamples)

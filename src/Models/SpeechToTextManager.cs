@@ -383,6 +383,72 @@ public static class SpeechToTextManager
 		}
 	}
 
+	#region ------VOICE COMMANDS-------
+	private static readonly string[] NumberWords = { "zero", "one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten" };
+	private static readonly string[] BrainBreakWords = { "mindfulness", "movement", "storm" };
+
+	/// <summary>
+	/// Listens for spoken commands while any is turned on in VoiceCommandsEnabled, which is keyed
+	/// by tool ("Timer", "Groups", "BrainBreaks"). Each final phrase goes to HandleVoiceCommand.
+	/// Recognition runs on Windows only; elsewhere the start reports its error and nothing is heard.
+	/// </summary>
+	public static void StartVoiceCommands()
+	{
+		if (!UserLocalData.VoiceCommandsEnabled.ContainsValue(true)) return;
+		FinalResult -= HandleVoiceCommand;
+		FinalResult += HandleVoiceCommand;
+		Start();
+	}
+
+	/// <summary>
+	/// "start a 5 minute timer" or "thirty seconds timer" starts the timer's speech timer, "groups
+	/// of three" the groups display, and "mindfulness", "movement" or "storm" that brain break. A
+	/// number is read from digits or from the words one to ten and thirty. Anything else, or a tool
+	/// whose command is off, is ignored; Groups and Brain Breaks keep their paywall.
+	/// </summary>
+	internal static void HandleVoiceCommand(string text)
+	{
+		var words = text.ToLowerInvariant().Split(new[] { ' ', ',', '.', '!', '?', '-' }, StringSplitOptions.RemoveEmptyEntries);
+		int number = words.Select(w => int.TryParse(w, out var n) ? n : w == "thirty" ? 30 : Array.IndexOf(NumberWords, w)).FirstOrDefault(n => n > 0);
+		int brainBreak = Array.FindIndex(BrainBreakWords, words.Contains);
+		bool Enabled(string tool) => UserLocalData.VoiceCommandsEnabled.TryGetValue(tool, out var on) && on;
+
+		if (words.Contains("timer") && Enabled("Timer"))
+		{
+			var option = words.Any(w => w.StartsWith("second"))
+				? (number == 30 ? SpeechTimerOptions.Seconds30 : SpeechTimerOptions.Off)
+				: number switch
+				{
+					1 => SpeechTimerOptions.Minute1,
+					2 => SpeechTimerOptions.Minutes2,
+					3 => SpeechTimerOptions.Minutes3,
+					4 => SpeechTimerOptions.Minutes4,
+					5 => SpeechTimerOptions.Minutes5,
+					10 => SpeechTimerOptions.Minutes10,
+					_ => SpeechTimerOptions.Off
+				};
+			if (option == SpeechTimerOptions.Off) return;
+			var timer = new TimerView();
+			timer.StartSpeechTimer(option);
+			NavigationManager.NavigateViews(timer, NavigationManager.CurrentRoomBank.timerTool, false, true);
+		}
+		else if (words.Any(w => w.StartsWith("group")) && number > 1 && Enabled("Groups"))
+		{
+			if (!NavigationManager.IsRoleActiveOrTransition()) return;
+			var groups = new GroupsView();
+			groups.StartSpeechTimer(number);
+			NavigationManager.NavigateViews(groups, NavigationManager.CurrentRoomBank.groupsTool, false, true);
+		}
+		else if (brainBreak >= 0 && Enabled("BrainBreaks"))
+		{
+			if (!NavigationManager.IsRoleActiveOrTransition()) return;
+			var brainBreaks = new BrainBreakView();
+			brainBreaks.StartSpeechOption(brainBreak);
+			NavigationManager.NavigateViews(brainBreaks, NavigationManager.CurrentRoomBank.BrainBreaksTool, false, true);
+		}
+	}
+	#endregion
+
     #region ------DESKTOP -------
     private static Task<bool> StartDesktopAsync(string language)
 	{

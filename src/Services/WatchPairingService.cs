@@ -36,7 +36,7 @@ namespace eldaTor.Services
         /// </summary>
         private static bool _wsConnecting = false;
 
-        private static readonly string WorkerBaseWss = Environment.GetEnvironmentVariable("ELDATOR_WATCH_RELAY_URL") ?? "wss://watch.classroom-relay.example";
+        private static string WorkerBaseWss => Environment.GetEnvironmentVariable("ELDATOR_WATCH_RELAY_URL") ?? "wss://watch.classroom-relay.example";
         /// <summary>
         /// Null until EnsurePinNoLoginAsync or RefreshPinAsync runs. Every socket URI is built from
         /// this value.
@@ -286,7 +286,7 @@ namespace eldaTor.Services
         /// already open. Exact-case matches are used for music, brain breaks and the switch cases,
         /// while the timer, groups, AI and gate checks ignore case.
         /// </summary>
-        private static async Task HandleWatchCommandAsync(string command)
+        internal static async Task HandleWatchCommandAsync(string command)
         {
             Log($"HandleWatchCommandAsync: Processing '{command}'");
 

@@ -30,6 +30,9 @@ namespace eldaTor.Views
             RoutineScheduler.Start();
             NotesAlertsService.ApplyFromSettings();
             BrownNoiseManager.ApplySavedSetting();
+            GamepadManager.Start();
+            ClapManager.Start();
+            SpeechToTextManager.StartVoiceCommands();
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();

@@ -89,6 +89,10 @@ namespace eldaTor.Views
                     case Key.OemBackslash:
                         shortcut = ShortcutsManager.ForwardSlashShortcut;
                         break;
+                    // A Bluetooth shutter remote sends Volume Up.
+                    case Key.VolumeUp:
+                        ShutterWaitView.OnShutterPress();
+                        break;
                 }
             }
 
