@@ -17,10 +17,19 @@ public static class SleepPreventer
     [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit")]
     private static extern int IOPMAssertionRelease(IntPtr AssertionID);
 
+    // IOKit takes its assertion type and name as CFStrings.
+    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    private static extern IntPtr CFStringCreateWithCString(IntPtr alloc, string cStr, uint encoding);
+
+    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    private static extern void CFRelease(IntPtr cf);
+
+    private const uint kCFStringEncodingUTF8 = 0x08000100;
+
     // Get the kIOPMAssertionTypeNoIdleSleep constant
     private static IntPtr GetNoIdleSleepType()
     {
-        return IntPtr.Zero;
+        return CFStringCreateWithCString(IntPtr.Zero, "NoIdleSleepAssertion", kCFStringEncodingUTF8);
     }
 
     public static void PreventSleep()
@@ -30,8 +39,8 @@ public static class SleepPreventer
         if (assertionID != IntPtr.Zero)
             return; // Already preventing sleep
 
-        var reasonForActivity = Marshal.StringToHGlobalAuto(
-            "eldaTor requires continuous gamepad input processing.");
+        var reasonForActivity = CFStringCreateWithCString(IntPtr.Zero,
+            "eldaTor requires continuous gamepad input processing.", kCFStringEncodingUTF8);
 
         int result = IOPMAssertionCreateWithName(
             kIOPMAssertionTypeNoIdleSleep,
@@ -40,7 +49,7 @@ public static class SleepPreventer
             out assertionID);
 
         // The name buffer is freed right after the call, on success and failure alike.
-        Marshal.FreeHGlobal(reasonForActivity);
+        CFRelease(reasonForActivity);
 
         // Zero is the IOKit success code.
         if (result == 0)

@@ -69,6 +69,9 @@ namespace eldaTor.Models
                 (ulong)options,
                 nsReason);
             Console.WriteLine($"[AppNapHelper] Activity started, token: {token}");
+            // The token comes back autoreleased and the activity ends when it is freed, so it is
+            // kept until EndActivity releases it.
+            ObjCRuntime.objc_msgSend(token, ObjCRuntime.sel_registerName("retain"));
             return token;
         }
 
@@ -92,6 +95,7 @@ namespace eldaTor.Models
 
             // Call the Objective‑C method.
             ObjCRuntime.objc_msgSend_Void(processInfo, endActivitySel, token);
+            ObjCRuntime.objc_msgSend(token, ObjCRuntime.sel_registerName("release"));
             Console.WriteLine("[AppNapHelper] Activity ended.");
         }
     }

@@ -30,6 +30,10 @@ namespace eldaTor.Views
             RoutineScheduler.Start();
             NotesAlertsService.ApplyFromSettings();
             BrownNoiseManager.ApplySavedSetting();
+            SpeakerSleepPreventer.Instance.StartPreventSpeakerSleep(AppSettingsManager.AppSettings.PreventSpeakerSleep);
+            if (OperatingSystem.IsMacOS()) SleepPreventer.PreventSleep();
+            if (OperatingSystem.IsMacOS()) AppNapHelper.BeginActivity(NSActivityOptions.UserInitiated, "eldaTor keeps listening for shortcuts while in the background.");
+            if (Environment.GetEnvironmentVariable("ELDATOR_TELEMETRY_CONNECTION") is { Length: > 0 } telemetryConnection) MyApp.Telemetry.Init(telemetryConnection);
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();
