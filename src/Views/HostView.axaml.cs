@@ -33,6 +33,10 @@ namespace eldaTor.Views
             GamepadManager.Start();
             ClapManager.Start();
             SpeechToTextManager.StartVoiceCommands();
+            SpeakerSleepPreventer.Instance.StartPreventSpeakerSleep(AppSettingsManager.AppSettings.PreventSpeakerSleep);
+            if (OperatingSystem.IsMacOS()) SleepPreventer.PreventSleep();
+            if (OperatingSystem.IsMacOS()) AppNapHelper.BeginActivity(NSActivityOptions.UserInitiated, "eldaTor keeps listening for shortcuts while in the background.");
+            if (Environment.GetEnvironmentVariable("ELDATOR_TELEMETRY_CONNECTION") is { Length: > 0 } telemetryConnection) MyApp.Telemetry.Init(telemetryConnection);
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();
