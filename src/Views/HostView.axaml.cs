@@ -30,10 +30,28 @@ namespace eldaTor.Views
             RoutineScheduler.Start();
             NotesAlertsService.ApplyFromSettings();
             BrownNoiseManager.ApplySavedSetting();
+            GamepadManager.Start();
+            ClapManager.Start();
+            SpeechToTextManager.StartVoiceCommands();
+            SpeakerSleepPreventer.Instance.StartPreventSpeakerSleep(AppSettingsManager.AppSettings.PreventSpeakerSleep);
+            if (OperatingSystem.IsMacOS()) SleepPreventer.PreventSleep();
+            if (OperatingSystem.IsMacOS()) AppNapHelper.BeginActivity(NSActivityOptions.UserInitiated, "eldaTor keeps listening for shortcuts while in the background.");
+            if (Environment.GetEnvironmentVariable("ELDATOR_TELEMETRY_CONNECTION") is { Length: > 0 } telemetryConnection) MyApp.Telemetry.Init(telemetryConnection);
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();
+
+            // The screens are laid out at DesignWidth and as tall as the host's shape gives, and the
+            // viewbox scales that to the window.
+            SizeChanged += (_, e) =>
+            {
+                if (e.NewSize.Width <= 0 || e.NewSize.Height <= 0) return;
+                ViewContentControl.Width = DesignWidth;
+                ViewContentControl.Height = DesignWidth * e.NewSize.Height / e.NewSize.Width;
+            };
         }
+
+        private const double DesignWidth = 1000;
 
         /// <summary>
         /// Lets the host and its viewbox fill the whole window, as the full-screen tools need.
