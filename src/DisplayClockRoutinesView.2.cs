@@ -144,7 +144,7 @@ public partial class DisplayClockRoutinesView
 
         Grid overlay = new()
         {
-            HorizontalAlignment = HorizontalAlignment.Left,
+            HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, topInset, 0, 12),
             Opacity = 0,

@@ -32,11 +32,6 @@ public partial class DisplayClockRoutinesView : UserControl
         var root = new Grid
         {
             Name = "Root",
-            // The host scales each screen from its own size. A fixed size (the width the layout
-            // falls back to) gives it a real width to size its cells from; sized by its own
-            // content it would shrink on each pass.
-            Width = 600,
-            Height = 900,
             RowDefinitions = new RowDefinitions("Auto,*,Auto"),
             ClipToBounds = true,
             Background = new ImageBrush
