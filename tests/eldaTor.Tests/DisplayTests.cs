@@ -181,6 +181,8 @@ public class DisplayTests : IClassFixture<CloudStandInFixture>
     public async Task Queue_holds_a_student_while_the_maximum_is_out_and_calls_them_when_a_pass_returns()
     {
         var window = Start();
+        // Speech reads the stand-in's address when first used; an earlier test may have used it without.
+        typeof(TextToSpeechManager).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         (HallPassSettings.MaxStudents, HallPassSettings.Queue) = (1, "On");
         var cls = NewClass("Ava", "Zed");
         var display = await OpenPicker(await Open<DisplayClockRoutinesView>(new DisplayClockRoutinesView(), NavigationManager.CurrentRoomBank.displayScreenTool));
@@ -195,7 +197,8 @@ public class DisplayTests : IClassFixture<CloudStandInFixture>
         await Settle(3000, () => Texts(display).Contains("(Hallpass Ready)"));
         Assert.Contains("(Hallpass Ready)", Texts(display));
         // The called student's name is spoken: its speech clip is fetched and played.
-        string SpokenClip() => Directory.GetFiles(Path.Combine(TestApp.DataHome, "864914998", "TTSCache"), "tts_Zed_*").FirstOrDefault() ?? "";
+        var clips = Directory.CreateDirectory(Path.Combine(TestApp.DataHome, "864914998", "TTSCache"));
+        string SpokenClip() => clips.GetFiles("tts_Zed_*").FirstOrDefault()?.FullName ?? "";
         await Settle(8000, () => SoundManager.Instance.IsSoundPreloaded(SpokenClip()));
         Assert.True(SoundManager.Instance.IsSoundPreloaded(SpokenClip()));
 
@@ -287,6 +290,7 @@ public class DisplayTests : IClassFixture<CloudStandInFixture>
         ClassesManager.RecordBadTally(2);
         ClassesManager.RecordTimeLostSeconds(90);
         ClassesManager.RecordNoiseMark(4);
+        ClassesManager.RecordHeartLost();
         var view = await OpenLogs("Behavior\nData");
         string Total() => view.FindControl<TextBlock>("BehaviorTotalValue")!.Text!;
 
@@ -297,6 +301,8 @@ public class DisplayTests : IClassFixture<CloudStandInFixture>
         Assert.Equal("1m 30s", Total());
         await ClickText(view, "Noise Meter");
         Assert.Equal("4", Total());
+        await ClickText(view, "Hearts");
+        Assert.Equal("1", Total());
         await ClickText(view, "Yesterday");
         Assert.Equal("0", Total());
     }
