@@ -40,18 +40,7 @@ namespace eldaTor.Views
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();
-
-            // The screens are laid out at DesignWidth and as tall as the host's shape gives, and the
-            // viewbox scales that to the window.
-            SizeChanged += (_, e) =>
-            {
-                if (e.NewSize.Width <= 0 || e.NewSize.Height <= 0) return;
-                ViewContentControl.Width = DesignWidth;
-                ViewContentControl.Height = DesignWidth * e.NewSize.Height / e.NewSize.Width;
-            };
         }
-
-        private const double DesignWidth = 1000;
 
         /// <summary>
         /// Lets the host and its viewbox fill the whole window, as the full-screen tools need.
