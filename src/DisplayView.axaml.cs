@@ -121,8 +121,8 @@ public partial class DisplayView : UserControl
 
     /// <summary>
     /// A preset comes from Assets/Images/Posters/&lt;name in lower case, words joined by _&gt;.png.
-    /// A teacher's display is a path to the image, or a name found in the UserDisplays folder next
-    /// to the user's data.
+    /// A teacher's display is the image the Posters settings' Upload copied to
+    /// LauncherPaths.UploadsPath as &lt;name&gt;.customRockPaper.
     /// </summary>
     private static Bitmap? LoadPoster(string name)
     {
@@ -134,15 +134,8 @@ public partial class DisplayView : UserControl
                 return new Bitmap(AssetLoader.Open(new Uri($"avares://eldaTor/Assets/Images/Posters/{file}.png")));
             }
 
-            if (Path.IsPathRooted(name) && File.Exists(name))
-                return new Bitmap(name);
-
-            string folder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "864914998", "UserDisplays");
-            string? match = Directory.Exists(folder)
-                ? Directory.GetFiles(folder).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name)
-                : null;
-            return match != null ? new Bitmap(match) : null;
+            string upload = Path.Combine(LauncherPaths.UploadsPath, name + ".customRockPaper");
+            return File.Exists(upload) ? new Bitmap(upload) : null;
         }
         catch (Exception)
         {

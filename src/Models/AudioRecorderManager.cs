@@ -126,7 +126,7 @@ namespace eldaTor.Models
             // Auto-free the stream when done
             Bass.ChannelSetSync(streamHandle, SyncFlags.End, 0, (handle, channel, data, user) =>
             {
-                Bass.StreamFree(handle);
+                Bass.StreamFree(channel);
             }, IntPtr.Zero);
 
             // Play the audio
