@@ -123,7 +123,7 @@ namespace eldaTor.Views
                 {
                     // Restore the window to previous dimensions
                     var screen = Screens.Primary;
-                    double scaling = screen.Scaling;
+                    double scaling = screen?.Scaling ?? 1;
                     // && binds tighter than ||, so this reads as (macOS and not maximised by
                     // gamepad) or Windows. The same test is repeated inside the delayed restore
                     // below.
@@ -312,7 +312,7 @@ namespace eldaTor.Views
             WindowState = WindowState.Normal;
 
             var screen = Screens.Primary;
-            double scaling = screen.Scaling;
+            double scaling = screen?.Scaling ?? 1;
 
             // The same scaling rule as the Normal-state restore: 640x480 device pixels.
             Width = setWidth / scaling;
