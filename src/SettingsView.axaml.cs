@@ -150,7 +150,7 @@ public partial class SettingsView : UserControl
 
             // The documentId query parameter makes the code itself the document ID, so a code that
             // already exists makes Firestore reject that single create while the loop carries on.
-            var url = $"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/accessCodes?documentId={code}";
+            var url = Services.FirebaseAuthService.CloudUrl($"https://firestore.googleapis.com/v1/projects/YOUR_FIREBASE_PROJECT_ID/databases/(default)/documents/accessCodes?documentId={code}");
             var response = await client.PostAsync(url, new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json"));
             _ = response.IsSuccessStatusCode;
         }

@@ -355,8 +355,9 @@ namespace eldaTor.Services
         /// </summary>
         private static string MapFirebaseError(FirebaseAuthException ex)
         {
-            // Handle network issues
-            if (ex.InnerException is WebException webEx &&
+            // Handle network issues (the client's HttpClient fails with HttpRequestException)
+            if (ex.InnerException is HttpRequestException ||
+                ex.InnerException is WebException webEx &&
                 (webEx.Status == WebExceptionStatus.ConnectFailure || webEx.Status == WebExceptionStatus.NameResolutionFailure))
             {
                 return "Unable to connect to the server. Please check your internet connection.";

@@ -254,7 +254,15 @@ namespace eldaTor.Views
         }
 
         private void UpdateLoginButton()
-        {}
+        {
+            // Sign-in state can change on a background thread, so the button is set on the UI
+            // thread: "Sign In" opens the login view, "Account" the account view.
+            Dispatcher.UIThread.Post(() =>
+            {
+                LoginButton.Content = FirebaseAuthService.IsUserLoggedIn ? "Account" : "Sign In";
+                LoginButton.IsVisible = true;
+            });
+        }
 
         protected override async void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
         {

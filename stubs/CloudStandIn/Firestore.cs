@@ -9,7 +9,9 @@
 // that signed-in user, and its subscriptions/ and payments/ are read-only (the extension alone
 // writes them, and it never does here); claimedSubscriptions/{id} can be read when missing or
 // owned by the caller, and only created, with the caller as ownerUid. Everything else is open. A
-// bearer token that is not a live ID token gets 401 UNAUTHENTICATED.
+// bearer token that is not a live ID token gets 401 UNAUTHENTICATED, except "Bearer owner", which,
+// as in the Firebase emulator, passes every rule: a server writing as the Stripe extension or an
+// admin would (tests use it to set a paid state by their own call).
 //
 // Billing (Stripe extension pattern): a new customers/{uid}/checkout_sessions/{id} document gets a
 // url field pointing at {base}/checkout/{id}, a page that says payment is not available. Nothing
@@ -47,7 +49,9 @@ static class Firestore
 
         string? caller = null;
         string auth = ctx.Request.Headers.Authorization.ToString();
-        if (auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && auth[7..].Trim().Length > 0)
+        if (auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && auth[7..].Trim() == Owner)
+            caller = Owner;
+        else if (auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && auth[7..].Trim().Length > 0)
         {
             lock (st) caller = st.UidForIdToken(auth[7..].Trim());
             if (caller == null) throw new ApiError(401, "UNAUTHENTICATED", "Request had invalid authentication credentials. Expected OAuth 2 access token, login cookie or other valid authentication credential.");
@@ -146,8 +150,11 @@ static class Firestore
         return new JsonObject { [kind] = norm };
     }
 
+    const string Owner = "owner";
+
     static void Check(string rel, string? caller, Op op, JsonObject? existing, JsonObject? incoming)
     {
+        if (caller == Owner) return;
         var s = rel.Split('/');
         bool ok = s[0] switch
         {
