@@ -193,9 +193,10 @@ namespace eldaTor
         }
 
         /// <summary>
-        /// Yields null when the visual root is not a Window.
+        /// Yields null when the view is not hosted in a Window (its visual root is the window's
+        /// host, so the window is found as its top level).
         /// </summary>
-        private Avalonia.Controls.Window GetWindowa() => this.VisualRoot as Avalonia.Controls.Window;
+        private Avalonia.Controls.Window GetWindowa() => TopLevel.GetTopLevel(this) as Avalonia.Controls.Window;
 
         private async void OnBackButtonClick(object sender, RoutedEventArgs e)
         {

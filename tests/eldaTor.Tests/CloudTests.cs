@@ -347,4 +347,141 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
             Assert.Equal("None", UserLocalData.CurrentUserRole);
         }
     }
+
+    private static async Task<AdminPortalView> OpenAdminPortalAsync()
+    {
+        var school = new SchoolPaymentView();
+        NavigationManager.NavigateViews(school, NavigationManager.CurrentRoomBank.Payments, useTransition: false);
+        Dispatcher.UIThread.RunJobs();
+        Click(school.SchoolsButton);
+        return await Shown<AdminPortalView>();
+    }
+
+    private static TextBox EmailBox(AdminPortalView portal, int row) =>
+        (TextBox)((StackPanel)portal.TextBoxContainer.Children[row]).Children[1];
+
+    // A school admin with a two-seat staff subscription (written as the Stripe extension would)
+    // gets two licences, fills them from an imported list and saves; the staff member then signs
+    // in with the Staff License role, and their classes stay on the device.
+    [AvaloniaFact]
+    public async Task Admin_portal_assigns_licences_and_licensed_staff_stay_local()
+    {
+        var menu = await StartAsync();
+        await SignUpAsync(menu, NewEmail());
+        string adminUid = FirebaseAuthService.GetCurrentUserId();
+        await WriteCloudDocAsync($"customers/{adminUid}/subscriptions/sub_staff",
+            new { role = S("staffLicense"), status = S("active"), quantity = new { integerValue = "2" } });
+        var portal = await OpenAdminPortalAsync();
+        await Until(() => portal.TextBoxContainer.Children.Count == 2);
+
+        string staff = NewEmail(), other = NewEmail();
+        Click(portal.ImportEmailsButton);
+        await Until(() => OpenedWith("Please enter one email per line.") != null);
+        var dialog = OpenedWith("Please enter one email per line.")!;
+        dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = $"{staff}\n{other}\n";
+        Click(dialog.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Import"));
+        Assert.Equal(other, EmailBox(portal, 1).Text);
+        Click(portal.SaveButton);
+        await Until(() => portal.InfoText.Text == "Emails Updated!");
+        Assert.Equal(new[] { other, staff }, (await FirebaseAuthService.GetLicensesForCurrentAdmin()).Select(l => l.Email).Order());
+
+        await SignUpAsync(await StartAsync(), staff);
+        Assert.Equal("Staff License", UserLocalData.CurrentUserRole);
+        ClassesManager.AddClass("Staff room 4");
+        Assert.True(ClassesManager.ClassesList.Single(c => c.ClassName == "Staff room 4").IsLocal);
+        await Task.Delay(1000);
+        Assert.DoesNotContain("Staff room 4", Field(await CloudDocAsync("customers/" + FirebaseAuthService.GetCurrentUserId()), "classesJson") ?? "");
+    }
+
+    [AvaloniaTheory]
+    [InlineData("1")]
+    [InlineData("2")]
+    public async Task The_first_licence_purchase_needs_two_and_stays_unpaid(string quantity)
+    {
+        var menu = await StartAsync();
+        await SignUpAsync(menu, NewEmail());
+        string opened = FakeBrowser();
+        var portal = await OpenAdminPortalAsync();
+
+        portal.QuantityTextBox.Text = quantity;
+        Click(portal.PurchaseLicensesButton);
+
+        if (quantity == "1")
+        {
+            await Until(() => portal.InfoText.Text == "First purchase must be 2 or more licenses.");
+            return;
+        }
+        await Until(() => File.Exists(opened));
+        string url = File.ReadAllText(opened).Trim();
+        Assert.Contains("Payment is not available", await Http.GetStringAsync(url));
+        var session = await CloudDocAsync($"customers/{FirebaseAuthService.GetCurrentUserId()}/checkout_sessions/{url.Split('/')[^1]}");
+        Assert.Equal("2", (string?)session?["fields"]?["quantity"]?["integerValue"]);
+        Assert.Empty(await FirebaseAuthService.GetLicensesForCurrentAdmin());
+    }
+
+    // A class made while signed in goes to the account's cloud document; after the device's copy
+    // is gone (sign out, restart), signing in again brings it back.
+    [AvaloniaFact]
+    public async Task A_class_made_signed_in_is_kept_in_the_cloud_and_fetched_after_a_restart()
+    {
+        var menu = await StartAsync();
+        string email = NewEmail();
+        await SignUpAsync(menu, email);
+        string uid = FirebaseAuthService.GetCurrentUserId();
+
+        ClassesManager.AddClass("Room 12");
+
+        await UntilAsync(async () => Field(await CloudDocAsync("customers/" + uid), "classesJson")?.Contains("Room 12") == true);
+        menu = await StartAsync();
+        Assert.DoesNotContain(ClassesManager.ClassesList, c => c.ClassName == "Room 12");
+        await SubmitLoginAsync(menu, email, "secret1", v => v.SignInButton);
+        await Shown<MainMenuView>();
+        Assert.False(ClassesManager.ClassesList.Single(c => c.ClassName == "Room 12").IsLocal);
+    }
+
+    [AvaloniaFact]
+    public async Task A_local_class_moves_to_the_cloud_when_the_sign_in_prompt_is_accepted()
+    {
+        var menu = await StartAsync();
+        ClassesManager.AddClass("Local 3B");
+        Assert.True(ClassesManager.ClassesList.Single(c => c.ClassName == "Local 3B").IsLocal);
+
+        await SubmitLoginAsync(menu, NewEmail(), "secret1", v => v.SignUpButton);
+        await Until(() => OpenedWith("move them to your account") != null);
+        Click(OpenedWith("move them to your account")!.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Yes"));
+        await Shown<MainMenuView>();
+
+        string uid = FirebaseAuthService.GetCurrentUserId();
+        await UntilAsync(async () => Field(await CloudDocAsync("customers/" + uid), "classesJson")?.Contains("Local 3B") == true);
+        Assert.False(ClassesManager.ClassesList.Single(c => c.ClassName == "Local 3B").IsLocal);
+    }
+
+    [AvaloniaFact]
+    public async Task An_announcement_written_to_the_cloud_shows_on_the_main_menu()
+    {
+        await WriteCloudDocAsync("appConfig/mainMenuUpdate", new
+        {
+            id = new { integerValue = "7" }, color = S("red"),
+            desktopMessage = S("New posters are here"), destinationUrl = S("https://www.eldator.example/posters")
+        });
+
+        var menu = await StartAsync();
+
+        await Until(() => menu.UpdatePanel.IsVisible);
+        Assert.Equal("New posters are here", menu.NewUpdateText.Text);
+        Click(menu.DismissButton);
+        Assert.False(menu.UpdatePanel.IsVisible);
+        Assert.True(UserLocalData.SlideViewedFlags["UpdateDismissed_7"]);
+    }
+
+    [AvaloniaFact]
+    public async Task The_error_log_is_written_to_the_cloud()
+    {
+        string marker = "boom " + Guid.NewGuid();
+
+        await FirestoreLogger.LogErrorAsync(new InvalidOperationException(marker), "during a test");
+
+        var logs = (await CloudDocAsync("errorLogs"))!["documents"]!.AsArray();
+        Assert.Contains(logs, d => Field(d!.AsObject(), "Message") == marker && Field(d.AsObject(), "AdditionalData") == "during a test");
+    }
 }
