@@ -383,7 +383,7 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         Assert.Equal(other, EmailBox(portal, 1).Text);
         Click(portal.SaveButton);
         await Until(() => portal.InfoText.Text == "Emails Updated!");
-        Assert.Equal(new[] { other, staff }, (await FirebaseAuthService.GetLicensesForCurrentAdmin()).Select(l => l.Email).Order());
+        Assert.Equal(new[] { staff, other }.Order(), (await FirebaseAuthService.GetLicensesForCurrentAdmin()).Select(l => l.Email).Order());
 
         await SignUpAsync(await StartAsync(), staff);
         Assert.Equal("Staff License", UserLocalData.CurrentUserRole);
@@ -419,10 +419,10 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         Assert.Empty(await FirebaseAuthService.GetLicensesForCurrentAdmin());
     }
 
-    // A class made while signed in goes to the account's cloud document; after the device's copy
-    // is gone (sign out, restart), signing in again brings it back.
+    // A class and a routine made while signed in go to the account's cloud document; after the
+    // device's copy is gone (sign out, restart), signing in again brings them back.
     [AvaloniaFact]
-    public async Task A_class_made_signed_in_is_kept_in_the_cloud_and_fetched_after_a_restart()
+    public async Task Classes_and_routines_made_signed_in_are_kept_in_the_cloud_and_fetched_after_a_restart()
     {
         var menu = await StartAsync();
         string email = NewEmail();
@@ -430,13 +430,17 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         string uid = FirebaseAuthService.GetCurrentUserId();
 
         ClassesManager.AddClass("Room 12");
+        RoutinesManager.CreateRoutine("Morning bell", new TimeSpan(8, 0, 0), new() { DayOfWeek.Monday }, new(), false, false, null);
 
         await UntilAsync(async () => Field(await CloudDocAsync("customers/" + uid), "classesJson")?.Contains("Room 12") == true);
+        await UntilAsync(async () => Field(await CloudDocAsync("customers/" + uid), "routinesJson")?.Contains("Morning bell") == true);
         menu = await StartAsync();
         Assert.DoesNotContain(ClassesManager.ClassesList, c => c.ClassName == "Room 12");
+        Assert.DoesNotContain(RoutinesManager.RoutineList, r => r.Name == "Morning bell");
         await SubmitLoginAsync(menu, email, "secret1", v => v.SignInButton);
         await Shown<MainMenuView>();
         Assert.False(ClassesManager.ClassesList.Single(c => c.ClassName == "Room 12").IsLocal);
+        await Until(() => RoutinesManager.RoutineList.Any(r => r.Name == "Morning bell" && !r.IsLocal));
     }
 
     [AvaloniaFact]
@@ -483,5 +487,21 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
 
         var logs = (await CloudDocAsync("errorLogs"))!["documents"]!.AsArray();
         Assert.Contains(logs, d => Field(d!.AsObject(), "Message") == marker && Field(d.AsObject(), "AdditionalData") == "during a test");
+    }
+
+    // The paywall's gate: with no role it refuses, sending a signed-out user to sign in and a
+    // signed-in one to the purchase view.
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task With_no_role_the_gate_asks_to_sign_in_or_to_buy(bool signedIn)
+    {
+        var menu = await StartAsync();
+        if (signedIn) await SignUpAsync(menu, NewEmail());
+
+        Assert.False(NavigationManager.IsRoleActiveOrTransition());
+
+        if (signedIn) await Shown<PaymentView>();
+        else await Shown<UserLoginView>();
     }
 }
