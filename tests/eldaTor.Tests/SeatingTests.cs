@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using eldaTor.Models;
 using eldaTor.Services;
 using eldaTor.Views;
@@ -160,7 +159,8 @@ public class SeatingTests
             layout.Seats.Select(s => (s.X, s.Y, s.Type)));
         Assert.Equal(new[] { RelativePosition.Front, RelativePosition.Front, RelativePosition.Middle }, layout.Seats.Select(s => s.RelativePosition));
         OpenList(Room.Layouts);
-        Assert.Contains(Cells<Button>(), b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Room 12"));
+        Click(Cells<Button>().Single(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Room 12")));
+        Assert.Equal(5, Current<LayoutEditorView>().Cells.Count(c => c.HasSeat)); // 1 + 2 + 2 cells
     }
 
     // A saved chart on a new layout, opened in the chart editor from the charts list.
