@@ -18,8 +18,9 @@ namespace eldaTor
     {
         private void InitializeComponent() => PopulateLayout(null!, this);
 
-        // The named controls the code-behind uses, looked up in the name scope PopulateLayout registers.
-        private T Find<T>(string name) where T : Control => this.FindControl<T>(name)!;
+        // The named controls the code-behind uses, looked up in the name scope PopulateLayout registers;
+        // null while PopulateLayout is still building (the handlers check for that).
+        private T Find<T>(string name) where T : Control => NameScope.GetNameScope(this)?.Find<T>(name)!;
         internal ComboBox AmPmSelector => Find<ComboBox>(nameof(AmPmSelector));
         internal ComboBox HourSelector => Find<ComboBox>(nameof(HourSelector));
         internal ComboBox MinuteSelector => Find<ComboBox>(nameof(MinuteSelector));
