@@ -595,6 +595,8 @@ public partial class ListView : UserControl
 
                     // Notes cards + bottom action row (+ / Record) stay scrollable as one list
                     var notesStack = new StackPanel { Spacing = 10 };
+                    Services.NotesAlertsService.AttachStopOnAnyInteraction(notesStack);
+                    _shownNotesCount = NotesManager.NotesList.Count;
                     foreach (var note in NotesManager.NotesList)
                     {
                         Control notesCell = CreateNotesCell(note);

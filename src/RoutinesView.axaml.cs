@@ -84,13 +84,12 @@ namespace eldaTor
                     }
                 }
                 customNameBox.IsVisible = true;
-                customNameBox.Text = routine.Name;
                 CustomBorder.IsVisible = true;
                 TtsPreviewButton.IsVisible = true;
                 // The placeholder name "New Routine" is shown as an empty box, so the teacher
                 // types a name instead of editing it. The routine itself still holds the
-                // placeholder until text is typed.
-                if (customNameBox.Text == "New Routine") customNameBox.Text = "";
+                // placeholder until text is typed (the box starts out null, so null sets no text).
+                customNameBox.Text = routine.Name == "New Routine" ? null : routine.Name;
             }
 
             // ─── DAYS TYPE / TOGGLES ───────────────────────────────────────

@@ -81,10 +81,11 @@ public class SetUpTests
     private static void Swipe(Window window, Control c)
     {
         var p = c.TranslatePoint(new Point(c.Bounds.Width - 40, c.Bounds.Height / 2), window)!.Value;
+        var q = c.TranslatePoint(new Point(0, c.Bounds.Height / 2), window)!.Value;
         window.MouseDown(p, MouseButton.Left);
         Thread.Sleep(100);
-        for (int dx = 20; dx <= c.Bounds.Width * 0.8; dx += 20) window.MouseMove(p - new Point(dx, 0));
-        window.MouseUp(p - new Point(c.Bounds.Width * 0.8, 0), MouseButton.Left);
+        for (int i = 1; i <= 10; i++) window.MouseMove(p + (q - p) * (i / 10.0));
+        window.MouseUp(q, MouseButton.Left);
         Settle(600);
     }
 
@@ -258,8 +259,11 @@ public class SetUpTests
         Settle();
     }
 
-    private static void Pick(ComboBox box, string item) =>
+    private static void Pick(ComboBox box, string item)
+    {
         box.SelectedItem = box.Items.OfType<object>().First(i => (i as ComboBoxItem)?.Content as string == item || i as string == item);
+        Settle();
+    }
 
     [AvaloniaFact]
     public void A_routine_is_added_edited_and_deleted_from_Set_Up_Routines()
@@ -302,5 +306,220 @@ public class SetUpTests
         Assert.Empty(RoutinesManager.RoutineList);
         UserLocalData.LoadData();
         Assert.Empty(UserLocalData.CreatedRoutines);
+    }
+
+    [AvaloniaFact]
+    public void Without_a_role_a_third_routine_is_refused_and_sign_in_is_shown()
+    {
+        Start();
+        NavigationManager.NavigateViews(new ListView(), Room.RoutinesList, false);
+        Settle();
+        for (int i = 0; i < 2; i++)
+        {
+            Click(Current, "+");
+            Back((RoutinesView)Current);
+        }
+        Assert.Equal(2, Current.GetVisualDescendants().OfType<TextBlock>().Count(t => t.Text == "New Routine"));
+
+        Click(Current, "+");
+
+        Assert.Equal(2, RoutinesManager.RoutineList.Count);
+        Assert.Equal(Room.Login, NavigationManager.CurrentRoomState);
+    }
+
+    [AvaloniaFact]
+    public void Block_rotations_replace_the_weekdays_and_reopen_as_rotation_days()
+    {
+        var window = Start();
+        NavigationManager.SelectedRoutine = RoutinesManager.CreateRoutine("Math", TimeSpan.FromHours(9),
+            new List<DayOfWeek> { DayOfWeek.Monday }, new List<int>(), false, false, null!);
+        var editor = OpenRoutineEditor(() => { NavigationManager.NavigateViews(new RoutinesView(), Room.RoutinesCreate, false); Settle(); });
+
+        Pick(editor.DaysTypeSelector, "Block Rotations");
+        Press(window, editor.FindControl<Border>("CustomDay3")!);
+        Back(editor);
+
+        var routine = RoutinesManager.RoutineList.Single();
+        Assert.Empty(routine.Days!);
+        Assert.Equal(new[] { 3 }, routine.CustomDays);
+        editor = OpenRoutineEditor(() => { NavigationManager.NavigateViews(new RoutinesView(), Room.RoutinesCreate, false); Settle(); });
+        Assert.Equal("Block Rotations", (editor.DaysTypeSelector.SelectedItem as ComboBoxItem)?.Content);
+        Assert.True(editor.DayRotationsStackPanel1.IsVisible);
+        Assert.False(editor.DaysOfTheWeekStackPanel1.IsVisible);
+    }
+
+    // ---------------------------------------------------------------- the routine scheduler
+
+    /// <summary>The scheduler's minute tick, run now (it waits a second into the minute, then fires what is due).</summary>
+    private static void Tick()
+    {
+        typeof(RoutineScheduler).GetMethod("OnTimerElapsed", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object?[] { null, null });
+        Settle(2500);
+    }
+
+    /// <summary>The current minute, taken early enough in it that the tick still falls in it.</summary>
+    private static TimeSpan ThisMinute()
+    {
+        while (DateTime.Now.Second >= 50) Thread.Sleep(200);
+        return new(DateTime.Now.Hour, DateTime.Now.Minute, 0);
+    }
+
+    [AvaloniaFact]
+    public void At_a_routine_s_time_the_scheduler_plays_it_resets_the_tools_and_changes_class()
+    {
+        Start();
+        ClassesManager.AddClass("Room A");
+        ClassesManager.AddClass("Room B");
+        var (a, b) = (ClassesManager.ClassesList[0], ClassesManager.ClassesList[1]);
+        ClassesManager.SelectClass(a.Id);
+        Settle();
+        TalliesSettings.CurrentGoodTallies = 5;
+        RoutineScheduler.Stop();
+        SoundManager.Instance.StopAllSounds();
+        RoutinesManager.CreateRoutine("Recess", ThisMinute(), new List<DayOfWeek> { DateTime.Now.DayOfWeek }, new List<int>(), false, true, b);
+
+        Tick();
+
+        Assert.Equal("Recess", UserLocalData.LastRoutineToFire);
+        Assert.True(SoundManager.Instance.IsSoundPlaying("routine_alert"));
+        Assert.Equal(0, a.BehaviorState.GoodTallies);
+        Assert.Equal(b.Id, ClassesManager.GetSelectedClass()!.Id);
+    }
+
+    [AvaloniaTheory]
+    [InlineData(3, "Off", 0, true)]            // today is rotation day 3
+    [InlineData(2, "Off", 0, false)]           // another rotation day
+    [InlineData(3, "MuteBlockDays", 0, false)] // rotation-day routines muted
+    [InlineData(3, "Off", 2, false)]           // a third routine, beyond the two without a role
+    public void A_rotation_day_routine_fires_on_its_day_unless_muted_or_beyond_the_free_two(
+        int today, string muteMode, int routinesBefore, bool fires)
+    {
+        Start();
+        RoutineScheduler.Stop();
+        var time = ThisMinute();
+        for (int i = 0; i < routinesBefore; i++)
+            RoutinesManager.CreateRoutine($"Earlier {i}", time, new List<DayOfWeek>(), new List<int>(), false, false, null!);
+        RoutinesManager.CreateRoutine("Science", time, new List<DayOfWeek>(), new List<int> { 3 }, false, false, null!);
+        RoutinesManager.CurrentRotationDay = today;
+        RoutinesManager.RoutineMuteMode = Enum.Parse<RoutinesManager.RoutineMuteOptions>(muteMode);
+        UserLocalData.LastRoutineToFire = "";
+
+        try { Tick(); }
+        finally { RoutinesManager.RoutineMuteMode = RoutinesManager.RoutineMuteOptions.Off; }
+
+        Assert.Equal(fires, UserLocalData.LastRoutineToFire == "Science");
+    }
+
+    // ---------------------------------------------------------------- notes
+
+    private static TextBox NoteBox(string? text) =>
+        Current.GetVisualDescendants().OfType<TextBox>().First(t => t.Watermark == "Add notes..." && (t.Text ?? "") == (text ?? ""));
+
+    [AvaloniaFact]
+    public void Notes_are_added_edited_deleted_and_loaded_again_at_start()
+    {
+        var window = Start();
+        UserLocalData.SlideViewedFlags.Remove(nameof(Room.NotesFeatureSlide));
+        OpenSetUp("Notes");
+        Click(Current, "Try It!");
+        Assert.Equal(Room.Notes, NavigationManager.CurrentRoomState);
+
+        Click(Current, "Add Note");
+        Click(Current, "Add Note");
+        Assert.Equal(2, NotesManager.NotesList.Count);
+        var first = Current.GetVisualDescendants().OfType<TextBox>().First(t => t.Watermark == "Add notes...");
+        first.Focus();
+        first.Text = "Call Ava's mum";
+        NoteBox(null).Focus();
+        var second = NoteBox(null).GetVisualAncestors().OfType<Border>().First(b => b.Tag is CreatedNotes);
+        Swipe(window, second.Child!);
+
+        Assert.Equal("Call Ava's mum", NotesManager.NotesList.Single().UserText);
+        Start2();
+        Assert.Equal("Call Ava's mum", NotesManager.NotesList.Single().UserText);
+    }
+
+    /// <summary>The program started again, on the data saved so far.</summary>
+    private static void Start2()
+    {
+        new MainWindow().Show();
+        Settle();
+    }
+
+    [AvaloniaFact]
+    public void A_note_saved_while_the_notes_list_is_shown_appears_in_it()
+    {
+        Start();
+        NavigationManager.NavigateViews(new ListView(), Room.Notes, false);
+        Settle();
+
+        NotesManager.AddCurrentNoteAsync("Book the hall").Wait();
+        Settle();
+
+        Assert.NotNull(NoteBox("Book the hall"));
+    }
+
+    [AvaloniaFact]
+    public void After_its_slide_the_Notes_and_Seating_entries_ask_a_user_without_a_role_to_sign_in()
+    {
+        Start();
+        SeenSlide(Room.NotesFeatureSlide);
+        SeenSlide(Room.SeatingSlide);
+        OpenSetUp("Notes");
+        Assert.Equal(Room.Login, NavigationManager.CurrentRoomState);
+        NavigationManager.NavigateViews(new FeaturesMenu(), Room.Features, false);
+        Settle();
+        Click(Current, "Seating");
+        Assert.Equal(Room.Login, NavigationManager.CurrentRoomState);
+    }
+
+    [AvaloniaTheory]
+    [InlineData(NotesSettings.AlertsAnyNotes, true)]
+    [InlineData(NotesSettings.AlertsNewNotesOnly, false)]
+    public void The_daily_reminder_chimes_and_opens_the_notes_list_when_there_is_a_note_to_see(string mode, bool alerts)
+    {
+        Start();
+        NotesManager.NotesList.Add(new CreatedNotes { UserText = "Seen already", IsNew = false });
+        NotesSettings.DaileyAlerts = mode;
+        SoundManager.Instance.StopAllSounds();
+        try
+        {
+            NotesAlertsService.OnNotesAlertFired();
+            Settle();
+            Assert.Equal(alerts, SoundManager.Instance.IsSoundPlaying("NotesPulse"));
+            Assert.Equal(alerts ? Room.Notes : Room.MainMenu, NavigationManager.CurrentRoomState);
+        }
+        finally
+        {
+            NotesSettings.DaileyAlerts = NotesSettings.AlertsOff;
+            NotesAlertsService.StopPingLoop("test over");
+        }
+    }
+}
+
+/// <summary>Google Classroom import, against the cloud stand-in's Classroom API.</summary>
+public class GoogleClassroomImportTests : IClassFixture<CloudStandInFixture>
+{
+    [AvaloniaFact]
+    public void Ticked_Classroom_courses_become_classes_with_their_students()
+    {
+        Environment.SetEnvironmentVariable("ELDATOR_GOOGLE_TOKEN", "stand-in-token");
+        SetUpTests.Start();
+        NavigationManager.NavigateViews(new ListView(), Room.Classes, false);
+        SetUpTests.Settle();
+
+        SetUpTests.Click(SetUpTests.Current, "Import From Google Classroom");
+        for (int i = 0; i < 50 && NavigationManager.CurrentRoomState != Room.GoogleClassroomImportClasses; i++) SetUpTests.Settle(100);
+        SetUpTests.Find<CheckBox>(SetUpTests.Current, "Grade 4 Homeroom - Room 12").IsChecked = true;
+        SetUpTests.Click(SetUpTests.Current, "Import");
+        for (int i = 0; i < 50 && NavigationManager.CurrentRoomState != Room.Classes; i++) SetUpTests.Settle(100);
+
+        var imported = ClassesManager.ClassesList.Single();
+        Assert.Equal("Grade 4 Homeroom - Room 12", imported.ClassName);
+        Assert.Equal(new[] { "Ada", "Grace", "Alan", "Katherine" }, imported.Students.Select(s => s.Name));
+        UserLocalData.LoadData();
+        Assert.Equal(4, UserLocalData.CreatedClasses.Single().Students.Count);
+        Assert.NotNull(SetUpTests.Find<Button>(SetUpTests.Current, "Grade 4 Homeroom - Room 12"));
     }
 }
