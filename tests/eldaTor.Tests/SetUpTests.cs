@@ -126,7 +126,7 @@ public class SetUpTests
     }
 
     [AvaloniaFact]
-    public void Students_are_added_with_pronunciation_and_pasted_one_per_line()
+    public void Students_are_added_with_pronunciation_pasted_one_per_line_and_deleted()
     {
         Start();
         ClassesManager.AddClass("Room 8");
@@ -144,13 +144,17 @@ public class SetUpTests
         Click(Current, "Bulk Add");
         Current.GetVisualDescendants().OfType<TextBox>().Single().Text = "Ava\r\n\r\n  Ben \nCal";
         Click(Current, "Add All");
-
         Assert.Equal(new[] { "Siobhan", "Ava", "Ben", "Cal" }, room.Students.Select(s => s.Name));
-        Assert.Equal("shi-vawn", room.Students[0].Pronunciation);
-        Assert.Equal(4, Current.GetVisualDescendants().OfType<TextBox>().Count(t => t.Watermark == "Name"));
+
+        var benRow = Current.GetVisualDescendants().OfType<TextBox>().First(t => t.Text == "Ben").GetVisualParent<Grid>()!;
+        benRow.Children.OfType<Button>().First().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Settle();
+
+        Assert.Equal(new[] { "Siobhan", "Ava", "Cal" }, room.Students.Select(s => s.Name));
+        Assert.Equal(3, Current.GetVisualDescendants().OfType<TextBox>().Count(t => t.Watermark == "Name"));
         var saved = Saved("Room 8")!.Students;
         Assert.Equal("shi-vawn", saved.Single(s => s.Name == "Siobhan").Pronunciation);
-        Assert.Equal(4, saved.Count);
+        Assert.Equal(3, saved.Count);
     }
 
     [AvaloniaFact]
@@ -350,11 +354,11 @@ public class SetUpTests
 
     // ---------------------------------------------------------------- the routine scheduler
 
-    /// <summary>The scheduler's minute tick, run now (it waits a second into the minute, then fires what is due).</summary>
+    /// <summary>The scheduler's minute tick, run now on a pool thread as its timer does (it waits a second, then fires what is due).</summary>
     private static void Tick()
     {
-        typeof(RoutineScheduler).GetMethod("OnTimerElapsed", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, new object?[] { null, null });
+        var onTimer = typeof(RoutineScheduler).GetMethod("OnTimerElapsed", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Task.Run(() => onTimer.Invoke(null, new object?[] { null, null }));
         Settle(2500);
     }
 
