@@ -17,6 +17,11 @@ namespace eldaTor;
 /// </summary>
 public partial class SettingsView : UserControl
 {
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+
     protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {
         base.OnAttachedToVisualTree(e);

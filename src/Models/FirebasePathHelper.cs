@@ -31,7 +31,7 @@ namespace eldaTor.Models
             string encodedPath = Uri.EscapeDataString(gcsPath).Replace("/", "%2F");
             
             // Re-join with base
-            return FirebaseBaseUrl + encodedPath + "?alt=media";
+            return Services.FirebaseAuthService.CloudUrl(FirebaseBaseUrl + encodedPath + "?alt=media");
         }
     }
 }

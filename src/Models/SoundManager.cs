@@ -168,8 +168,8 @@ public class SoundManager
 
     /// <summary>
     /// Lookup order: an existing rooted path as given, then the input under BaseDirectory/Sounds,
-    /// then the bare name with each extension in Sounds. For "bell" that tries Sounds/bell, then
-    /// Sounds/bell.mp3, then Sounds/bell.wav, and so on.
+    /// then the bare name with each extension in Sounds, then in its subfolders. For "bell" that
+    /// tries Sounds/bell, then Sounds/bell.mp3, then Sounds/bell.wav, and so on.
     /// </summary>
     private static string? ResolveDesktopPath(string input)
     {
@@ -201,6 +201,9 @@ public class SoundManager
                 return attempt;
         }
 
-        return null;
+        // The tools play alerts kept in subfolders (Alerts, Good Sounds, Bad Sounds …) by bare
+        // name too, so those are looked up there last.
+        return exts.Select(ext => Directory.EnumerateFiles(Path.Combine(baseDir, "Sounds"), nameOnly + ext, SearchOption.AllDirectories).FirstOrDefault())
+                   .FirstOrDefault(found => found != null);
     }
 }

@@ -30,7 +30,8 @@ namespace eldaTor.Models
 
         private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
-        private readonly string? _baseUrl;
+        private static string? _baseUrl =>
+            Environment.GetEnvironmentVariable("ELDATOR_CLOUD_URL") is { } url && !string.IsNullOrWhiteSpace(url) ? url.Trim().TrimEnd('/') : null;
         private readonly string _cacheFolder;
 
         /// <summary>
@@ -45,9 +46,6 @@ namespace eldaTor.Models
 
         private TextToSpeechManager()
         {
-            string? url = Environment.GetEnvironmentVariable("ELDATOR_CLOUD_URL");
-            _baseUrl = string.IsNullOrWhiteSpace(url) ? null : url.Trim().TrimEnd('/');
-
             // Next to the user's data file (see UserLocalData), in its own folder.
             // Made absolute, since SoundManager plays a path only when it is rooted.
             _cacheFolder = Path.GetFullPath(Path.Combine(

@@ -30,6 +30,7 @@ namespace eldaTor.Views
             RoutineScheduler.Start();
             NotesAlertsService.ApplyFromSettings();
             BrownNoiseManager.ApplySavedSetting();
+            MusicBoxManager.Initialize();
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();
