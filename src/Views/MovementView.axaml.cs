@@ -170,8 +170,8 @@ namespace eldaTor.Views
                 _navigationCancellationTokenSource?.Cancel();
                 // Called twice, which navigates back two steps. Any exception from these calls is
                 // swallowed.
-                NavigationManager.NavigateBackAsync();
-                NavigationManager.NavigateBackAsync();
+                NavigationManager.NavigateBackAsync(false);
+                NavigationManager.NavigateBackAsync(false);
             }
             catch
             {

@@ -138,7 +138,7 @@ public class ToolsTests : IClassFixture<CloudStandInFixture>
     }
 
     [AvaloniaFact]
-    public async Task Right_click_resets_one_tool_and_retires_the_hint()
+    public async Task Right_click_or_hold_resets_one_tool_and_retires_the_hint()
     {
         MakeClass("Ada");
         NoiseMeterSettings.CurrentNoiseMarks = 3;
@@ -149,7 +149,15 @@ public class ToolsTests : IClassFixture<CloudStandInFixture>
         Assert.Equal(0, NoiseMeterSettings.CurrentNoiseMarks);
         Assert.Equal(1, TalliesSettings.CurrentBadTallies);
         Assert.True(UserLocalData.HasSeenResetMessage3);
-        Assert.IsType<SelectToolView>(NavigationManager.GetCurrentView());
+
+        // Holding a tile resets its tool too, and the release does not open it.
+        var p = menu.TalliesButton.TranslatePoint(new Point(20, 20), _window)!.Value;
+        _window.MouseDown(p, MouseButton.Left);
+        await Settle(500);
+        _window.MouseUp(p, MouseButton.Left);
+        await Settle();
+        Assert.Equal(0, TalliesSettings.CurrentBadTallies);
+        Assert.Same(menu, NavigationManager.GetCurrentView());
     }
 
     [AvaloniaFact]
@@ -206,11 +214,15 @@ public class ToolsTests : IClassFixture<CloudStandInFixture>
     [AvaloniaFact]
     public async Task Sticks_names_a_present_student_of_the_active_class_aloud()
     {
-        var cls = MakeClass("Ada", "Bo");
-        ClassesManager.AbsentStudents.Add(cls.Students[0]);
-        SticksSettings.ResetSticks();
+        MakeClass("Ada", "Bo");
         SticksSettings.Voice = SticksSettings.VoiceOptions.On;
         var menu = await StartAtToolsMenu();
+        Click(menu.AbsentButton);   // today's attendance: Ada is away
+        await Settle();
+        Tap(Current<ListView>().CustomCellContainer.Children.First(c => c.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Ada")));
+        Assert.Equal("Ada", ClassesManager.AbsentStudents.Single().Name);
+        await NavigationManager.NavigateBackAsync();
+        await Settle();
         var sticks = await OpenTool<SticksView>(menu.SticksButton);
         await Settle(300);
         Assert.Contains("Bo", new[] { sticks.NameA.Text, sticks.NameB.Text });
@@ -261,8 +273,7 @@ public class ToolsTests : IClassFixture<CloudStandInFixture>
         var groups = await OpenTool<GroupsView>(menu.GroupsButton);
         await Settle(1500);
         Assert.StartsWith("Unable to form groups.", groups.GroupDisplayPanel.Children.OfType<TextBlock>().Single().Text);
-        groups.ClickAction();   // not displaying: counts up the size instead of leaving
-        Click(groups.FindControl<Button>("BackButton") ?? groups.GetVisualDescendants().OfType<Button>().First(b => b != groups.ShowAllButton));
+        Click(groups.GetLogicalDescendants().OfType<Button>().First(b => b != groups.ShowAllButton));   // back
         await Settle();
     }
 
@@ -370,7 +381,7 @@ public class ToolsTests : IClassFixture<CloudStandInFixture>
             await Settle(900);
             Assert.True(view.OfflineBanner.IsVisible);
             Assert.Equal("Internet is needed to play music.", view.OfflineBannerText.Text);
-            Click(view.GetVisualDescendants().OfType<Button>().First());
+            Click(view.GetLogicalDescendants().OfType<Button>().First());   // back
             await Settle();
         }
         finally { Environment.SetEnvironmentVariable("ELDATOR_CLOUD_URL", cloud); }
@@ -386,7 +397,11 @@ public class ToolsTests : IClassFixture<CloudStandInFixture>
         var view = await OpenTool<BrainBreakView>(menu.BrainBreaksButton);
         Tap(view.FindControl<Image>(icon));
         await Settle(600);
-        Assert.IsType(activity, NavigationManager.GetCurrentView());
+        var current = NavigationManager.GetCurrentView();
+        Assert.IsType(activity, current);
+        activity.GetMethod("ClickAction")!.Invoke(current, null);   // a tap ends it
+        await Settle();
+        Assert.IsType<SelectToolView>(NavigationManager.GetCurrentView());
     }
 
     [AvaloniaFact]
