@@ -37,6 +37,7 @@ namespace eldaTor.Views
             if (OperatingSystem.IsMacOS()) SleepPreventer.PreventSleep();
             if (OperatingSystem.IsMacOS()) AppNapHelper.BeginActivity(NSActivityOptions.UserInitiated, "eldaTor keeps listening for shortcuts while in the background.");
             if (Environment.GetEnvironmentVariable("ELDATOR_TELEMETRY_CONNECTION") is { Length: > 0 } telemetryConnection) MyApp.Telemetry.Init(telemetryConnection);
+            MusicBoxManager.Initialize();
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();
