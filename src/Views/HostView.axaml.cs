@@ -41,7 +41,18 @@ namespace eldaTor.Views
 
             NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.MainMenu;
             ViewContentControl.Content = new MainMenuView();
+
+            // A screen is laid out at least DesignWidth wide and as tall as the window's shape
+            // gives, or larger if its content asks; the viewbox then scales it to the window.
+            SizeChanged += (_, e) =>
+            {
+                if (e.NewSize.Width <= 0 || e.NewSize.Height <= 0) return;
+                ViewContentControl.MinWidth = DesignWidth;
+                ViewContentControl.MinHeight = DesignWidth * e.NewSize.Height / e.NewSize.Width;
+            };
         }
+
+        private const double DesignWidth = 1000;
 
         /// <summary>
         /// Lets the host and its viewbox fill the whole window, as the full-screen tools need.
