@@ -27,7 +27,11 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
 
     static CloudTests() => Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => Opened.Add(w));
 
-    public CloudTests(CloudStandInFixture cloud) => _cloud = cloud;
+    public CloudTests(CloudStandInFixture cloud)
+    {
+        ProgramState.Reset();
+        _cloud = cloud;
+    }
 
     // The program as started, signed out, on its main menu (a fresh device: no data, no accounts made).
     private static async Task<MainMenuView> StartAsync()

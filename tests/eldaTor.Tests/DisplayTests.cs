@@ -18,6 +18,8 @@ namespace eldaTor.Tests;
 // Classroom display, hall pass, behaviour and hall-pass logs, and their settings rooms.
 public class DisplayTests : IClassFixture<CloudStandInFixture>
 {
+    public DisplayTests() => ProgramState.Reset();
+
     private static MainWindow? _window;
 
     private static MainWindow Start()

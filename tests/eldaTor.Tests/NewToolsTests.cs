@@ -13,6 +13,8 @@ namespace eldaTor.Tests;
 
 public class NewToolsTests : IClassFixture<CloudStandInFixture>
 {
+    public NewToolsTests() => ProgramState.Reset();
+
     private static Window? _lastOpened;
 
     static NewToolsTests() =>

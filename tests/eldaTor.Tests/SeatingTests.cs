@@ -18,6 +18,8 @@ namespace eldaTor.Tests;
 // generator, driven through the program's own screens and managers.
 public class SeatingTests
 {
+    public SeatingTests() => ProgramState.Reset();
+
     private static Window? _dialog;
     static SeatingTests() =>
         Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => { if (s is not MainWindow) _dialog = (Window)s!; });

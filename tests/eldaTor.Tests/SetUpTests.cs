@@ -19,6 +19,8 @@ namespace eldaTor.Tests;
 /// <summary>The "Set Up" screens, run from the started program as a new user (no role) would.</summary>
 public class SetUpTests
 {
+    public SetUpTests() => ProgramState.Reset();
+
     private static readonly List<Window> Dialogs = new();
 
     static SetUpTests() =>
@@ -503,8 +505,12 @@ public class SetUpTests
 }
 
 /// <summary>Google Classroom import, against the cloud stand-in's Classroom API.</summary>
-public class GoogleClassroomImportTests : IClassFixture<CloudStandInFixture>
+public class GoogleClassroomImportTests : IClassFixture<CloudStandInFixture>, IDisposable
 {
+    public GoogleClassroomImportTests() => ProgramState.Reset();
+
+    public void Dispose() => Environment.SetEnvironmentVariable("ELDATOR_GOOGLE_TOKEN", null);
+
     [AvaloniaFact]
     public void Ticked_Classroom_courses_become_classes_with_their_students()
     {

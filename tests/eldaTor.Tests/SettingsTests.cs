@@ -16,8 +16,12 @@ namespace eldaTor.Tests;
 
 // Settings, Info/Help, app guides and slides, app update, the window's pop-up and the background
 // parts, each driven from the started program.
-public class SettingsTests
+public class SettingsTests : IDisposable
 {
+    public SettingsTests() => ProgramState.Reset();
+
+    public void Dispose() => Environment.SetEnvironmentVariable("ELDATOR_UPDATE_URL", null);
+
     static MainWindow Start()
     {
         var window = new MainWindow();

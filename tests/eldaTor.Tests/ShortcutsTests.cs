@@ -21,7 +21,11 @@ public class ShortcutsTests : IClassFixture<CloudStandInFixture>, IDisposable
 {
     private readonly CloudStandInFixture _cloud;
 
-    public ShortcutsTests(CloudStandInFixture cloud) => _cloud = cloud;
+    public ShortcutsTests(CloudStandInFixture cloud)
+    {
+        ProgramState.Reset();
+        _cloud = cloud;
+    }
 
     // Leaves no clap listener, paid role or voice command behind for the next tests.
     public void Dispose()

@@ -9,6 +9,8 @@ namespace eldaTor.Tests;
 
 public class StartTests
 {
+    public StartTests() => ProgramState.Reset();
+
     [AvaloniaFact]
     public void Program_starts_into_the_main_menu()
     {

@@ -19,6 +19,8 @@ namespace eldaTor.Tests;
 /// would: tiles, taps, the microphone (a WAV), the cloud stand-in for speech and music.
 public class ToolsTests : IClassFixture<CloudStandInFixture>
 {
+    public ToolsTests() => ProgramState.Reset();
+
     private static MainWindow _window;
 
     /// Lets ms pass, and any screen change under way end.
