@@ -190,47 +190,8 @@ namespace eldaTor.Models {
         tcs.TrySetResult(false);
         return tcs.Task;
       }
-      if (OperatingSystem.IsAndroid()) {
-        tcs.TrySetResult(false);
-        return tcs.Task;
-      }
-
-      Dispatcher.UIThread.Post(() => {
-        var owner = (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
-        var okayBtn = new Button { Content = "Okay", MinWidth = 100 };
-        var dontShowBtn = new Button { Content = "Don't Show Again", MinWidth = 100 };
-        var dlg = new Window {
-          Title = title,
-          Width = 460,
-          Height = 220,
-          CanResize = false,
-          WindowStartupLocation = WindowStartupLocation.CenterOwner,
-          Content = new StackPanel {
-            Margin = new Thickness(18),
-            Spacing = 14,
-            Children = {
-              new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap },
-              new StackPanel {
-                Orientation = Orientation.Horizontal,
-                Spacing = 10,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                Children = { okayBtn, dontShowBtn }
-              }
-            }
-          }
-        };
-
-        // Only "Don't Show Again" answers true; Okay and closing the window answer false.
-        var completed = false;
-        okayBtn.Click += (_, _) => { completed = true; tcs.TrySetResult(false); dlg.Close(); };
-        dontShowBtn.Click += (_, _) => { completed = true; tcs.TrySetResult(true); dlg.Close(); };
-        dlg.Closed += (_, _) => { if (!completed) tcs.TrySetResult(false); };
-
-        if (owner != null) dlg.ShowDialog(owner);
-        else dlg.Show();
-      });
-
-      return tcs.Task;
+      // Only "Don't Show Again" answers true; Okay and closing the window answer false.
+      return ShowDeleteConfirmationAsync(title, message, "Don't Show Again", "Okay");
     }
 
     public static Task<string> ShowTextInputPromptAsync(string title, string message, string defaultText = "") {
