@@ -33,7 +33,7 @@ namespace eldaTor
             UpdateBorder(TripleClapBorder, TripleClapImage, ShortcutsManager.TripleClapShortcut);
         }
 
-        private void UpdateBorder(Border border, Image image, ShortcutsManager.ShortcutOptions shortcut)
+        internal static void UpdateBorder(Border border, Image image, ShortcutsManager.ShortcutOptions shortcut)
         {
             // The background is set before the image so the tile still takes its tool colour when
             // the image fails to load.
@@ -65,7 +65,7 @@ namespace eldaTor
         /// The key, volume, mirror, clock and None options have no entry here, so they take the
         /// same grey (#E2E2E2) that the markup gives the tiles before the first refresh.
         /// </summary>
-        private Color GetColorForShortcut(ShortcutsManager.ShortcutOptions shortcut)
+        private static Color GetColorForShortcut(ShortcutsManager.ShortcutOptions shortcut)
         {
             return shortcut switch
             {
@@ -92,7 +92,7 @@ namespace eldaTor
         /// returns null. None and the fallback both point to a blank image, which clears the tile's
         /// picture rather than leaving the old one.
         /// </summary>
-        private string GetImageForShortcut(ShortcutsManager.ShortcutOptions shortcut)
+        private static string GetImageForShortcut(ShortcutsManager.ShortcutOptions shortcut)
         {
             return shortcut switch
             {

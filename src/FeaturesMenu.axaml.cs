@@ -5,8 +5,8 @@ using eldaTor.Models;
 namespace eldaTor;
 
 /// <summary>
-/// The "Set Up" hub: classes, routines, notes, seating and the shortcut screens. Each entry shows
-/// its intro slide the first time, as the other hubs do.
+/// The "Set Up" hub: classes, routines, notes, seating, the shortcut screens and voice control.
+/// Each entry shows its intro slide the first time, as the other hubs do.
 /// </summary>
 public partial class FeaturesMenu : UserControl
 {
@@ -71,5 +71,15 @@ public partial class FeaturesMenu : UserControl
     private void Button_Click_Phone(object? sender, RoutedEventArgs e)
     {
         NavigationManager.ShowOrRun(NavigationManager.CurrentRoomBank.iPhoneSlide, new WatchView(), NavigationManager.CurrentRoomBank.iPhoneShortcuts);
+    }
+
+    private void Button_Click_Shutter(object? sender, RoutedEventArgs e)
+    {
+        NavigationManager.NavigateViews(new ShutterShortcutsView(), NavigationManager.CurrentRoomBank.ShutterShortcuts);
+    }
+
+    private void Button_Click_Voice(object? sender, RoutedEventArgs e)
+    {
+        NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.VoiceControl);
     }
 }

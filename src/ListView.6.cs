@@ -1955,6 +1955,28 @@ public partial class ListView : UserControl
                 }
                 break;
             }
+            case NavigationManager.CurrentRoomBank.VoiceControl:
+            {
+                // Each command turns on or off in place; listening runs while any is on.
+                TopImage.Source = new Bitmap(AssetLoader.Open(new Uri("avares://eldaTor/Assets/Images/TopBorderSmall/white_border_small.png")));
+                TopImage.Margin = new Thickness(-100, 0, 0, 0);
+                foreach (var (tool, name) in new[] { ("Timer", "Timer"), ("Groups", "Groups"), ("BrainBreaks", "Brain Breaks") })
+                {
+                    bool on = UserLocalData.VoiceCommandsEnabled.TryGetValue(tool, out var enabled) && enabled;
+                    var cell = CreateDescriptionCell(name, on ? "On" : "Off", ">");
+                    cell.Click += (_, _) =>
+                    {
+                        UserLocalData.VoiceCommandsEnabled = new(UserLocalData.VoiceCommandsEnabled) { [tool] = !on };
+                        if (UserLocalData.VoiceCommandsEnabled.ContainsValue(true))
+                            SpeechToTextManager.StartVoiceCommands();
+                        else
+                            SpeechToTextManager.Stop();
+                        PopulateTestCells();
+                    };
+                    CustomCellContainer.Children.Add(cell);
+                }
+                break;
+            }
             case NavigationManager.CurrentRoomBank.attendanceList:
             {
                 TopImage.Source = new Bitmap(AssetLoader.Open(new Uri("avares://eldaTor/Assets/Images/TopBorderSmall/white_border_small.png")));

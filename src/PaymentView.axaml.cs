@@ -79,7 +79,15 @@ namespace eldaTor
                 }
 
                 // UseShellExecute opens the URL in the default browser.
-                Process.Start(new ProcessStartInfo { FileName = checkoutUrl, UseShellExecute = true });
+                try
+                {
+                    Process.Start(new ProcessStartInfo { FileName = checkoutUrl, UseShellExecute = true });
+                }
+                catch (Exception)
+                {
+                    ShowInfo("Couldn't open your browser. Open a browser and try again.", Brushes.Red);
+                    return;
+                }
 
                 ShowInfo("Finish paying in your browser, then click here to update your plan.", Brushes.Blue);
                 InfoText.Cursor = new Cursor(StandardCursorType.Hand);

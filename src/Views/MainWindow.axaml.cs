@@ -456,7 +456,8 @@ namespace eldaTor.Views
             Instance = this;
             InitializeComponent();
 
-            KeyDown += MainWindow_KeyDown;
+            // Tunnelled, so the window sees a key before focus navigation takes the Shift+Arrow keys.
+            AddHandler(KeyDownEvent, MainWindow_KeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
             PropertyChanged += OnWindowSizeChanged;
             Opened += (s, e) =>
             {

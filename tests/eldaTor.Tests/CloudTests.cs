@@ -325,6 +325,26 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         Assert.Equal("None", await FirebaseAuthService.CheckUserSubscriptionRoleAsync());
     }
 
+    [AvaloniaFact]
+    public async Task Checkout_with_no_browser_tells_the_teacher_and_the_program_keeps_running()
+    {
+        var menu = await StartAsync();
+        await SignUpAsync(menu, NewEmail());
+        var payment = await OpenPaymentAsync(menu);
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", Directory.CreateDirectory(Path.Combine(TestApp.DataHome, "no-browser")).FullName);
+        try
+        {
+            Click(payment.SubscribeButton);
+            await Until(() => payment.InfoText.Text == "Couldn't open your browser. Open a browser and try again.");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+        Assert.Equal("None", await FirebaseAuthService.CheckUserSubscriptionRoleAsync());
+    }
+
     [AvaloniaTheory]
     [InlineData(false)]
     [InlineData(true)]

@@ -141,10 +141,15 @@ public class ShortcutsTests : IClassFixture<CloudStandInFixture>, IDisposable
         var window = Start();
         await OpenFromSetUp<KeyboardView>("Keyboard\nShortcuts");
         await ChooseSlot(window, "LeftBracketKey", "Bell", () => LeftBracketShortcut, ShortcutOptions.Bell);
+        await ChooseSlot(window, "RightArrowKey", "Sticks", () => RightArrowShortcut, ShortcutOptions.Sticks);
         await BackToMainMenu();
 
         window.KeyPress(Key.OemOpenBrackets, RawInputModifiers.None, PhysicalKey.BracketLeft, "[");
         Assert.True(await Until(() => Current is BellView));
+        await BackToMainMenu();
+        // Shift+Arrow, which focus navigation would otherwise take for itself.
+        window.KeyPress(Key.Right, RawInputModifiers.Shift, PhysicalKey.ArrowRight, null);
+        Assert.True(await Until(() => Current is SticksView));
     }
 
     // 16 kHz mono 16-bit PCM: silence with sharp, quickly decaying bursts at the given times.
@@ -253,8 +258,10 @@ public class ShortcutsTests : IClassFixture<CloudStandInFixture>, IDisposable
     public async Task Shutter_presses_step_through_the_spots_then_open_the_tool()
     {
         var window = Start();
-        Spot1Shortcut = ShortcutOptions.Bell;
-        Spot2Shortcut = ShortcutOptions.Sticks;
+        await OpenFromSetUp<ShutterShortcutsView>("Shutter\nShortcuts");
+        await ChooseSlot(window, "Spot1Border", "Bell", () => Spot1Shortcut, ShortcutOptions.Bell);
+        await ChooseSlot(window, "Spot2Border", "Sticks", () => Spot2Shortcut, ShortcutOptions.Sticks);
+        await BackToMainMenu();
 
         window.KeyPress(Key.VolumeUp, RawInputModifiers.None, PhysicalKey.AudioVolumeUp, null);
         await Settle(200);
@@ -271,8 +278,18 @@ public class ShortcutsTests : IClassFixture<CloudStandInFixture>, IDisposable
     public async Task Spoken_timer_command_starts_the_speech_timer()
     {
         Start();
-        UserLocalData.VoiceCommandsEnabled = new() { ["Timer"] = true };
-        SpeechToTextManager.StartVoiceCommands();
+        var voice = await OpenFromSetUp<ListView>("Voice\nControl");
+        // Timer turned on, then off: the command is ignored. Each click rebuilds the list.
+        Click(ButtonWithText(voice, "Timer"));
+        Click(ButtonWithText(voice, "Timer"));
+        SpeechToTextManager.HandleVoiceCommand("Start a five minute timer.");
+        await Settle();
+        Assert.Same(voice, Current);
+
+        Click(ButtonWithText(voice, "Timer"));
+        UserLocalData.LoadData();
+        Assert.True(UserLocalData.VoiceCommandsEnabled["Timer"]);
+        Assert.Contains(voice.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "On");
         SpeechToTextManager.HandleVoiceCommand("Start a five minute timer.");
         await Settle();
         var timer = Assert.IsType<TimerView>(Current);

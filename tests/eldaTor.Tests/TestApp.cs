@@ -20,7 +20,8 @@ public static class TestApp
     {
         Directory.CreateDirectory(DataHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        // A fresh account: its data folder (~/.local/share) not made yet.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataHome, "share"));
         Environment.SetEnvironmentVariable("HOME", DataHome);
     }
 
