@@ -58,6 +58,7 @@ public partial class BrainBreakView : UserControl
     public void StartWatchBrainBreak(int categoryIndex)
     {
         // Setting this flag stops OnAttachedToVisualTree from also starting the gamepad timer.
+        _activationDelayTokenSource?.Cancel();
         SpeechTrigger = true;
         _currentSelectedIndex = categoryIndex;
         
@@ -179,6 +180,7 @@ public partial class BrainBreakView : UserControl
     /// </summary>
     public void StartSpeechOption(int option)
     {
+        _activationDelayTokenSource?.Cancel();
         SpeechTrigger = true;
         _currentSelectedIndex = option;
         ActivateIcon(option);
