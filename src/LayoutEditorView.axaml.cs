@@ -106,7 +106,7 @@ namespace eldaTor
             LoadSeatsFromLayout();
 
             SelectedCell = Cells[0];
-            SelectedCell!.SeatType = _currentSeatType; // Pre-select single seat type on open
+            if (!SelectedCell!.HasSeat) SelectedCell.SeatType = _currentSeatType; // Pre-select single seat type on open
             PaintHighlight(SelectedCell.Id);
             UpdateButtonStates();
             UpdateZoneBackgrounds();
@@ -449,6 +449,7 @@ namespace eldaTor
             if (primaryCell.SeatType == SeatType.Wide)
             {
                 Cells[primaryCell.Id + 1].HasSeat = true;
+                Cells[primaryCell.Id + 1].SeatType = SeatType.Single;
                 primaryCell.HasSeat = true;
                 
                 // Visually make it seem like the seat is covering both cells, shaves off the white space between the two
@@ -464,6 +465,7 @@ namespace eldaTor
             else if (primaryCell.SeatType == SeatType.Tall)
             {
                 Cells[primaryCell.Id + GridSize].HasSeat = true;
+                Cells[primaryCell.Id + GridSize].SeatType = SeatType.Single;
                 primaryCell.HasSeat = true;
                 
                 // Visually make it seem like the seat is covering both cells, shaves off the white space between the two

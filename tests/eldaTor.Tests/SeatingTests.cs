@@ -165,6 +165,20 @@ public class SeatingTests
         Assert.Equal(5, Current<LayoutEditorView>().Cells.Count(c => c.HasSeat)); // 1 + 2 + 2 cells
     }
 
+    [AvaloniaFact]
+    public void A_wide_seat_in_the_first_cell_stays_wide_when_its_layout_is_opened_and_saved()
+    {
+        Start();
+        LayoutsManager.AddLayout("Corner");
+        var layout = LayoutsManager.LayoutsList[^1];
+        layout.Seats = MakeLayout((0, 0, SeatType.Wide, RelativePosition.Front)).Seats;
+        layout.MarkModified();
+        OpenList(Room.Layouts);
+        Click(Cells<Button>().Single(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Corner")));
+        Back();
+        Assert.Equal(new[] { (0.0, 0.0, SeatType.Wide) }, UserLocalData.CreatedLayouts.Single(l => l.Id == layout.Id).Seats.Select(s => (s.X, s.Y, s.Type)));
+    }
+
     // A saved chart on a new layout, opened in the chart editor from the charts list.
     private static (CreatedSeatingChart Chart, CreatedClasses Class, SeatingChartEditorView Editor) OpenChart(
         string[] students, params (int X, int Y, SeatType Type, RelativePosition Zone)[] seats)
