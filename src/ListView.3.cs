@@ -574,8 +574,6 @@ public partial class ListView : UserControl
                 textBox.Focus();
                 textBox.SelectAll();
             }
-
-            SticksSettings.ResetSticks();
         }, Avalonia.Threading.DispatcherPriority.Background);
     }
 
