@@ -483,11 +483,19 @@ public partial class ListView
                 var classes = ClassesManager.ClassesList;
                 // This assumes AddClass appends the new class at the end of the list.
                 var createdClass = classes[classes.Count - 1];
-                // Students are fetched one course at a time. A failure here leaves earlier classes
-                // added but unsaved, and the exception is not caught in this method.
-                var students = await _googleImportService.GetStudentsForCourseAsync(course.Id);
-                foreach (var studentName in BuildImportedStudentNames(students))
-                    createdClass.AddStudent(studentName, "");
+                // Students are fetched one course at a time. A failure here shows a message and
+                // stops importing further courses; classes added so far are still saved below.
+                try
+                {
+                    var students = await _googleImportService.GetStudentsForCourseAsync(course.Id);
+                    foreach (var studentName in BuildImportedStudentNames(students))
+                        createdClass.AddStudent(studentName, "");
+                }
+                catch (Exception ex)
+                {
+                    DesktopOnlyMessage.ShowPlatformMessage("Google Classroom sign-in/import failed: " + ex.Message);
+                    break;
+                }
             }
         }
 
