@@ -241,10 +241,10 @@ public partial class ListView : UserControl
             Child = row
         };
 
-        // Cleanup cloud save timer when removed from the visual tree
+        // Cleanup cloud save timer when removed from the visual tree, unless a save is still pending
         studentBorder.DetachedFromVisualTree += (_, _) =>
         {
-            cloudSaveTimer.Stop();
+            if (!pendingCloudSave) cloudSaveTimer.Stop();
         };
 
         return studentBorder;
