@@ -200,12 +200,11 @@ namespace eldaTor
                     }
                 }
 
-                // The highlight is applied to classNameTextBox, the folder header, not to the
-                // routine button.
+                // The highlight is applied to the selected routine's button.
                 if (routine == NavigationManager.SelectedRoutine)
                 {
-                    classNameTextBox.Background = Brushes.Orange;
-                    classNameTextBox.Foreground = Brushes.Yellow;
+                    routineButton.Background = Brushes.Orange;
+                    routineButton.Foreground = Brushes.Yellow;
                 }
             }
             return;
