@@ -668,10 +668,14 @@ public static class GamepadManager
             else
             {
                 // This is found by reflection. Any view with a public parameterless ClickAction
-                // reacts to gamepad presses that don't navigate.
+                // reacts to gamepad presses that neither navigate nor press a key.
                 var clickAction = currentView?.GetType().GetMethod("ClickAction");
                 if (clickAction != null)
                 {
+                    // A simulated key press is the whole action; the tool is not restarted as well.
+                    if (shortcut is ShortcutsManager.ShortcutOptions.LeftArrowKey or ShortcutsManager.ShortcutOptions.RightArrowKey or
+                        ShortcutsManager.ShortcutOptions.SpaceBarKey or ShortcutsManager.ShortcutOptions.BKey or ShortcutsManager.ShortcutOptions.WKey)
+                        return;
                     clickAction.Invoke(currentView, null);
                 }
                 else

@@ -359,6 +359,12 @@ public static class ClapManager
 
             if (clickMethod != null)
             {
+                // A simulated key press is the whole action; the tool is not restarted as well.
+                if (isKeyShortcut &&
+                    shortcut != ShortcutsManager.ShortcutOptions.VolumeUp &&
+                    shortcut != ShortcutsManager.ShortcutOptions.VolumeDown)
+                    return;
+
                 ClapTriggered?.Invoke();
 
                 clickMethod.Invoke(currentView, null);
