@@ -632,7 +632,10 @@ namespace eldaTor.Models
                             mergedJson,
                             updateTime).ConfigureAwait(false);
                         if (patched)
+                        {
+                            _lastObservedCloudClasses = CloneClassDataList(mergedPayload);
                             return;
+                        }
 
                         await Task.Delay(60 * attempt).ConfigureAwait(false);
                     }

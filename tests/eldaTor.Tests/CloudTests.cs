@@ -465,6 +465,14 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         await Shown<MainMenuView>();
         Assert.False(ClassesManager.ClassesList.Single(c => c.ClassName == "Room 12").IsLocal);
         await Until(() => RoutinesManager.RoutineList.Any(r => r.Name == "Morning bell" && !r.IsLocal));
+
+        // A student added and pushed, then deleted, stays deleted in the cloud.
+        var room = ClassesManager.ClassesList.Single(c => c.ClassName == "Room 12");
+        room.AddStudent("Ada", "");
+        ClassesManager.SaveClasses(pushToCloud: true);
+        await UntilAsync(async () => Field(await CloudDocAsync("customers/" + uid), "classesJson")?.Contains("Ada") == true);
+        ClassesManager.RemoveStudent(room, room.Students.Single(s => s.Name == "Ada").Id);
+        await UntilAsync(async () => Field(await CloudDocAsync("customers/" + uid), "classesJson")?.Contains("Ada") == false);
     }
 
     [AvaloniaFact]
