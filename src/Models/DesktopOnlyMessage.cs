@@ -82,8 +82,8 @@ namespace eldaTor.Models {
 
     public static Task<bool> ShowLocalDataMigrationPromptAsync() {
       var tcs = new TaskCompletionSource<bool>();
-      if (OperatingSystem.IsIOS()) return tcs.Task;
-      if (OperatingSystem.IsAndroid()) return tcs.Task;
+      if (OperatingSystem.IsIOS()) { tcs.TrySetResult(false); return tcs.Task; }
+      if (OperatingSystem.IsAndroid()) { tcs.TrySetResult(false); return tcs.Task; }
 
       Dispatcher.UIThread.Post(() => {
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
@@ -113,6 +113,7 @@ namespace eldaTor.Models {
         // caller received.
         yesBtn.Click += (_, _) => { tcs.TrySetResult(true); dlg.Close(); };
         noBtn.Click += (_, _) => { tcs.TrySetResult(false); dlg.Close(); };
+        dlg.Closed += (_, _) => tcs.TrySetResult(false);
         if (owner != null) dlg.ShowDialog(owner);
         else dlg.Show();
       });
@@ -196,8 +197,8 @@ namespace eldaTor.Models {
 
     public static Task<string> ShowTextInputPromptAsync(string title, string message, string defaultText = "") {
       var tcs = new TaskCompletionSource<string>();
-      if (OperatingSystem.IsIOS()) return tcs.Task;
-      if (OperatingSystem.IsAndroid()) return tcs.Task;
+      if (OperatingSystem.IsIOS()) { tcs.TrySetResult(null); return tcs.Task; }
+      if (OperatingSystem.IsAndroid()) { tcs.TrySetResult(null); return tcs.Task; }
 
       Dispatcher.UIThread.Post(() => {
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
@@ -229,6 +230,7 @@ namespace eldaTor.Models {
         // null, so callers can tell "cancelled" from "blank".
         okBtn.Click += (_, _) => { tcs.TrySetResult(input.Text); dlg.Close(); };
         cancelBtn.Click += (_, _) => { tcs.TrySetResult(null); dlg.Close(); };
+        dlg.Closed += (_, _) => tcs.TrySetResult(null);
         // Focus is set once the window is open, because focusing before it is shown has no effect.
         // SelectAll lets typing replace the default text straight away.
         dlg.Opened += (_, _) => { input.Focus(); input.SelectAll(); };
@@ -310,8 +312,8 @@ namespace eldaTor.Models {
 
     public static Task<bool> ShowSubscriptionSyncPromptAsync() {
       var tcs = new TaskCompletionSource<bool>();
-      if (OperatingSystem.IsIOS()) return tcs.Task;
-      if (OperatingSystem.IsAndroid()) return tcs.Task;
+      if (OperatingSystem.IsIOS()) { tcs.TrySetResult(false); return tcs.Task; }
+      if (OperatingSystem.IsAndroid()) { tcs.TrySetResult(false); return tcs.Task; }
 
       Dispatcher.UIThread.Post(() => {
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
@@ -333,6 +335,7 @@ namespace eldaTor.Models {
         // Sync answers true and Not Now answers false. The first click decides the result.
         syncBtn.Click  += (_, _) => { tcs.TrySetResult(true);  dlg.Close(); };
         noNowBtn.Click += (_, _) => { tcs.TrySetResult(false); dlg.Close(); };
+        dlg.Closed += (_, _) => tcs.TrySetResult(false);
         if (owner != null) dlg.ShowDialog(owner);
         else dlg.Show();
       });
