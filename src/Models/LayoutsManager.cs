@@ -67,6 +67,7 @@ namespace eldaTor.Models
         private static List<CreatedLayout> _deletedCache = new List<CreatedLayout>();
 
         private static bool _isLoaded = false;
+        private static bool _cloudFetched = false;
         private static readonly object _loadLock = new object();
 
         /// <summary>
@@ -164,6 +165,7 @@ namespace eldaTor.Models
                     UserLocalData.SaveFile("Layouts (Local)");
 
                     HydrateFromData(merged);
+                    _cloudFetched = true;
                     _isLoaded = true;
 
                     bool newLocalLayoutsFound = false;
@@ -234,7 +236,7 @@ namespace eldaTor.Models
             UserLocalData.CreatedLayouts = rawLayoutData;
             UserLocalData.SaveFile("Layouts (Local)");
 
-            if (ShouldSyncWithCloud)
+            if (ShouldSyncWithCloud && _cloudFetched)
             {
                 // Layouts that are only local are never uploaded.
                 var cloudPayload = rawLayoutData.Where(d => !d.IsLocal).ToList();
