@@ -514,7 +514,7 @@ namespace eldaTor.Models
 
                 if (prevContent == null)
                 {
-                    NavigateViews(nextView, nextState, false, addToBackStack);
+                    SwapViewInstant(nextView, nextState, isForward && addToBackStack);
                     return;
                 }
 
@@ -523,7 +523,7 @@ namespace eldaTor.Models
 
                 if (prevSnap == null)
                 {
-                    NavigateViews(nextView, nextState, false, addToBackStack);
+                    SwapViewInstant(nextView, nextState, isForward && addToBackStack);
                     return;
                 }
 
@@ -600,7 +600,7 @@ namespace eldaTor.Models
             catch (Exception ex)
             {
                 Console.WriteLine($"Slide crash prevented: {ex.Message}");
-                NavigateViews(nextView, nextState, false, addToBackStack);
+                SwapViewInstant(nextView, nextState, false);
             }
             finally
             {
@@ -619,6 +619,25 @@ namespace eldaTor.Models
             else if (control.Parent is Avalonia.Controls.Panel p) p.Children.Remove(control);
             else if (control.Parent is Avalonia.Controls.ContentControl cc) cc.Content = null;
             else if (control.Parent is Avalonia.Controls.Decorator d) d.Child = null;
+        }
+
+        /// <summary>
+        /// Shows the view at once, without checking the nav block, for use by an animation that
+        /// already holds it.
+        /// </summary>
+        private static void SwapViewInstant(UserControl view, CurrentRoomBank newState, bool addToBackStack)
+        {
+            var prevContent = MainViewInstance.ViewContentControl.Content;
+            var prevUser = prevContent as UserControl ?? UnwrapUserControl(prevContent);
+            if (addToBackStack && prevUser != null)
+                _navigationStack.Push((CurrentRoomState, prevUser));
+
+            _suppressRoomEvent = true;
+            CurrentRoomState = newState;
+            _suppressRoomEvent = false;
+            ForceDetach(view);
+            MainViewInstance.ViewContentControl.Content = view;
+            _currentViewFallback = view;
         }
 
         /// <summary>
@@ -655,11 +674,8 @@ namespace eldaTor.Models
                 Avalonia.Media.IImage prevSnap = null;
                 try { prevSnap = SnapshotControl(prevContent); } catch { }
 
-                // If the snapshot fails, the content is swapped without touching history or room
-                // state.
                 if (prevSnap == null) {
-                    _currentViewFallback = nextView;
-                    host.Content = nextView;
+                    SwapViewInstant(nextView, nextState, addToBackStack);
                     return;
                 }
 
