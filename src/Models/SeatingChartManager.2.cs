@@ -11,6 +11,7 @@ namespace eldaTor.Models
     {
         public static List<CreatedSeatingChart> ChartsList = new List<CreatedSeatingChart>();
         private static List<CreatedSeatingChart> _deletedCache = new List<CreatedSeatingChart>();
+        private static bool _loadFailed = false;
 
         /// <summary>
         /// Cloud sync happens only for signed-in users whose role is not "Staff License".
@@ -25,8 +26,8 @@ namespace eldaTor.Models
 
         static SeatingChartManager()
         {
-            // The static constructor starts the load without awaiting it, so ChartsList can still
-            // be empty the first time any member is used.
+            // The static constructor starts the load without awaiting it. Local charts are filled
+            // in before the first await, and the cloud merge can finish later.
             _ = LoadChartsAsync();
         }
 
@@ -69,7 +70,9 @@ namespace eldaTor.Models
         {
             try
             {
+                _loadFailed = false;
                 var localData = UserLocalData.CreatedSeatingCharts ?? new List<CreatedSeatingChartData>();
+                HydrateFromData(localData);
                 var cloudData = new List<CreatedSeatingChartData>();
                 bool cloudFetchSuccess = false;
 
@@ -109,6 +112,8 @@ namespace eldaTor.Models
                         cloudFetchSuccess = false;
                     }
                 }
+
+                localData = UserLocalData.CreatedSeatingCharts ?? new List<CreatedSeatingChartData>();
 
                 // When the fetch fails or sync is off, local data is loaded unchanged and nothing
                 // is uploaded.
@@ -159,14 +164,17 @@ namespace eldaTor.Models
             }
             catch (Exception)
             {
-                // Any failure while loading leaves both lists empty instead of partly filled.
+                // Any failure while loading leaves both lists empty instead of partly filled, and
+                // saving is held back so the stored charts are not overwritten.
                 ChartsList.Clear();
                 _deletedCache.Clear();
+                _loadFailed = true;
             }
         }
 
         public static void SaveCharts()
         {
+            if (_loadFailed) return;
             // Tombstones are saved together with live charts, so the local file keeps the
             // deletions and reloads them into _deletedCache.
             var rawData = ChartsList.Concat(_deletedCache).ToList();
