@@ -153,8 +153,8 @@ namespace eldaTor.Models
         }
 
         /// <summary>
-        /// The label "Preset Displays" differs from the key "SelectedDisplays" that
-        /// GetOptionsForSetting accepts.
+        /// The label "Preset Displays" is accepted by GetOptionsForSetting alongside the key
+        /// "SelectedDisplays".
         /// </summary>
         public static List<(string Name, string CurrentValue)> GetAllSettingsWithCurrentValues()
         {
@@ -173,6 +173,7 @@ namespace eldaTor.Models
         {
             switch (settingName)
             {
+                case "Preset Displays":
                 case "SelectedDisplays":
                     return PossibleDisplays;
                 default:
