@@ -72,7 +72,7 @@ namespace eldaTor
                 SelectIcon(_currentSelectedIndex);
             }
             // Highlight current icon on page load
-            if (!string.IsNullOrEmpty(MusicBoxSettings.CurrentPlaying))
+            if (!string.IsNullOrEmpty(MusicBoxSettings.CurrentPlaying) && _currentSelectedIndex >= 0 && _currentSelectedIndex < _icons.Count)
             {
                 _icons[_currentSelectedIndex].Classes.Add("active-animation");
             }
@@ -188,6 +188,7 @@ namespace eldaTor
         public void StartSpeechMusic(int option)
         {
             // Set before activating, so a later attach does not start a second gamepad activation.
+            _activationDelayTokenSource?.Cancel();
             SpeechTrigger = true;
             _currentSelectedIndex = option;
             ActivateIcon(option);
@@ -195,6 +196,7 @@ namespace eldaTor
 
         public void StartWatchMusic(int genreIndex)
         {
+            _activationDelayTokenSource?.Cancel();
             SpeechTrigger = true;
             _currentSelectedIndex = genreIndex;
             ActivateIcon(genreIndex);
@@ -402,6 +404,7 @@ namespace eldaTor
         private void OnBackButtonClick(object? sender, RoutedEventArgs e)
         {
             // Cancel the pending automatic return so the view does not navigate back twice.
+            _activationDelayTokenSource?.Cancel();
             _navigationCancellationTokenSource?.Cancel();
             NavigationManager.NavigateBackAsync(false);
         }
