@@ -23,14 +23,16 @@ namespace MyNamespace
         {
             // Reset so this track can raise SongFinished once.
             _hasFiredFinishEvent = false;
-            _cts = new CancellationTokenSource();
+            _cts?.Cancel();
+            CancellationTokenSource cts = new CancellationTokenSource();
+            _cts = cts;
 
             // 1. Download the file fully into a temp path first
-            string localFilePath = await DownloadToTempFile(url, _cts.Token);
+            string localFilePath = await DownloadToTempFile(url, cts.Token);
             
             // An empty path means the download failed or was cancelled, so nothing plays.
             if (string.IsNullOrEmpty(localFilePath)) return;
-            if (_cts.IsCancellationRequested) return; 
+            if (cts.IsCancellationRequested) return; 
 
             // Maps a 0–100 percentage to BASS volume, e.g. 75 gives 0.75, 150 gives 1 and -10
             // gives 0.
@@ -80,9 +82,9 @@ namespace MyNamespace
                 // A URL ending in "/" gives no file name.
                 if (string.IsNullOrEmpty(fileName)) fileName = Guid.NewGuid().ToString() + ".mp3"; // Failsafe for weird URLs
                 
-                // Two URLs with the same file name share one temp file, and the later download
-                // overwrites it.
-                string tempFile = Path.Combine(Path.GetTempPath(), fileName);
+                // Each download gets its own temp file, so a file held open by a playing stream
+                // is never overwritten.
+                string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "_" + fileName);
                 await File.WriteAllBytesAsync(tempFile, fileBytes, token);
                 
                 return tempFile;

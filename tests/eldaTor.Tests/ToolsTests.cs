@@ -386,7 +386,7 @@ public class ToolsTests : IClassFixture<CloudStandInFixture>
         Tap(view.FindControl<Image>("FolkIcon"));
         await Settle(1500);
         Assert.Equal("Folk", MusicBoxSettings.CurrentPlaying);
-        Assert.Contains(Directory.GetFiles(Path.GetTempPath(), "folk_*.mp3"), f => File.GetLastWriteTimeUtc(f) > before);
+        Assert.Contains(Directory.GetFiles(Path.GetTempPath(), "*_folk_*.mp3"), f => File.GetLastWriteTimeUtc(f) > before);
         Assert.False(view.OfflineBanner.IsVisible);
         Assert.Equal("♪", Current<SelectToolView>().MusicBoxLabel.Text);
         Click(Current<SelectToolView>().BackButton);   // leaving the menu stops the music
