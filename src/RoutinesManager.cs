@@ -96,7 +96,7 @@ public static class RoutinesManager
             }
 
             tempActualCalDate = tempActualCalDate.AddDays(1);
-            if (!isWeekend)
+            if (!skipWeekendsFeatureEnabled || (tempActualCalDate.DayOfWeek != DayOfWeek.Saturday && tempActualCalDate.DayOfWeek != DayOfWeek.Sunday))
             {
                 tempActualRotDay = (tempActualRotDay % rotationCycleLength) + 1;
             }
