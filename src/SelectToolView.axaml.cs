@@ -332,7 +332,7 @@ namespace eldaTor
 
             // In settings mode the attendance, reset and routine controls are hidden. Both the
             // shells and the buttons are hidden.
-            if (NavigationManager.CurrentRoomState == NavigationManager.CurrentRoomBank.ToolSettings)
+            if (!NavigationManager.isToolUse)
             {
                 AbsentButtonShell.IsVisible = false;
                 ResetButtonShell.IsVisible = false;
@@ -346,8 +346,8 @@ namespace eldaTor
             HeartsSettings.HeartsUpdated += OnHeartsUpdated;
             SticksSettings.SticksUpdated += OnSticksUpdated;
 
-            // This check runs after the one above, so the hiding above uses the room state from
-            // before this attach.
+            // This check runs after the one above, which reads the mode directly rather than the
+            // room state.
             if (NavigationManager.isToolUse)
             {
                 NavigationManager.CurrentRoomState = NavigationManager.CurrentRoomBank.Tools_Use;
