@@ -20,6 +20,7 @@ public class SeatingChartGenerator
     private Dictionary<int, HashSet<int>> _unwantedPairs = new();
     private Dictionary<int, HashSet<int>> _wantedPairsMap = new();
     private Dictionary<int, HashSet<RelativePosition>> _allowedZonesByStudentId = new();
+    private Dictionary<int, List<int>> _manualNeighbourIds = new();
     private HashSet<int> _temporarilyBlockedSeatIndexes = new();
     
     public GenerationResult Generate(CreatedSeatingChart chart, CancellationToken token)
@@ -137,6 +138,16 @@ public class SeatingChartGenerator
         }
 
         // Assign and fill the remaining seats as normal
+        _seats = allSeats;
+        BuildProximityMap();
+        Dictionary<int, List<int>> fullProximityMap = _proximityMap;
+        _manualNeighbourIds = new Dictionary<int, List<int>>();
+        for (int i = 0; i < seatsForSolver.Count; i++)
+        {
+            int originalIndex = remainingSeatToOriginalIndex[seatsForSolver[i]];
+            if (!fullProximityMap.TryGetValue(originalIndex, out List<int>? fullNearby)) continue;
+            _manualNeighbourIds[i] = fullNearby.Where(n => finalAssignment[n] != null).Select(n => finalAssignment[n].Id).ToList();
+        }
         _seats = seatsForSolver;
         _students = remainingStudents;
         // All lookups are rebuilt against the free-seat list, so proximity indexes refer to solver
@@ -413,13 +424,16 @@ public class SeatingChartGenerator
                 }
             }
         }
+        if (_manualNeighbourIds.TryGetValue(seatIndex, out List<int>? manualIds) && _unwantedPairs.TryGetValue(student.Id, out var unwantedIds) && manualIds.Any(unwantedIds.Contains))
+        {
+            return false;
+        }
         return true;
     }
 
     /// <summary>
-    /// A wanted pair counts as met only when both students are in the solver's seats and within
-    /// each other's proximity. A partner who has a manual seat is never found here, so that rule
-    /// always fails.
+    /// A wanted pair counts as met only when both students are seated within each other's
+    /// proximity. A partner who has a manual seat counts when that seat is near the student.
     /// </summary>
     private bool AreAllWantedPairsSatisfied(CreatedStudent[] finalAssignment)
     {
@@ -438,6 +452,10 @@ public class SeatingChartGenerator
                 {
                     if (!studentIdToSeatIndex.TryGetValue(friendId, out int friendSeatIndex))
                     {
+                        if (_manualNeighbourIds.TryGetValue(studentSeatIndex, out List<int>? manualIds) && manualIds.Contains(friendId))
+                        {
+                            continue;
+                        }
                         return false;
                     }
                     // Proximity is symmetric, so checking one direction covers the pair.

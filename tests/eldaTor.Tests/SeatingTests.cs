@@ -367,6 +367,25 @@ public class SeatingTests
         Assert.Equal("Cat", chart.AssignedSeatLabels[3]);
     }
 
+    [AvaloniaFact]
+    public void Hand_placed_students_count_for_the_pair_rules()
+    {
+        var cls = MakeClass("Ann", "Ben");
+        var wanted = Chart(cls, S(0, 0), S(5, 0), S(1, 0));
+        wanted.StudentRules[0].WantedPairs.Add(Student(cls, "Ben"));
+        wanted.ManualAssignments[0] = Student(cls, "Ben").Id;
+        var result = Generate(wanted);
+        Assert.True(result.Success);
+        Assert.Equal(Student(cls, "Ann").Id, result.SeatAssignments[2]);
+
+        var unwanted = Chart(cls, S(0, 0), S(1, 0), S(5, 0));
+        unwanted.StudentRules[0].UnwantedPairs.Add(Student(cls, "Ben"));
+        unwanted.ManualAssignments[0] = Student(cls, "Ben").Id;
+        result = Generate(unwanted);
+        Assert.True(result.Success);
+        Assert.Equal(Student(cls, "Ann").Id, result.SeatAssignments[2]);
+    }
+
     [AvaloniaTheory]
     [InlineData(SeatType.Wide, 2, 0, false)] // a Wide seat covers the next column too
     [InlineData(SeatType.Tall, 0, 2, false)] // a Tall seat covers the next row too
