@@ -209,7 +209,7 @@ namespace eldaTor.Services
                 Log($"❌ Failed: {ex.Message}");
                 // Retries every 5 s for as long as connecting fails. There is no upper limit on
                 // attempts.
-                _ = Task.Delay(5000).ContinueWith(_ => StartListening());
+                _ = Task.Delay(5000).ContinueWith(_ => token.IsCancellationRequested ? Task.CompletedTask : StartListening());
             }
         }
 
@@ -276,7 +276,8 @@ namespace eldaTor.Services
                 {
                     Log("🔁 Connection dropped. Reconnecting in 3s...");
                     await Task.Delay(3000).ConfigureAwait(false);
-                    _ = StartListening();
+                    if (!token.IsCancellationRequested)
+                        _ = StartListening();
                 }
             }
         }
