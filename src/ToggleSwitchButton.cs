@@ -243,7 +243,8 @@ public static class SwipeToDelete
                         releaseArgs.Handled = true;
                     }
                 }
-                suppressTapForwarding = false;
+                if (!isCancel)
+                    suppressTapForwarding = false;
                 pressOrigin = null;
                 return;
             }
@@ -254,6 +255,8 @@ public static class SwipeToDelete
                 return;
             }
 
+            if (releaseArgs is not null)
+                velocityTracker.Add((releaseArgs.GetPosition(root), stopwatch.ElapsedMilliseconds));
             double velocity = CalculateVelocity(velocityTracker);
 
             double absX = Math.Abs(contentTranslate.X);
