@@ -325,13 +325,14 @@ namespace eldaTor.Views
                     }
                 });
 
-                await Dispatcher.UIThread.InvokeAsync(() =>
+                await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
-                    InitializeViewAsync();
+                    await InitializeViewAsync();
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine($"Main menu initialization failed: {ex.Message}");
             }
         }
 
