@@ -470,8 +470,8 @@ namespace eldaTor.Views
             // Subscribe to the PositionChanged event to track last valid position
             PositionChanged += (sender, e) =>
             {
-                // This handler records every move, with no state or range check.
-                _lastValidPosition = Position;
+                // Moves are recorded only when the state and range checks allow it.
+                MainWindow_PositionChanged(sender!, e);
             };
 
             // Define RoomChangedHandler as a named method or lambda expression with the correct signature
