@@ -550,12 +550,9 @@ private void MarkToolResetHintUsed()
         
         GamepadManager.IsGamepadTriggered = false;
 
-        // The number is cast to a CurrentRoomBank value and passed as the first argument to
-        // ShowOrRun.
-        int numID = 67;
         UserControl view = isCurrentTool ? new ListView() : new BellView();
         NavigationManager.ShowOrRun(
-            (NavigationManager.CurrentRoomBank)numID,
+            NavigationManager.CurrentRoomBank.BellSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.bellSettings
@@ -588,10 +585,9 @@ private void MarkToolResetHintUsed()
 
         GamepadManager.IsGamepadTriggered = false;
 
-        int numID = 82;
         UserControl view = isCurrentTool ? new ListView() : new TimerView();
         NavigationManager.ShowOrRun(
-            (NavigationManager.CurrentRoomBank)numID,
+            NavigationManager.CurrentRoomBank.TimerSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.timerSettings
@@ -608,10 +604,9 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                           NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 69;
 
         UserControl view = isCurrentTool ? new ListView() : new CoinView();
-        NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.CoinSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.coinSettings
@@ -627,10 +622,9 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                               NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 134;
 
         UserControl view = isCurrentTool ? new ListView() : new AIView();
-        NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.AiSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.AISettings
@@ -648,9 +642,8 @@ private void MarkToolResetHintUsed()
                             NavigationManager.CurrentRoomBank.ToolSettings);
 
 
-        int numID = 79;
         UserControl view = isCurrentTool ? new ListView() : new SticksView();
-        NavigationManager.ShowOrRun((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRun(NavigationManager.CurrentRoomBank.SticksSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.sticksSettings
@@ -667,9 +660,8 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                             NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 71;
         UserControl view = isCurrentTool ? new ListView() : new GroupsView();
-        NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.GroupsSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.groupsSettings
@@ -709,9 +701,8 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                             NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 80;
         UserControl view = isCurrentTool ? new ListView() : new TalliesView();
-        NavigationManager.ShowOrRun((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRun(NavigationManager.CurrentRoomBank.TalliesSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.talliesSettings
@@ -729,9 +720,8 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                             NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 81;
         UserControl view = isCurrentTool ? new ListView() : new TimeLostView();
-        NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.TimeLostSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.timeLostSettings
@@ -748,9 +738,8 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                             NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 72;
         UserControl view = isCurrentTool ? new ListView() : new HeartsView();
-        NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.HeartsSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.heartsSettings
@@ -767,9 +756,8 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                             NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 74;
         UserControl view = isCurrentTool ? new ListView() : new NoiseMeterView();
-        NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.NoiseMeterSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.noiseMeterSettings
@@ -786,9 +774,8 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                             NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 73;
         UserControl view = isCurrentTool ? new ListView() : new MusicBoxView();
-        NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.MusicBoxSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.musicBoxSettings
@@ -816,9 +803,8 @@ private void MarkToolResetHintUsed()
         bool isCurrentTool = (NavigationManager.CurrentRoomState ==
                             NavigationManager.CurrentRoomBank.ToolSettings);
 
-        int numID = 117;
         UserControl view = isCurrentTool ? new ListView() : new TransitionsView();
-        NavigationManager.ShowOrRunWithPaywall((NavigationManager.CurrentRoomBank)numID,
+        NavigationManager.ShowOrRunWithPaywall(NavigationManager.CurrentRoomBank.TransitionSlide,
             view,
             isCurrentTool
                 ? NavigationManager.CurrentRoomBank.TransitionsSettings
