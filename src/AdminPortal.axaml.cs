@@ -189,14 +189,14 @@ namespace eldaTor
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
 
-            await infoDialog.ShowDialog(GetWindowa());
+            await infoDialog.ShowDialog(GetOwnerWindow());
         }
 
         /// <summary>
         /// Yields null when the view is not hosted in a Window (its visual root is the window's
         /// host, so the window is found as its top level).
         /// </summary>
-        private Avalonia.Controls.Window GetWindowa() => TopLevel.GetTopLevel(this) as Avalonia.Controls.Window;
+        private Avalonia.Controls.Window GetOwnerWindow() => TopLevel.GetTopLevel(this) as Avalonia.Controls.Window;
 
         private async void OnBackButtonClick(object sender, RoutedEventArgs e)
         {
@@ -395,7 +395,7 @@ namespace eldaTor
                 dialog.Close();
             };
 
-            await dialog.ShowDialog(GetWindowa());
+            await dialog.ShowDialog(GetOwnerWindow());
         }
 
         private async void OnSaveClick(object sender, RoutedEventArgs e)

@@ -505,8 +505,8 @@ namespace eldaTor
             // Converts the pointer's Y into one of 11 equal slider rows. With a 550-high slider, Y
             // = 275 gives 275 / 550 * 11 = 5.5, so row 5. The clamp keeps the row in range when
             // the captured pointer is dragged above or below the slider.
-            int newRow = (int)(pos.Y / sliderGrid.Bounds.Height * 11);
-            newRow = Math.Clamp(newRow, 0, 10);
+            int newRow = (int)(pos.Y / sliderGrid.Bounds.Height * GridSize);
+            newRow = Math.Clamp(newRow, 0, GridSize - 1);
             // Moves within the same row are ignored, which avoids repainting the zones on every
             // pixel.
             if (newRow == Grid.GetRow(_draggedKnob)) return;

@@ -438,9 +438,9 @@ namespace eldaTor
         {
             try
             {
-                var essentials = eldaTor.Services.FirebaseAuthService.IsInternetAvailable();
+                var internetAvailable = eldaTor.Services.FirebaseAuthService.IsInternetAvailable();
                 bool nicOnline = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
-                return essentials || nicOnline;
+                return internetAvailable || nicOnline;
             }
             catch { return false; }
         }

@@ -351,7 +351,7 @@ namespace eldaTor
             };
             optionsPanel.Children.Add(optionsRow);
 
-            var resetToggle = CreateOptionToggle(view, nameScope, "ResetToggle", "Reset all Tools", 4291611852u, view.OnResetAllTolesClicked);
+            var resetToggle = CreateOptionToggle(view, nameScope, "ResetToggle", "Reset all Tools", 4291611852u, view.OnResetAllToolsClicked);
             optionsRow.Children.Add(resetToggle);
 
             var muteToggle = CreateOptionToggle(view, nameScope, "MuteToggle", "Mute Routine", 4290493371u, view.OnMuteRoutineClicked);

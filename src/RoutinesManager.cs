@@ -111,7 +111,7 @@ public static class RoutinesManager
     /// the target day but the time has passed, the result moves a week ahead. E.g. after Monday
     /// 10:00 with target Monday 09:00, the result is the next Monday at 09:00.
     /// </summary>
-    private static DateTime CalculateNextEventDateTime_CSharp(DateTime afterDateTime, DayOfWeek targetDayOfWeek, TimeSpan targetTimeOfDay)
+    private static DateTime CalculateNextEventDateTime(DateTime afterDateTime, DayOfWeek targetDayOfWeek, TimeSpan targetTimeOfDay)
     {
         DateTime checkDateTime = afterDateTime.Date.Add(targetTimeOfDay);
         while (checkDateTime.DayOfWeek != targetDayOfWeek)

@@ -484,7 +484,7 @@ namespace eldaTor
         /// <summary>
         /// This toggles whether the routine resets tools, and recolors the pressed border to match.
         /// </summary>
-        private void OnResetAllTolesClicked(object sender, PointerPressedEventArgs e)
+        private void OnResetAllToolsClicked(object sender, PointerPressedEventArgs e)
         {
             var r = NavigationManager.SelectedRoutine;
             if (r != null)

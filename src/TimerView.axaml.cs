@@ -291,12 +291,12 @@ public partial class TimerView : UserControl
 
             _timeLeft--;
 
-            // Milestone sounds need VoiceAlerts at value 0 and at least 2 s since the view was
-            // attached. The 10-second cue plays only when VocalCountdown is nonzero, because at
-            // zero the per-second countdown below covers it.
-            if ((int)TimerSettings.VoiceAlerts == 0 && _canPlayAlerts)
+            // Milestone sounds need VoiceAlerts On and at least 2 s since the view was attached.
+            // The 10-second cue plays only when VocalCountdown is Off, because when it is On the
+            // per-second countdown below covers it.
+            if (TimerSettings.VoiceAlerts == TimerSettings.VoiceAlertsOptions.On && _canPlayAlerts)
             {
-                if (_timeLeft == 10 && (int)TimerSettings.VocalCountdown != 0)
+                if (_timeLeft == 10 && TimerSettings.VocalCountdown != TimerSettings.VocalCountdownOptions.On)
                     SoundManager.Instance.PlaySound("10_sec_r");
 
                 if (_timeLeft == 30)
@@ -312,7 +312,7 @@ public partial class TimerView : UserControl
             if (_mode != TimerMode.StopwatchRunning &&
                 _mode != TimerMode.StopwatchWait &&
                 _mode != TimerMode.StopwatchFrozen &&
-                (int)TimerSettings.VocalCountdown == 0
+                TimerSettings.VocalCountdown == TimerSettings.VocalCountdownOptions.On
                 && _canPlayAlerts
                 && _timeLeft <= 11 && _timeLeft >= 1)
             {

@@ -510,22 +510,22 @@ namespace eldaTor.Models
 
                 // Wrapper path: the Firestore value in its typed shape {"stringValue":"[...]"}.
                 using var wrapDoc = JsonDocument.Parse(s);
-                if (wrapDoc.RootElement.TryGetProperty("stringValue", out var sv2))
-                    return sv2.GetString() ?? "[]";
+                if (wrapDoc.RootElement.TryGetProperty("stringValue", out var wrappedValue))
+                    return wrappedValue.GetString() ?? "[]";
             }
             catch
             {
                 // Fallback for other shapes: extract the array from the raw text
-                string raw_s = raw.ToString() ?? "[]";
+                string rawText = raw.ToString() ?? "[]";
                 // Used when the text is not valid JSON. The result runs from the first '[' after
                 // "stringValue" to the last ']' in the whole text.
-                int keyIndex = raw_s.IndexOf("stringValue", StringComparison.Ordinal);
+                int keyIndex = rawText.IndexOf("stringValue", StringComparison.Ordinal);
                 if (keyIndex > -1)
                 {
-                    int start = raw_s.IndexOf('[', keyIndex);
-                    int end = raw_s.LastIndexOf(']');
+                    int start = rawText.IndexOf('[', keyIndex);
+                    int end = rawText.LastIndexOf(']');
                     if (start > -1 && end > start)
-                        return raw_s.Substring(start, (end - start) + 1);
+                        return rawText.Substring(start, (end - start) + 1);
                 }
             }
 

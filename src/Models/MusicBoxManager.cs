@@ -91,20 +91,20 @@ public static class MusicBoxManager
     private static void OnSongFinished()
     {
         // Read the current volume from MusicBoxSettings.
-        int volPrivent;
+        int volumePercent;
         switch (Tool_Settings.MusicBoxSettings.Volume)
         {
-            case Tool_Settings.MusicBoxSettings.VolumeOptions._5Percent: volPrivent = 5; break;
-            case Tool_Settings.MusicBoxSettings.VolumeOptions._10Percent: volPrivent = 10; break;
-            case Tool_Settings.MusicBoxSettings.VolumeOptions._25Percent: volPrivent = 25; break;
-            case Tool_Settings.MusicBoxSettings.VolumeOptions._50Percent: volPrivent = 50; break;
-            case Tool_Settings.MusicBoxSettings.VolumeOptions._75Percent: volPrivent = 75; break;
-            case Tool_Settings.MusicBoxSettings.VolumeOptions._100Percent: volPrivent = 100; break;
+            case Tool_Settings.MusicBoxSettings.VolumeOptions._5Percent: volumePercent = 5; break;
+            case Tool_Settings.MusicBoxSettings.VolumeOptions._10Percent: volumePercent = 10; break;
+            case Tool_Settings.MusicBoxSettings.VolumeOptions._25Percent: volumePercent = 25; break;
+            case Tool_Settings.MusicBoxSettings.VolumeOptions._50Percent: volumePercent = 50; break;
+            case Tool_Settings.MusicBoxSettings.VolumeOptions._75Percent: volumePercent = 75; break;
+            case Tool_Settings.MusicBoxSettings.VolumeOptions._100Percent: volumePercent = 100; break;
             // A volume option not listed here falls back to 50.
-            default: volPrivent = 50; break;
+            default: volumePercent = 50; break;
         }
 
-        PlayNextTrack(volPrivent);
+        PlayNextTrack(volumePercent);
     }
 
     private static void PlayNextTrack(float volume)

@@ -344,7 +344,7 @@ namespace eldaTor.Services
                     }
                 }
 
-                var cur = NavigationManager.GetCurrentView();
+                var currentView = NavigationManager.GetCurrentView();
                 var nextRoomBank = NavigationManager.CurrentRoomBank.MainMenu;
                 Avalonia.Controls.UserControl nextView = null;
                 bool isNestedTrigger = false;
@@ -353,10 +353,10 @@ namespace eldaTor.Services
                 if (toolName.Equals("timer", StringComparison.OrdinalIgnoreCase) && argument != null && int.TryParse(argument, out int secs))
                 {
                     Log($"Special: Timer with {secs}s");
-                    if (cur is TimerView existingT)
+                    if (currentView is TimerView timerView)
                     {
                         // Toggle stop then start new immediately.
-                        existingT.ClickAction();
+                        timerView.ClickAction();
                         var t = new TimerView();
                         t.StartWatchTimer(secs);
                         nextView = t;
@@ -373,10 +373,10 @@ namespace eldaTor.Services
                 else if (toolName.Equals("groups", StringComparison.OrdinalIgnoreCase) && argument != null && int.TryParse(argument, out int size))
                 {
                     Log($"Special: Groups with size {size}");
-                    if (cur is GroupsView existingG)
+                    if (currentView is GroupsView groupsView)
                     {
                         // toggle off current and start new
-                        existingG.ClickAction();
+                        groupsView.ClickAction();
                         var g = new GroupsView();
                         g.StartWatchGroups(size);
                         nextView = g;
@@ -396,7 +396,7 @@ namespace eldaTor.Services
                     GamepadManager.IsGamepadTriggered = true;
                     WatchPairingService.GamepadTriggered?.Invoke();
 
-                    if (cur is AIView aiView)
+                    if (currentView is AIView aiView)
                     {
                         aiView.StartWatchAI(argument);
                         // Reuse the open AI view and skip navigation and the room gate entirely.
@@ -404,9 +404,9 @@ namespace eldaTor.Services
                     }
                     else
                     {
-                        var newAI = new AIView();
-                        newAI.StartWatchAI(argument);
-                        nextView = newAI;
+                        var newAIView = new AIView();
+                        newAIView.StartWatchAI(argument);
+                        nextView = newAIView;
                         nextRoomBank = NavigationManager.CurrentRoomBank.aiTool;
                     }
                 }
@@ -438,10 +438,10 @@ namespace eldaTor.Services
                         var brainBreaks = new List<string> { "Mindfulness", "Movement", "Storm" };
                         if (brainBreaks.Contains(command))
                         {
-                            int playlistIndex = brainBreaks.IndexOf(command);
-                            var bb = new BrainBreakView();
-                            bb.StartWatchBrainBreak(playlistIndex);
-                            nextView = bb;
+                            int brainBreakIndex = brainBreaks.IndexOf(command);
+                            var brainBreakView = new BrainBreakView();
+                            brainBreakView.StartWatchBrainBreak(brainBreakIndex);
+                            nextView = brainBreakView;
                             nextRoomBank = NavigationManager.CurrentRoomBank.BrainBreaksTool;
                         }
                         else
@@ -452,29 +452,29 @@ namespace eldaTor.Services
                                 case "Timer":
                                     // If the tool is already open, the command toggles it through
                                     // ClickAction instead of opening a new copy.
-                                    isNestedTrigger = cur is TimerView;
+                                    isNestedTrigger = currentView is TimerView;
                                     if (!isNestedTrigger) { nextView = new TimerView { ExtraWait = true }; nextRoomBank = NavigationManager.CurrentRoomBank.timerTool; }
                                     break;
                                 case "Groups":
-                                    isNestedTrigger = cur is GroupsView;
+                                    isNestedTrigger = currentView is GroupsView;
                                     if (!isNestedTrigger) { nextView = new GroupsView { ExtraWait = true }; nextRoomBank = NavigationManager.CurrentRoomBank.groupsTool; }
                                     break;
                                 case "Music Box":
-                                    isNestedTrigger = cur is MusicBoxView;
+                                    isNestedTrigger = currentView is MusicBoxView;
                                     if (!isNestedTrigger) { nextView = new MusicBoxView { ExtraWait = true }; nextRoomBank = NavigationManager.CurrentRoomBank.musicBoxTool; }
                                     break;
                                 case "Bell":
-                                    if (cur is BellView) isNestedTrigger = true; else { nextView = new BellView(); nextRoomBank = NavigationManager.CurrentRoomBank.bellTool; }
+                                    if (currentView is BellView) isNestedTrigger = true; else { nextView = new BellView(); nextRoomBank = NavigationManager.CurrentRoomBank.bellTool; }
                                     break;
                                 case "Transition":
-                                    if (cur is TransitionsView) isNestedTrigger = true; else { nextView = new TransitionsView(); nextRoomBank = NavigationManager.CurrentRoomBank.TransitionTool; }
+                                    if (currentView is TransitionsView) isNestedTrigger = true; else { nextView = new TransitionsView(); nextRoomBank = NavigationManager.CurrentRoomBank.TransitionTool; }
                                     break;
                                 case "Sticks":
-                                    if (cur is SticksView) isNestedTrigger = true; else { nextView = new SticksView(); nextRoomBank = NavigationManager.CurrentRoomBank.sticksTool; }
+                                    if (currentView is SticksView) isNestedTrigger = true; else { nextView = new SticksView(); nextRoomBank = NavigationManager.CurrentRoomBank.sticksTool; }
                                     break;
                                 case "Tallies":
                                     // 1. IMMEDIATELY toggle if already open (bypasses Gate)
-                                    if (cur is TalliesView openedTallies)
+                                    if (currentView is TalliesView openedTallies)
                                     {
                                         GamepadManager.IsGamepadTriggered = false;
                                         openedTallies.ClickAction();
@@ -507,26 +507,26 @@ namespace eldaTor.Services
                                     }, Avalonia.Threading.DispatcherPriority.Background);
                                     return;
                                 case "Notes":
-                                    if (cur is NotesView) isNestedTrigger = true; else { nextView = new NotesView(); nextRoomBank = NavigationManager.CurrentRoomBank.notesTool; }
+                                    if (currentView is NotesView) isNestedTrigger = true; else { nextView = new NotesView(); nextRoomBank = NavigationManager.CurrentRoomBank.notesTool; }
                                     break;
                                 case "Coin & Dice":
-                                    if (cur is CoinView) isNestedTrigger = true; else { nextView = new CoinView(); nextRoomBank = NavigationManager.CurrentRoomBank.coinTool; }
+                                    if (currentView is CoinView) isNestedTrigger = true; else { nextView = new CoinView(); nextRoomBank = NavigationManager.CurrentRoomBank.coinTool; }
                                     break;
                                 case "Time Loss":
-                                    if (cur is TimeLostView) isNestedTrigger = true; else { nextView = new TimeLostView(); nextRoomBank = NavigationManager.CurrentRoomBank.timeLostTool; }
+                                    if (currentView is TimeLostView) isNestedTrigger = true; else { nextView = new TimeLostView(); nextRoomBank = NavigationManager.CurrentRoomBank.timeLostTool; }
                                     break;
                                 case "Hearts":
-                                    if (cur is HeartsView) isNestedTrigger = true; else { nextView = new HeartsView(); nextRoomBank = NavigationManager.CurrentRoomBank.heartsTool; }
+                                    if (currentView is HeartsView) isNestedTrigger = true; else { nextView = new HeartsView(); nextRoomBank = NavigationManager.CurrentRoomBank.heartsTool; }
                                     break;
                                 case "Noise Meter":
-                                    if (cur is NoiseMeterView) isNestedTrigger = true; else { nextView = new NoiseMeterView(); nextRoomBank = NavigationManager.CurrentRoomBank.noiseMeterTool; }
+                                    if (currentView is NoiseMeterView) isNestedTrigger = true; else { nextView = new NoiseMeterView(); nextRoomBank = NavigationManager.CurrentRoomBank.noiseMeterTool; }
                                     break;
                                 case "Posters":
-                                    if (cur is DisplayView) isNestedTrigger = true;
+                                    if (currentView is DisplayView) isNestedTrigger = true;
                                     else { nextView = new DisplayView(false) { ExtraWait = true }; nextRoomBank = NavigationManager.CurrentRoomBank.displayTool; }
                                     break;
                                 case "BrainBreaks":
-                                    if (cur is BrainBreakView) isNestedTrigger = true;
+                                    if (currentView is BrainBreakView) isNestedTrigger = true;
                                     else { nextView = new BrainBreakView() { ExtraWait = true }; nextRoomBank = NavigationManager.CurrentRoomBank.BrainBreaksTool; }
                                     break;
                                 case "return":
@@ -535,17 +535,17 @@ namespace eldaTor.Services
                                     GamepadManager.IsGamepadTriggered = true;
                                     GamepadManager.IsWindowMaximizedByGamepad = true;
 
-                                    if (cur != null)
+                                    if (currentView != null)
                                     {
                                         // NonPublic is included here, unlike the nested dispatch
                                         // below, so a private ClickAction is also reached for
                                         // Back.
-                                        var method = cur.GetType().GetMethod("ClickAction",
+                                        var method = currentView.GetType().GetMethod("ClickAction",
                                             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
                                         if (method != null)
                                         {
-                                            method.Invoke(cur, null); // 'cur' is the current UserControl
+                                            method.Invoke(currentView, null); // 'currentView' is the current UserControl
                                         }
                                     }
                                     return;
@@ -559,11 +559,11 @@ namespace eldaTor.Services
                 {
                     GamepadManager.IsGamepadTriggered = true;
                     GamepadManager.IsWindowMaximizedByGamepad = true;
-                    if (cur != null)
+                    if (currentView != null)
                     {
                         // Public lookup only. A view without a public ClickAction falls through
                         // and nothing happens.
-                        cur.GetType().GetMethod("ClickAction")?.Invoke(cur, null);
+                        currentView.GetType().GetMethod("ClickAction")?.Invoke(currentView, null);
                         return;
                     }
                 }

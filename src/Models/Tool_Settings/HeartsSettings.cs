@@ -129,7 +129,7 @@ public static class HeartsSettings
     /// Adds at most one heart and does nothing once the count is at the maximum. The sound plays
     /// only when a heart was actually added.
     /// </summary>
-    public static void ReplenishOneHearts()
+    public static void ReplenishOneHeart()
     {
         int maxHearts = (int)Amount + 1;
         if (CurrentAmountOfHearts >= maxHearts)
@@ -193,7 +193,7 @@ public static class HeartsSettings
         if (AutoReplenish == AutoReplenishOptions._Off)
             return;
 
-        ReplenishOneHearts();
+        ReplenishOneHeart();
         ResetReplenishTimer(); // Schedule the next replenishment
     }
 
