@@ -32,7 +32,7 @@ namespace eldaTor
 
             var options = new List<string> { "Off" };
 
-            // 2. POPULATE LIST (Prioritize Cloud)
+            // Populate the list (cloud classes first)
             if (cloudClasses.Count > 0)
             {
                 options.AddRange(cloudClasses.Select(c => c.ClassName));
@@ -42,23 +42,23 @@ namespace eldaTor
                 options.AddRange(localClasses.Select(c => c.ClassName));
             }
 
-            // 3. RESOLVE NAME
+            // Resolve the saved class name
             string? selectedName = null;
             // A null ChangeClassTo id means the routine does not switch classes, so nothing is
             // resolved and "Off" is selected.
             if (savedId.HasValue)
             {
-                // Step A: Try Cloud
+                // Try the cloud classes
                 selectedName = cloudClasses.FirstOrDefault(c => c.Id == savedId.Value)?.ClassName;
 
-                // Step B: Try Local Fallback
+                // Then the local ones
                 if (selectedName == null)
                 {
                     selectedName = localClasses.FirstOrDefault(c => c.Id == savedId.Value)?.ClassName;
                 }
             }
 
-            // 4. UI BINDING
+            // Bind the picker
             _classSelector.ItemsSource = null;
             // The source is set to null first so that the picker rebuilds even when the same list
             // is assigned again.
@@ -71,9 +71,9 @@ namespace eldaTor
                 ? selectedName
                 : "Off";
 
-            // 5. MODEL HEALING
+            // Heal the model
             // If Model.ChangeClassTo is null (legacy data), but we found the ID in our data:
-            // Update the Model so AddRout() has the correct object.
+            // Update the Model so the routine is saved with the correct object.
             if (routine != null && routine.ChangeClassTo == null && savedId.HasValue && cloudClasses.Count > 0)
             {
                 // Try to find the object that matches the ID

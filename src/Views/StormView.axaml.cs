@@ -151,24 +151,24 @@ namespace eldaTor.Views
             ScheduleBlockOfTenSingles(startSeconds: Block4Start,     minInclusive: 41, maxInclusive: 59);
 
             // Storm background to black
-            ScheduleAt(F(Fade20Start), () => FadeBackground(1.0, 0.0, durationSec: (Fade20Done - Fade20Start)));
+            ScheduleAt(WithSyncOffset(Fade20Start), () => FadeBackground(1.0, 0.0, durationSec: (Fade20Done - Fade20Start)));
 
-            // 4) Last single AND fade text-box in
-            ScheduleAt(F(Math.Max(0.0, LastSingle - 0.5)), () => _ = FadeNumberPanelTo(1.0, 0.30));
+            // Last single AND fade text-box in
+            ScheduleAt(WithSyncOffset(Math.Max(0.0, LastSingle - 0.5)), () => _ = FadeNumberPanelTo(1.0, 0.30));
 
-            // 5) Big number pop
-            ScheduleAt(F(LastSingle), () =>
+            // Big number pop
+            ScheduleAt(WithSyncOffset(LastSingle), () =>
             {
                 // Next's upper bound is exclusive, so the final number is 51 to 54.
                 int finalNum = _rng.Next(51, 55);
                 ShowStormNumber(finalNum);
             });
 
-            // 7) Between last number and the next phase fade text-box out
-            ScheduleAt(F(LastSingle + 1.4),  () => _ = FadeOutAndClearNumberAsync(2.0));
+            // Between last number and the next phase fade text-box out
+            ScheduleAt(WithSyncOffset(LastSingle + 1.4),  () => _ = FadeOutAndClearNumberAsync(2.0));
 
-            // 7.5) Stop storm bob
-            ScheduleAt(F(LastSingle), () =>
+            // Stop storm bob
+            ScheduleAt(WithSyncOffset(LastSingle), () =>
             {
                 // The bob stops at the last number so the backdrop is still while it fades to
                 // black and the calm image comes in.
@@ -176,11 +176,11 @@ namespace eldaTor.Views
                 _bobClock = null;
             });
 
-            // 8) Calm background in
-            ScheduleAt(F(CalmInStart), () => FadeInCalmBackground(durationSec: CalmInDone - CalmInStart));
+            // Calm background in
+            ScheduleAt(WithSyncOffset(CalmInStart), () => FadeInCalmBackground(durationSec: CalmInDone - CalmInStart));
 
-            // 9) Navigate back
-            ScheduleAt(F(NavigateBackAt), NavigateBack);
+            // Navigate back
+            ScheduleAt(WithSyncOffset(NavigateBackAt), NavigateBack);
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace eldaTor.Views
             // The panel starts fading in 0.6 s before the first number, clamped at zero so an
             // early block never gets a negative time.
             double prepStart = Math.Max(0.0, startSeconds - 0.6d);
-            ScheduleAt(F(prepStart), () => _ = FadeNumberPanelTo(1.0, 0.45));
+            ScheduleAt(WithSyncOffset(prepStart), () => _ = FadeNumberPanelTo(1.0, 0.45));
 
             // Ten distinct values are needed; a range narrower than ten would make Take(10) return
             // fewer picks and break picks[k].
@@ -218,13 +218,13 @@ namespace eldaTor.Views
                 double t = startSeconds + k * interval;
                 int val = picks[k];
                 // val is copied per iteration so each scheduled lambda shows its own number.
-                ScheduleAt(F(t), () => ShowStormNumber(val));
+                ScheduleAt(WithSyncOffset(t), () => ShowStormNumber(val));
             }
 
             double after = startSeconds + 9 * interval;
             // The panel fades out 0.6 s after the tenth number, e.g. 36.856 + 9.518 + 0.6 ≈ 46.97
             // s for the first block.
-            ScheduleAt(F(after + 0.6), () => _ = FadeOutAndClearNumberAsync(0.80));
+            ScheduleAt(WithSyncOffset(after + 0.6), () => _ = FadeOutAndClearNumberAsync(0.80));
         }
         
         private async Task FadeNumberPanelTo(double to, double durationSec)
@@ -429,6 +429,6 @@ namespace eldaTor.Views
             return Schedule(action, delay);
         }
 
-        private static double F(double t) => t + SyncOffsetSeconds;
+        private static double WithSyncOffset(double t) => t + SyncOffsetSeconds;
     }
 }
