@@ -557,8 +557,8 @@ public partial class ListView : UserControl
 
     void PopulateEditRoomCells()
     {
-        var hang = StudentListRenderer.CreateGroup("Add Student...", new SolidColorBrush(Color.Parse(Themes.CurrentTheme.Success.Background)));
-        hang.PointerPressed += (_, _) =>
+        var addStudentCell = StudentListRenderer.CreateGroup("Add Student...", new SolidColorBrush(Color.Parse(Themes.CurrentTheme.Success.Background)));
+        addStudentCell.PointerPressed += (_, _) =>
         {
             // The classes are saved before the new student is added.
             ClassesManager.SaveClasses();
@@ -576,7 +576,7 @@ public partial class ListView : UserControl
                 SticksSettings.ResetSticks();
             }, DispatcherPriority.Render);
         };
-        CustomCellContainer.Children.Add(hang);
+        CustomCellContainer.Children.Add(addStudentCell);
         _cloudSaveTimer.Tick += (_, _) => FlushPendingCloudSave();
     }
 

@@ -604,7 +604,7 @@ public partial class ListView : UserControl
                         var plusCell = stackPanel.Children.LastOrDefault();
                         if (plusCell is not null)
                         {
-                            void visibify()
+                            void ScrollPlusCellIntoView()
                             {
                                 if (NavigationManager.CurrentRoomState != NavigationManager.CurrentRoomBank.RoutinesList)
                                     return;
@@ -615,8 +615,8 @@ public partial class ListView : UserControl
 
                             // Run once now and again at background priority, since the extent can
                             // still grow after the first attempt.
-                            visibify();
-                            Dispatcher.UIThread.Post(visibify, Avalonia.Threading.DispatcherPriority.Background);
+                            ScrollPlusCellIntoView();
+                            Dispatcher.UIThread.Post(ScrollPlusCellIntoView, Avalonia.Threading.DispatcherPriority.Background);
                         }
                     }
                 }

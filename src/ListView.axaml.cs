@@ -44,7 +44,7 @@ public partial class ListView : UserControl
             Margin = new Thickness(10)
         };
 
-        TextBox firstTextBox = new()
+        TextBox nameTextBox = new()
         {
             Text = student.Name,
             FontFamily = _fontFamily,
@@ -94,9 +94,9 @@ public partial class ListView : UserControl
 
         // Every keystroke restarts the 800 ms window. Typing "Anna" quickly gives one save about
         // 800 ms after the last key, not four.
-        firstTextBox.TextChanged += (_, _) =>
+        nameTextBox.TextChanged += (_, _) =>
         {
-            student.Name = firstTextBox.Text ?? string.Empty;
+            student.Name = nameTextBox.Text ?? string.Empty;
             student.ParentClass?.MarkModified(false);
             pendingCloudSave = true;
             // Calling Stop before Start resets the countdown. Start alone on a running timer is
@@ -106,18 +106,18 @@ public partial class ListView : UserControl
         };
 
         // When focus leaves the name box, a blank name is replaced with the last non-blank name.
-        firstTextBox.LostFocus += (_, _) =>
+        nameTextBox.LostFocus += (_, _) =>
         {
-            student.Name = firstTextBox.Text ?? string.Empty;
+            student.Name = nameTextBox.Text ?? string.Empty;
             studentBorder?.Focus();
 
             // The blank check reads the text box rather than student.Name, so whitespace-only
             // input also counts as empty.
-            if (string.IsNullOrWhiteSpace(firstTextBox.Text))
+            if (string.IsNullOrWhiteSpace(nameTextBox.Text))
             {
                 // Setting Text here also fires the first TextChanged handler, which copies the
                 // restored name into student.Name and schedules a save.
-                firstTextBox.Text = savedName;
+                nameTextBox.Text = savedName;
             }
             else
             {
@@ -130,17 +130,17 @@ public partial class ListView : UserControl
 
         // Enter commits the edit by moving focus to the cell border, which raises LostFocus and
         // its save path.
-        firstTextBox.KeyDown += (_, args) =>
+        nameTextBox.KeyDown += (_, args) =>
         {
             if (args.Key == Key.Enter)
                 studentBorder?.Focus();
         };
 
-        row.Children.Add(firstTextBox);
-        Grid.SetRow(firstTextBox, 0);
-        Grid.SetColumn(firstTextBox, 0);
+        row.Children.Add(nameTextBox);
+        Grid.SetRow(nameTextBox, 0);
+        Grid.SetColumn(nameTextBox, 0);
 
-        Button imageButton = new()
+        Button deleteButton = new()
         {
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
@@ -160,13 +160,13 @@ public partial class ListView : UserControl
 
         // Delete removes the student from its class through ClassesManager (which saves and
         // pushes the change) and takes the row out of the list.
-        imageButton.Click += (_, _) => RemoveInMemoryStudent(student, studentBorder!);
+        deleteButton.Click += (_, _) => RemoveInMemoryStudent(student, studentBorder!);
 
-        row.Children.Add(imageButton);
-        Grid.SetRow(imageButton, 0);
-        Grid.SetColumn(imageButton, 1);
+        row.Children.Add(deleteButton);
+        Grid.SetRow(deleteButton, 0);
+        Grid.SetColumn(deleteButton, 1);
 
-        TextBox secondTextBox = new()
+        TextBox pronunciationTextBox = new()
         {
             Text = student.Pronunciation,
             FontFamily = _fontFamily,
@@ -183,9 +183,9 @@ public partial class ListView : UserControl
 
         // This uses the same debounce pattern as the name box. Both boxes share one timer and one
         // flag, so edits to either combine into a single save.
-        secondTextBox.TextChanged += (_, _) =>
+        pronunciationTextBox.TextChanged += (_, _) =>
         {
-            student.Pronunciation = secondTextBox.Text ?? string.Empty;
+            student.Pronunciation = pronunciationTextBox.Text ?? string.Empty;
             student.ParentClass?.MarkModified(false);
             pendingCloudSave = true;
             cloudSaveTimer.Stop();
@@ -193,20 +193,20 @@ public partial class ListView : UserControl
         };
 
         // Unlike the name box, an empty pronunciation is accepted and saved as an empty string.
-        secondTextBox.LostFocus += (_, _) =>
+        pronunciationTextBox.LostFocus += (_, _) =>
         {
-            student.Pronunciation = secondTextBox.Text ?? string.Empty;
+            student.Pronunciation = pronunciationTextBox.Text ?? string.Empty;
             student.ParentClass?.MarkModified(false);
             pendingCloudSave = true;
             cloudSaveTimer.Stop();
             cloudSaveTimer.Start();
         };
 
-        row.Children.Add(secondTextBox);
-        Grid.SetRow(secondTextBox, 1);
-        Grid.SetColumn(secondTextBox, 0);
+        row.Children.Add(pronunciationTextBox);
+        Grid.SetRow(pronunciationTextBox, 1);
+        Grid.SetColumn(pronunciationTextBox, 0);
 
-        Button stealBehavior = new()
+        Button speakButton = new()
         {
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
@@ -224,14 +224,14 @@ public partial class ListView : UserControl
         };
 
         // Only the pronunciation box is passed to the modal. The other two arguments are null.
-        stealBehavior.Click += (_, _) =>
+        speakButton.Click += (_, _) =>
         {
-            ShowBehaviorModalClass(null, secondTextBox, null);
+            ShowBehaviorModalClass(null, pronunciationTextBox, null);
         };
 
-        row.Children.Add(stealBehavior);
-        Grid.SetRow(stealBehavior, 1);
-        Grid.SetColumn(stealBehavior, 1);
+        row.Children.Add(speakButton);
+        Grid.SetRow(speakButton, 1);
+        Grid.SetColumn(speakButton, 1);
 
         studentBorder = new Border
         {

@@ -175,8 +175,8 @@ namespace eldaTor
                 containerScroll.ScrollToEnd();
             };
 
-            // Named addButton, but it acts as Cancel and discards the typed text.
-            var addButton = new Button
+            // Cancel discards the typed text.
+            var cancelButton = new Button
             {
                 Content = "Cancel",
                 FontFamily = _fontFamilyRegular,
@@ -206,7 +206,7 @@ namespace eldaTor
                 Spacing = 10,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(10, 4, 10, 10),
-                Children = { addButton, addAllButton }
+                Children = { cancelButton, addAllButton }
             };
 
             var grid = new Grid
@@ -224,7 +224,7 @@ namespace eldaTor
             grid.Children.Add(buttonRow);
             CustomCellContainer.Children.Add(grid);
 
-            addButton.Click += (_, __) => PopulateTestCells();
+            cancelButton.Click += (_, __) => PopulateTestCells();
             addAllButton.Click += (_, __) =>
             {
                 // Splitting on both CR and LF handles Windows, Unix and pasted spreadsheet lines;
