@@ -14,7 +14,7 @@ using Room = eldaTor.Models.NavigationManager.CurrentRoomBank;
 
 namespace eldaTor.Tests;
 
-// Seating (J17): the Seating tile, layouts, charts, the seat picker, the rule screens and the
+// Seating: the Seating tile, layouts, charts, the seat picker, the rule screens and the
 // generator, driven through the program's own screens and managers.
 public class SeatingTests
 {
