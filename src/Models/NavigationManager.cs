@@ -260,16 +260,7 @@ namespace eldaTor.Models
             }
             else
             {
-                // The host may be holding an animation container, so the real view is unwrapped
-                // before it is pushed to history.
-                var prevContent = MainViewInstance.ViewContentControl.Content;
-                var prevUser = prevContent as UserControl ?? UnwrapUserControl(prevContent);
-                if (addToBackStack && prevUser != null)
-                    _navigationStack.Push((CurrentRoomState, prevUser));
-
-                _suppressRoomEvent = true;
-                CurrentRoomState = newState;
-                _suppressRoomEvent = false;
+                PushCurrentAndEnterRoom(newState, addToBackStack);
                 // Set right away so GetCurrentView returns the new view before the posted content
                 // swap runs.
                 _currentViewFallback = view;
@@ -622,10 +613,11 @@ namespace eldaTor.Models
         }
 
         /// <summary>
-        /// Shows the view at once, without checking the nav block, for use by an animation that
-        /// already holds it.
+        /// Pushes the shown view to history when asked, then sets the room without raising its
+        /// event. The host may be holding an animation container, so the real view is unwrapped
+        /// before it is pushed.
         /// </summary>
-        private static void SwapViewInstant(UserControl view, CurrentRoomBank newState, bool addToBackStack)
+        private static void PushCurrentAndEnterRoom(CurrentRoomBank newState, bool addToBackStack)
         {
             var prevContent = MainViewInstance.ViewContentControl.Content;
             var prevUser = prevContent as UserControl ?? UnwrapUserControl(prevContent);
@@ -635,6 +627,15 @@ namespace eldaTor.Models
             _suppressRoomEvent = true;
             CurrentRoomState = newState;
             _suppressRoomEvent = false;
+        }
+
+        /// <summary>
+        /// Shows the view at once, without checking the nav block, for use by an animation that
+        /// already holds it.
+        /// </summary>
+        private static void SwapViewInstant(UserControl view, CurrentRoomBank newState, bool addToBackStack)
+        {
+            PushCurrentAndEnterRoom(newState, addToBackStack);
             ForceDetach(view);
             MainViewInstance.ViewContentControl.Content = view;
             _currentViewFallback = view;
