@@ -392,9 +392,9 @@ public partial class ListView : UserControl
 
             toggle.PointerPressed += (_, e) =>
             {
-                // The press is marked handled at once, so the release handler below sees e.Handled
-                // and does not open the class for editing on the same click. The right-button
-                // handler registered later still runs, because it does not check Handled.
+                // The press is marked handled at once. The release is a separate event, so the
+                // release handler below still runs, and the right-button handler registered later
+                // still runs because it takes handled events too.
                 e.Handled = true;
                 // Pressing the cell that is already selected does nothing, so selecting it again
                 // neither restarts the class selection nor pauses auto-switching.
@@ -428,22 +428,22 @@ public partial class ListView : UserControl
                     "You have one or more routines that automatically switch classes. Auto-switching will be disabled for 1 hour.");
             };
 
-            // This opens the editor only when no press handler has already marked the event
-            // handled.
+            // This opens the editor unless the release was already handled or ends a right-click,
+            // which belongs to the delete confirmation.
             toggle.PointerReleased += (_, e) =>
             {
-                if (e.Handled) return;
+                if (e.Handled || e.InitialPressMouseButton == MouseButton.Right) return;
                 e.Handled = true;
                 ClassesManager.OpenClassForEditing(createdClass.Id);
                 NavigationManager.NavigateViews(new ListView(), NavigationManager.CurrentRoomBank.Students);
             };
 
-            toggle.PointerPressed += (_, e) =>
+            toggle.AddHandler(PointerPressedEvent, (_, e) =>
             {
                 if (!e.GetCurrentPoint(toggle).Properties.IsRightButtonPressed) return;
                 ShowDeleteConfirmation();
                 e.Handled = true;
-            };
+            }, handledEventsToo: true);
 
             CustomCellContainer.Children.Add(toggle);
 
